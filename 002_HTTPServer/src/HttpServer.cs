@@ -1,0 +1,139 @@
+using System;
+using System.Net.Sockets;
+using System.IO;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading;
+
+namespace HTTPServer
+{
+    public class HttpServer
+    {
+        public static bool verbose = false;
+        private bool Listening;
+        private int port;
+        private string docRoot;
+        private IStreamProvider SP;
+        private bool BlockAboveRoot;
+
+        List<Thread> ThreadList = new List<Thread>();
+        Thread MainThread = null;
+
+        public static void WriteHTML(StreamWriter sw, string text)
+        {
+            string regext = @"{([a-z0-9\/&#95;:@=.+?,##%&~-]*)}";
+            System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(regext, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            
+            sw.WriteLine(r.Replace(text, "<a href=\"$1\">$1</a>"));
+        }
+
+        public HttpServer(string docRoot, bool blockAboveRoot, int port, IStreamProvider sp)
+        {
+            this.docRoot = docRoot;
+            this.port = port;
+            SP = sp;
+            BlockAboveRoot = blockAboveRoot;
+        }
+
+        private static void usage()
+        {
+            Console.WriteLine("Usage: httpd [-port port] [-docroot path] [-verbose] [/?]");
+        }
+
+        public event EventHandler PortFailure;
+
+        internal void Stop()
+        {
+            Listening = false;
+
+            foreach (var thread in ThreadList)
+            {
+                if (thread.IsAlive)
+                {
+                    thread.Abort();
+                }
+            }
+            ThreadList.Clear();
+        }
+
+        public void Listen()
+        {
+            Listening = true;
+
+            //If a Listen thread is already going we shouldn't start another one right?
+            if (MainThread != null && MainThread.IsAlive)
+            { 
+                return;
+            }
+            
+            MainThread = new Thread(new ThreadStart(listen));
+            MainThread.IsBackground = true;
+            MainThread.Start();
+        }
+
+        private void listen()
+        {
+            Socket SS = new Socket(AddressFamily.Unspecified, SocketType.Stream, ProtocolType.Tcp);
+            SS.LingerState = new LingerOption(false, 0);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
+
+            try
+            {
+                SS.Bind(ep);
+            }
+            catch
+            {
+                if (PortFailure != null)
+                {
+                    EventArgs e = new EventArgs();
+                    PortFailure(this, e);
+                }
+                return;
+            }
+            SS.Blocking = true;
+            SS.Listen(-1);
+            Console.WriteLine("Http server listening on port " + port);
+            while (true)
+            {
+                HttpProcessor processor;
+                Socket tcs;
+                try
+                {
+                    tcs = SS.Accept();
+
+                    if (Listening)
+                    {
+                        processor = new HttpProcessor(SP, docRoot, BlockAboveRoot, tcs);
+                        Thread NewThread = new Thread(new ThreadStart(processor.process));
+                        ThreadList.Add(NewThread);
+                        NewThread.IsBackground = true;
+                        NewThread.Priority = ThreadPriority.Normal;
+                        NewThread.Start();
+
+                        CleanThreadList();
+                    }
+                }
+                catch (NullReferenceException)
+                {
+                    Console.WriteLine("Accept failed.  Another process might be bound to port " + port);
+                }
+            }
+        }
+
+        private void CleanThreadList()
+        {
+            lock (this)
+            {
+                for (int i = 0; i < ThreadList.Count; i++)
+                {
+                    if (ThreadList.Count > i && !ThreadList[i].IsAlive)
+                    {
+                        ThreadList[i].Abort();
+                        ThreadList.RemoveAt(i);
+                        i--;
+                    }
+                }
+            }
+        }
+    }
+}

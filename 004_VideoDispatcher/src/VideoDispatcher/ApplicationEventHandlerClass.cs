@@ -1,0 +1,36 @@
+using System;
+using System.Diagnostics;
+
+namespace VideoDispatcher
+{
+    /// <summary>
+    /// Handles the application exit event.
+    /// </summary>
+    class ApplicationEventHandlerClass
+    {
+
+        /// <summary>
+        /// Handler for application exit
+        /// </summary>
+        /// <param name="sender">Sender</param>
+        /// <param name="e">Args</param>
+        public void OnApplicationExit(object sender, EventArgs e)
+        {
+            try
+            {                
+                //Make sure all supervisor processes are closed
+                Process currentProcess = Process.GetCurrentProcess();
+                // Every process with this name is killed, including ones this application did not
+                // start.
+                Process[] procs = Process.GetProcessesByName("SUPERVISIOR");
+                for (int i = 0; i < procs.Length; i++)
+                {
+                    Process proc = (Process)(procs[i]);
+                    proc.Kill();
+                }
+            }
+            catch (NotSupportedException)//not supported on host service
+            { }
+        }
+    }
+}
