@@ -40,6 +40,35 @@ namespace HTTPServer
             Console.WriteLine("Usage: httpd [-port port] [-docroot path] [-verbose] [/?]");
         }
 
+        public static void Main(string[] args)
+        {
+            int port = 80;
+            string docRoot = Directory.GetCurrentDirectory();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "-verbose")
+                    verbose = true;
+                else if (args[i] == "-port" && i + 1 < args.Length && int.TryParse(args[i + 1], out port))
+                    i++;
+                else if (args[i] == "-docroot" && i + 1 < args.Length)
+                    docRoot = args[++i];
+                else
+                {
+                    usage();
+                    return;
+                }
+            }
+
+            HttpServer server = new HttpServer(docRoot, true, port, new FileStreamProvider());
+            server.PortFailure += delegate
+            {
+                Console.WriteLine("Can't listen on port " + port);
+                Environment.Exit(1);
+            };
+            server.Listen();
+            server.MainThread.Join();
+        }
+
         public event EventHandler PortFailure;
 
         internal void Stop()

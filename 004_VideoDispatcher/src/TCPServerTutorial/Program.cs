@@ -5,7 +5,7 @@ using System.Threading;
 using System.IO;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using HttpProcessor;
+using HTTPServer;
 using System.Data.SqlClient;
 using VideoDispatcher;
 using IpReceiver;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using IpReceiver.CMSServers;
-using HttpProcessor;
+using HTTPServer;
 using System.Data.SqlClient;
 using System.Windows.Forms;
 using www.alrelin.com._2010.schemas;

@@ -15,7 +15,7 @@ using IpReceiver.CMSServers;
 
 namespace VideoDispatcher
 {
-    public class ReceiverMainClass : interForm, Receiver, IStreamProvider
+    public class ReceiverMainClass : interForm, Receiver, HTTPServer.IStreamProvider
     {
         public ConfigDB conf;
         EventServer ES;

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using System;
-using IpReceiver.ContactId;
 using VideoDispatcher;
 
 namespace IpReceiver.CMSServers
