@@ -58,6 +58,8 @@ namespace HTTPServer
                 // we can't use a StreamReader for input, because it buffers up extra data on us inside it's
                 // "processed" view of the world, and we want the data raw after the headers
                 ns = new NetworkStream(s);
+                // we probably shouldn't be using a streamwriter for all output from handlers either
+                sw = new StreamWriter(ns);
 
                 MemoryStream workingStream = new MemoryStream();
 
@@ -154,9 +156,6 @@ namespace HTTPServer
                         keepAlive = true;
                     }
                 }
-
-                // we probably shouldn't be using a streamwriter for all output from handlers either
-                sw = new StreamWriter(ns);
 
                 //Then, do work and output everything again
                 writeURL();

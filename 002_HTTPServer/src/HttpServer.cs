@@ -102,7 +102,7 @@ namespace HTTPServer
 
         private void listen()
         {
-            Socket SS = new Socket(AddressFamily.Unspecified, SocketType.Stream, ProtocolType.Tcp);
+            Socket SS = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             SS.LingerState = new LingerOption(false, 0);
             IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
 
