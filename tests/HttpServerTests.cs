@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using HTTPServer;
+using Xunit;
+
+public class HttpServerTests
+{
+    // The server has no public stop: each test's server listens on a port of its own, found free first.
+    static int StartServer(string docRoot)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        new HttpServer(docRoot, true, port, new FileStreamProvider()).Listen();
+        return port;
+    }
+
+    static byte[] Send(int port, string request)
+    {
+        for (int tries = 0; ; tries++)
+        {
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", port))
+                using (var ms = new MemoryStream())
+                {
+                    byte[] req = Encoding.ASCII.GetBytes(request);
+                    c.GetStream().Write(req, 0, req.Length);
+                    c.GetStream().CopyTo(ms);
+                    return ms.ToArray();
+                }
+            }
+            catch (SocketException) when (tries < 50)
+            {
+                System.Threading.Thread.Sleep(20);  // the listener thread is still starting
+            }
+        }
+    }
+
+    static string Docroot(out string parent)
+    {
+        parent = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string root = Path.Combine(parent, "www");
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "page.html"), new byte[] { 60, 98, 62, 0, 255, 10 });
+        File.WriteAllText(Path.Combine(parent, "secret.txt"), "SECRET");
+        return root;
+    }
+
+    [Fact]
+    public void FileUnderDocrootComesBackWithLengthAndBytes()
+    {
+        string parent, root = Docroot(out parent);
+        byte[] r = Send(StartServer(root), "GET /page.html HTTP/1.0\r\n\r\n");
+        string head = Encoding.ASCII.GetString(r);
+        Assert.StartsWith("HTTP/1.0 200 OK\r\n", head);
+        Assert.Contains("Content-Length: 6\r\n", head);
+        int body = head.IndexOf("\r\n\r\n") + 4;
+        Assert.Equal(new byte[] { 60, 98, 62, 0, 255, 10 }, r.Skip(body).ToArray());
+        Directory.Delete(parent, true);
+    }
+
+    [Fact]
+    public void PathAboveDocrootAndMissingFileReturnNoFile()
+    {
+        string parent, root = Docroot(out parent);
+        int port = StartServer(root);
+        foreach (string url in new[] { "/../secret.txt", "/%2e%2e/secret.txt", "/missing.txt" })
+        {
+            string r = Encoding.ASCII.GetString(Send(port, "GET " + url + " HTTP/1.0\r\n\r\n"));
+            Assert.DoesNotContain("200 OK", r);
+            Assert.DoesNotContain("SECRET", r);
+        }
+        Directory.Delete(parent, true);
+    }
+
+    [Fact]
+    public void MalformedRequestLineGets400()
+    {
+        string parent, root = Docroot(out parent);
+        string r = Encoding.ASCII.GetString(Send(StartServer(root), "GARBAGE\r\n\r\n"));
+        Assert.StartsWith("HTTP/1.0 400 Bad request\r\n", r);
+        Directory.Delete(parent, true);
+    }
+
+    [Fact]
+    public void SampleProviderGivesJpegForJpgAndHtmlOtherwise()
+    {
+        var sp = new MyStreamProvider();
+        var jpg = new MemoryStream();
+        sp.GetStream(null, "\\pic.jpg").CopyTo(jpg);
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpg.ToArray().Take(2).ToArray());
+        string html = new StreamReader(sp.GetStream(null, "\\page")).ReadToEnd();
+        Assert.StartsWith("<html>", html);
+        Assert.Contains("\\page", html);
+    }
+}
