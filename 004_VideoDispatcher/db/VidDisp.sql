@@ -1,0 +1,3 @@
+-- VidDisp.mdb: the event table as TDB.createDbFile makes it, Time widened to 30 as AlterTimeLength leaves it.
+-- Read by the Jet stand-in (stubs/Jet): text columns compare ignoring case, as in Jet.
+CREATE TABLE tblIN (ID INTEGER PRIMARY KEY AUTOINCREMENT, [Time] TEXT(30) COLLATE NOCASE, Account TEXT(20) COLLATE NOCASE, EventID TEXT(10) COLLATE NOCASE, Source TEXT(30) COLLATE NOCASE, [Key] TEXT(255) COLLATE NOCASE, JPG TEXT COLLATE NOCASE, Proccesed TEXT(3) COLLATE NOCASE, f1 TEXT(255) COLLATE NOCASE, f2 TEXT(255) COLLATE NOCASE, f3 TEXT(255) COLLATE NOCASE, f4 TEXT(255) COLLATE NOCASE, f5 TEXT(255) COLLATE NOCASE);
