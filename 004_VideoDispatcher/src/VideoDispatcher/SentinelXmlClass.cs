@@ -32,7 +32,7 @@ namespace VideoDispatcher
 
             www.alrelin.com._2010.schemas.Event newEvent = new www.alrelin.com._2010.schemas.Event();
 
-            newEvent.ActivationTime = Convert.ToDateTime(cidevent.sTime);
+            newEvent.ActivationTime = DateTime.ParseExact(cidevent.sTime, "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
             newEvent.EventSource = BA;
             newEvent.EventType = conf.Qeury("CidCodes", "Code", cidevent.EventID, "SIA");
@@ -65,7 +65,7 @@ namespace VideoDispatcher
 
             www.alrelin.com._2010.schemas.Event newEvent = new www.alrelin.com._2010.schemas.Event();
 
-            newEvent.ActivationTime = Convert.ToDateTime(str[1].ToString());
+            newEvent.ActivationTime = DateTime.ParseExact(str[1].ToString(), "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
             newEvent.EventSource = BA;
             newEvent.EventType = conf.Qeury("CidCodes", "Code", str[3].ToString(), "SIA");
