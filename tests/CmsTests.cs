@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -18,25 +17,18 @@ using Xunit;
 // to listeners (or a pty) of the test's own.
 public class CmsTests
 {
-    // A ConfigDB whose Config table holds the given settings, with the CID code the alarm uses.
+    // The receiver's settings (Config.mdb) with the given ones changed in this ConfigDB only.
     static ConfigDB Conf(params string[] settings)
     {
-        var conf = (ConfigDB)FormatterServices.GetUninitializedObject(typeof(ConfigDB));
-        var ds = new DataSet();
-        DataTable config = ds.Tables.Add("Config");
-        config.Columns.Add("VarName");
-        config.Columns.Add("VarValue");
+        var conf = new ConfigDB(false);
+        var ds = (DataSet)typeof(ConfigDB).GetField("ds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(conf);
+        DataTable config = ds.Tables["Config"];
         for (int i = 0; i < settings.Length; i += 2)
-            config.Rows.Add(settings[i], settings[i + 1]);
-        DataTable codes = ds.Tables.Add("CidCodes");
-        codes.Columns.Add("Code");
-        codes.Columns.Add("SIA");
-        codes.Rows.Add("1130", "BA");
-        ds.Tables.Add("DevOrUser").Columns.Add("Code");
-        typeof(ConfigDB).GetField("ds", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(conf, ds);
-        conf.MTXMLvideo = "VideoAndEvents";
-        conf.MTXMLExtraProtocol = "None";
-        conf.DBPath = Path.Combine(Path.GetTempPath(), "cmstests");
+        {
+            DataRow[] rows = config.Select("[VarName] = '" + settings[i] + "'");
+            if (rows.Length > 0) rows[0]["VarValue"] = settings[i + 1];
+            else config.Rows.Add(settings[i], settings[i + 1]);
+        }
         return conf;
     }
 
@@ -99,7 +91,7 @@ public class CmsTests
             Assert.Equal("005", xml.SelectSingleNode("/Packet/Signal/Zone").InnerText);
 
             using (TcpClient c = Accept(ibs))
-                Assert.Equal("S05007[#1234|BA0012]\x14", Read(c.GetStream(), null));
+                Assert.Equal("S05007[#1234|NBA0012]\x14", Read(c.GetStream(), null));
         }
         finally
         {
