@@ -7,7 +7,8 @@
 //                        (Misc MiscCode 1001, same MsgNum); each line typed is sent to the
 //                        receiver as a RemoteCommand: ACCOUNT CODE [Type=01 Password=1234]
 //                        [ZoneID=.. BinType=.. PgmID=.. PgmState=.. IpAddress=.. Port=..]
-//                        (a line starting with '<' goes as it is)
+//                        (a line starting with '<' goes as it is), at once while the receiver's
+//                        connection is open, else before the ack of its next message
 //   surgard PORT [header] Surgard over IP: connects to the receiver's SurPort, prints each
 //                        message and answers ACK (6); "header" when SurHeader is True
 //   surgard-serial [PATH] Surgard serial: the station end of the line (default "station", the
@@ -38,9 +39,11 @@ namespace CmsStation
         private static object printLock = new object();
         private static bool surgardHeader = false;
 
-        // MTXML remote commands typed at the station, sent on the receiver's next connection:
-        // the receiver reads the station only on the connection it opened to send a message.
+        // MTXML remote commands typed at the station: the receiver reads the station only on the
+        // connection it opened to send a message, so a command goes at once while that connection
+        // is open (MTXMLLeaveSocketOpen) and otherwise waits for the receiver's next message.
         private static List<string> heldCommands = new List<string>();
+        private static NetworkStream mtxmlOpen;
         private static int commandNumber = 0;
         private static Stream serialOut;
 
@@ -93,8 +96,16 @@ namespace CmsStation
                     lock (heldCommands)
                     {
                         heldCommands.Add(xml);
+                        try
+                        {
+                            SendHeld(mtxmlOpen, "");
+                        }
+                        catch (Exception)
+                        {
+                            // no connection open, or it just closed
+                            Print("held for the receiver's next message: " + xml);
+                        }
                     }
-                    Print("held for the receiver's next message: " + xml);
                 }
                 else if (protocol == "ademco685" || protocol == "surgard-serial")
                 {
@@ -234,6 +245,25 @@ namespace CmsStation
         private static void ServeMtxml(TcpClient client)
         {
             NetworkStream stream = client.GetStream();
+            lock (heldCommands)
+            {
+                mtxmlOpen = stream;
+            }
+            try
+            {
+                ServeMtxml(stream);
+            }
+            finally
+            {
+                lock (heldCommands)
+                {
+                    if (mtxmlOpen == stream) mtxmlOpen = null;
+                }
+            }
+        }
+
+        private static void ServeMtxml(NetworkStream stream)
+        {
             byte[] buffer = new byte[65536];
             string text = "";
             int n;
@@ -255,25 +285,34 @@ namespace CmsStation
                     {
                         continue;
                     }
-                    StringBuilder reply = new StringBuilder();
-                    lock (heldCommands)
-                    {
-                        foreach (string command in heldCommands)
-                        {
-                            reply.Append(command);
-                            Print("sent: " + command);
-                        }
-                        heldCommands.Clear();
-                    }
                     string ack = "<?xml version=\"1.0\" encoding=\"us-ascii\"?><Message AccountID=\""
                         + SecurityElement.Escape(root.GetAttribute("AccountID")) + "\" MsgNum=\""
                         + SecurityElement.Escape(root.GetAttribute("MsgNum")) + "\"><Misc MiscCode=\"1001\" /></Message>";
-                    reply.Append(ack);
-                    byte[] bytes = Encoding.ASCII.GetBytes(reply.ToString());
-                    stream.Write(bytes, 0, bytes.Length);
+                    lock (heldCommands)
+                    {
+                        SendHeld(stream, ack);
+                    }
                     Print("ack: MsgNum " + root.GetAttribute("MsgNum"));
                 }
             }
+        }
+
+        // Writes the held commands, then the given acknowledgement; called holding heldCommands.
+        private static void SendHeld(NetworkStream stream, string ack)
+        {
+            StringBuilder reply = new StringBuilder();
+            foreach (string command in heldCommands)
+            {
+                reply.Append(command);
+            }
+            reply.Append(ack);
+            byte[] bytes = Encoding.ASCII.GetBytes(reply.ToString());
+            stream.Write(bytes, 0, bytes.Length);
+            foreach (string command in heldCommands)
+            {
+                Print("sent: " + command);
+            }
+            heldCommands.Clear();
         }
 
         // A typed line "ACCOUNT CODE [Name=Value ...]" as the RemoteCommand message the receiver
