@@ -619,7 +619,7 @@ namespace VideoDispatcher
             System.Windows.Forms.ListViewItem listviewX, listviewY;
             listviewX = (System.Windows.Forms.ListViewItem)x;
             listviewY = (System.Windows.Forms.ListViewItem)y;
-            compareResult = 0;
+            compareResult = ObjectCompare.Compare(listviewX.SubItems[ColumnToSort].Text, listviewY.SubItems[ColumnToSort].Text);
 
             // Calculate correct return value based on object comparison
             if (OrderOfSort == System.Windows.Forms.SortOrder.Ascending)
