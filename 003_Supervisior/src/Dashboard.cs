@@ -9,7 +9,7 @@ namespace Supervisior
     public class Dashboard : System.Windows.Forms.Form
     {
         private System.Windows.Forms.ListView lvEvents;
-        private System.Windows.Forms.ColumnHeader chNumber;
+        private System.Windows.Forms.ColumnHeader chMedia;
         private System.Windows.Forms.ColumnHeader chDate;
         private System.Windows.Forms.ColumnHeader chTime;
         private System.Windows.Forms.ColumnHeader chAccount;
@@ -53,7 +53,7 @@ namespace Supervisior
         {
             this.components = new System.ComponentModel.Container();
             this.lvEvents = new System.Windows.Forms.ListView();
-            this.chNumber = new System.Windows.Forms.ColumnHeader();
+            this.chMedia = new System.Windows.Forms.ColumnHeader();
             this.chDate = new System.Windows.Forms.ColumnHeader();
             this.chTime = new System.Windows.Forms.ColumnHeader();
             this.chAccount = new System.Windows.Forms.ColumnHeader();
@@ -68,7 +68,7 @@ namespace Supervisior
             // lvEvents
             // 
             this.lvEvents.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
-            this.chNumber,
+            this.chMedia,
             this.chDate,
             this.chTime,
             this.chAccount,
@@ -90,10 +90,10 @@ namespace Supervisior
             this.lvEvents.View = System.Windows.Forms.View.Details;
             this.lvEvents.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.lvEvents_ColumnClick);
             // 
-            // chNumber
+            // chMedia
             // 
-            this.chNumber.Text = "[No.]";
-            this.chNumber.Width = 45;
+            this.chMedia.Text = "[Media]";
+            this.chMedia.Width = 45;
             // 
             // chDate
             // 
@@ -168,7 +168,7 @@ namespace Supervisior
             m_db = new TDB(a_conf);
             //localization
             this.Text = Strings.Get(this.Name, "Title");
-            chNumber.Text = Strings.Get(this.Name, "Number");
+            chMedia.Text = Strings.Get(this.Name, "Media");
             chDate.Text = Strings.Get(this.Name, "Date");
             chTime.Text = Strings.Get(this.Name, "Time");
             chAccount.Text = Strings.Get(this.Name, "Account");
