@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using IpReceiver.CMSServers;
+using VideoDispatcher;
+using Xunit;
+
+public class EmailTests
+{
+    static EmailAccountData Account(string id, bool alarms, string email)
+    {
+        var a = new EmailAccountData { AccountId = id, sendEmails = true, sendAlarmReport = alarms, sendServiceReport = true };
+        a.Contacts = new EmailContactData[EmailConfigDb.ContactsCount];
+        for (int i = 0; i < a.Contacts.Length; i++) a.Contacts[i].Email = "";
+        a.Contacts[1] = new EmailContactData { Email = email, sendEventReport = true, sendVisualReport = true };
+        return a;
+    }
+
+    [Fact]
+    public void SavedAccountReadsBack()
+    {
+        var db = new EmailConfigDb(new ConfigDB(false));
+        Assert.True(db.saveAccountData(Account("7201", false, "a@test.local")));
+        var a = Account("7201", true, "b@test.local");
+        a.Contacts[5] = new EmailContactData { Email = "c@test.local", sendEventReport = true };
+        Assert.True(db.saveAccountData(a));
+
+        var got = db.getAccountData("7201");
+        Assert.Equal("7201", got.AccountId);
+        Assert.True(got.sendEmails && got.sendAlarmReport && got.sendServiceReport);
+        Assert.False(got.sendPowerReport);
+        Assert.Equal("b@test.local", got.Contacts[1].Email);
+        Assert.True(got.Contacts[1].sendVisualReport);
+        Assert.Equal("c@test.local", got.Contacts[5].Email);
+        Assert.False(got.Contacts[5].sendVisualReport);
+        Assert.Equal("", got.Contacts[0].Email);
+        Assert.Null(db.getAccountData("7299").AccountId);
+    }
+
+    // An Arm/Disarm event the account doesn't want is queued before a wanted alarm: only the
+    // alarm's report reaches the listener.
+    [Fact]
+    public void OnlyWantedGroupsAreMailed()
+    {
+        var conf = new ConfigDB(false);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var mails = new List<string>();
+        var server = new Thread(() => Smtp(listener, mails)) { IsBackground = true };
+        server.Start();
+        SmtpHostData old = conf.getSmtpHostData();
+        try
+        {
+            Assert.True(conf.saveSmtpHostData(new SmtpHostData { HostAddress = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, EmailAddress = "receiver@test.local", Login = "", Password = "" }));
+            Assert.True(new EmailConfigDb(conf).saveAccountData(Account("7202", true, "d@test.local")));
+            var sender = (BaseCmsServer)Activator.CreateInstance(typeof(ConfigDB).Assembly.GetType("VideoDispatcher.CommServerEmailSender"), conf);
+            foreach (string code in new[] { "1401", "1130" })
+            {
+                var ev = new CidEvent(conf) { Account = "7202", MediaType = "0", Source = "001", Key = "7202" + code };
+                ev.EventID = code;
+                sender.AddToQ(ev);
+            }
+            for (int i = 0; i < 500 && mails.Count == 0; i++) Thread.Sleep(20);
+            Thread.Sleep(100);
+            Assert.Single(mails);
+            Assert.Contains("d@test.local", mails[0]);
+            Assert.Contains(conf.GetEventDescription("1130"), mails[0]);
+        }
+        finally
+        {
+            conf.saveSmtpHostData(old);
+            listener.Stop();
+        }
+    }
+
+    // Just enough SMTP for one client at a time; each message's envelope and data go to mails.
+    static void Smtp(TcpListener listener, List<string> mails)
+    {
+        try
+        {
+            while (true)
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var r = new StreamReader(client.GetStream());
+                    var w = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    w.WriteLine("220 test");
+                    string line, mail = "";
+                    while ((line = r.ReadLine()) != null && !line.StartsWith("QUIT"))
+                    {
+                        mail += line + "\n";
+                        if (line == "DATA")
+                        {
+                            w.WriteLine("354 go");
+                            while ((line = r.ReadLine()) != "." && line != null) mail += line + "\n";
+                            lock (mails) mails.Add(mail);
+                            mail = "";
+                        }
+                        w.WriteLine("250 ok");
+                    }
+                    w.WriteLine("221 bye");
+                }
+            }
+        }
+        catch (Exception) { }
+    }
+}
