@@ -1,87 +1,14 @@
 
--- E-mail reports (EmailConfigDb): per-account settings, their contacts (ContactNo 1..6),
--- and the report group of each Contact-ID code. Codes without a group send no report, except
--- the unit supervision loss/restore codes, which follow the account's Service flag.
-CREATE TABLE EmailAccounts (AccountId TEXT(50) NOT NULL PRIMARY KEY, SendEmails BIT, SendAlarm BIT, SendAlarmRestore BIT, SendArmDisarm BIT, SendPower BIT, SendService BIT);
-CREATE TABLE EmailContacts (AccountId TEXT(50) NOT NULL, ContactNo INTEGER NOT NULL, Email TEXT(255), SendEventReport BIT, SendVisualReport BIT, PRIMARY KEY (AccountId, ContactNo));
-CREATE TABLE EmailEventGroups (Code TEXT(10) NOT NULL PRIMARY KEY, GroupName TEXT(20));
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1100', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1101', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1110', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1111', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1120', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1121', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1122', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1123', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1130', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1131', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1132', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1133', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1134', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1137', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1150', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1151', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1154', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1158', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1159', 'Alarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3100', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3101', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3110', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3111', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3120', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3121', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3122', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3123', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3130', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3131', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3132', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3133', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3134', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3137', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3150', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3151', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3154', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3158', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3159', 'Restore');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1401', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3401', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1403', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3403', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1406', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1407', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3407', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1408', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3408', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1409', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3409', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1441', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3441', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1456', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3456', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1458', 'Arm/Disarm');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1301', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3301', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1302', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3302', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1309', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3309', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1311', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3311', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1384', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3384', 'Power');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1300', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3300', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1305', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1306', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1344', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3344', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1373', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3373', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1380', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3380', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1381', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3381', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1570', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('3570', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1601', 'Service');
-INSERT INTO EmailEventGroups (Code, GroupName) VALUES ('1602', 'Service');
+-- E-mail reports (EmailConfigDb): per-account settings, their contacts (ContactNo 1 to 6) and the
+-- report group of each Contact-ID code. A code without a group sends no report, except the unit
+-- supervision loss and restore codes, which follow the account's Service flag.
+CREATE TABLE EmailAccounts (AccountId TEXT(50) COLLATE NOCASE NOT NULL PRIMARY KEY, SendEmails BIT, SendAlarm BIT, SendAlarmRestore BIT, SendArmDisarm BIT, SendPower BIT, SendService BIT);
+CREATE TABLE EmailContacts (AccountId TEXT(50) COLLATE NOCASE NOT NULL, ContactNo INTEGER NOT NULL, Email TEXT(255) COLLATE NOCASE, SendEventReport BIT, SendVisualReport BIT, PRIMARY KEY (AccountId, ContactNo));
+CREATE TABLE EmailEventGroups (Code TEXT(4) COLLATE NOCASE NOT NULL PRIMARY KEY, GroupName TEXT(20) COLLATE NOCASE);
+INSERT INTO EmailEventGroups (Code, GroupName) VALUES
+('1100', 'Alarm'), ('1110', 'Alarm'), ('1120', 'Alarm'), ('1130', 'Alarm'), ('1137', 'Alarm'), ('1151', 'Alarm'), ('1154', 'Alarm'),
+('3100', 'Restore'), ('3110', 'Restore'), ('3120', 'Restore'), ('3130', 'Restore'), ('3137', 'Restore'), ('3151', 'Restore'), ('3154', 'Restore'),
+('1401', 'Arm/Disarm'), ('3401', 'Arm/Disarm'), ('3441', 'Arm/Disarm'), ('3456', 'Arm/Disarm'), ('1458', 'Arm/Disarm'),
+('1301', 'Power'), ('3301', 'Power'), ('1302', 'Power'), ('3302', 'Power'), ('1384', 'Power'), ('3384', 'Power'),
+('1356', 'Service'), ('3356', 'Service'), ('1380', 'Service'), ('3380', 'Service'), ('1381', 'Service'), ('3381', 'Service'),
+('1570', 'Service'), ('3570', 'Service'), ('1602', 'Service');
