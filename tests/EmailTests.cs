@@ -67,7 +67,7 @@ public class EmailTests
             Thread.Sleep(100);
             Assert.Single(mails);
             Assert.Contains("d@test.local", mails[0]);
-            Assert.Contains(conf.GetEventDescription("1130"), mails[0]);
+            Assert.Contains(Strings.GetFromText("DB", conf.GetEventDescription("1130")), mails[0]);
         }
         finally
         {
