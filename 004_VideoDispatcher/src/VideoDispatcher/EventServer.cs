@@ -134,6 +134,8 @@ namespace VideoDispatcher {
                             }
                         }
 
+                        play(be.EventSound);
+
                         // Each stage has its own handler, so a failure in display does not stop
                         // storing or forwarding.
                         try

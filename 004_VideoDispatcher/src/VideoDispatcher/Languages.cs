@@ -68,7 +68,7 @@ namespace VideoDispatcher
 				
 				// Add.
 				Array.Resize(ref languages, position + 1);
-				languages[position++] = language.Substring(xmlname.LastIndexOf('\\') + 1);
+				languages[position++] = language.Substring(xmlname.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 			}
 
 			if (languages.Length == 0) return null;

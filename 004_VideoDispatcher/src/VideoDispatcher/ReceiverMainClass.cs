@@ -473,6 +473,7 @@ namespace VideoDispatcher
 
             TDB MyDB = new TDB(conf);
             MyDB.AlterTimeLength();
+            MyDB.addTwoWayCmdTable();
         }
 
 
