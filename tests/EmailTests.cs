@@ -49,7 +49,7 @@ public class EmailTests
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var mails = new List<string>();
-        var server = new Thread(() => Smtp(listener, mails)) { IsBackground = true };
+        var server = new Thread(() => Receiver.Smtp(listener, mails)) { IsBackground = true };
         server.Start();
         SmtpHostData old = conf.getSmtpHostData();
         try
@@ -74,37 +74,5 @@ public class EmailTests
             conf.saveSmtpHostData(old);
             listener.Stop();
         }
-    }
-
-    // Just enough SMTP for one client at a time; each message's envelope and data go to mails.
-    static void Smtp(TcpListener listener, List<string> mails)
-    {
-        try
-        {
-            while (true)
-            {
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var r = new StreamReader(client.GetStream());
-                    var w = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-                    w.WriteLine("220 test");
-                    string line, mail = "";
-                    while ((line = r.ReadLine()) != null && !line.StartsWith("QUIT"))
-                    {
-                        mail += line + "\n";
-                        if (line == "DATA")
-                        {
-                            w.WriteLine("354 go");
-                            while ((line = r.ReadLine()) != "." && line != null) mail += line + "\n";
-                            lock (mails) mails.Add(mail);
-                            mail = "";
-                        }
-                        w.WriteLine("250 ok");
-                    }
-                    w.WriteLine("221 bye");
-                }
-            }
-        }
-        catch (Exception) { }
     }
 }

@@ -13,18 +13,6 @@ using Xunit;
 // The receiver's main window and settings dialog, run from the installation folder's databases.
 public class Form1Tests
 {
-    // One receiver for the whole test run: its panel server has no stop.
-    static Form1 s_Form;
-
-    static Form1 StartReceiver()
-    {
-        lock (typeof(Form1Tests))
-        {
-            if (s_Form == null) s_Form = new Form1();
-            return s_Form;
-        }
-    }
-
     static TcpClient Connect(int port)
     {
         for (int i = 0; ; i++)
@@ -42,8 +30,8 @@ public class Form1Tests
     [Fact]
     public void ReceiverAnswersOnPanelAndWebPorts()
     {
-        StartReceiver();
-        using (TcpClient panel = Connect(int.Parse(new ConfigDB(false).PortNo)))
+        Receiver.Start();
+        using (TcpClient panel = Connect(Receiver.PanelPort))
             Assert.True(panel.Connected);
         using (TcpClient web = Connect(Form1.WebPort))
         {
@@ -56,7 +44,7 @@ public class Form1Tests
     [Fact]
     public void ClearCmsQueueEmptiesTheQueue()
     {
-        Form1 form = StartReceiver();
+        Form1 form = Receiver.Start();
         ReceiverMainClass receiver = (ReceiverMainClass)Field(form, "m_Receiver");
         ArrayList queue = ((BaseCmsServer)Field(receiver, "CMS")).getQueue();
         for (int i = 0; i < 20; i++)
