@@ -414,6 +414,7 @@ namespace VideoDispatcher {
                 conf.EmailLogWrite("Email sended successfully. Account ID: " + account + ", " + "event ID: " + eventName + " to e-mail: " + email);
                 // The message, and with it its attachment streams, is disposed only after a
                 // successful send.
+                mailBuilder.Attachments.Dispose(); // Mono's MailMessage.Dispose leaves them open
                 mailBuilder.Dispose();
                 sender = null;
             }
