@@ -75,14 +75,14 @@ public class JetTests : IDisposable
         ConfigDB conf = new ConfigDB(false);
         TDB db = new TDB(conf);
         string unit = Unique();
-        Assert.False(db.WriteTimeStamp(unit, DateTime.Now.AddHours(-1), "E1", "U", "127.0.0.1"));
+        Assert.False(db.WriteTimeStamp(unit, DateTime.Now.AddHours(-1), "MTGPRSV010100E1", "U", "127.0.0.1"));
         Assert.Contains(unit, db.OutDatedUnits().ToArray());
-        Assert.True(db.WriteTimeStamp(unit, DateTime.Now, "E3", "U", "127.0.0.2"));
-        Assert.False(db.WriteTimeStamp(unit, DateTime.Now, "E4", "U", "127.0.0.2"));
+        Assert.True(db.WriteTimeStamp(unit, DateTime.Now, "MTGPRSV010100E3", "U", "127.0.0.2"));
+        Assert.False(db.WriteTimeStamp(unit, DateTime.Now, "MTGPRSV010100E4", "U", "127.0.0.2"));
         Assert.DoesNotContain(unit, db.OutDatedUnits().ToArray());
 
         DataRow row = db.getUnitInfo(unit).Tables[0].Rows[0];
-        Assert.Equal("E4", row["LastEvent"]);
+        Assert.Equal("MTGPRSV010100E4", row["LastEvent"]);
         Assert.InRange((DateTime)row["LastConntact"], DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
     }
 

@@ -3,18 +3,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml;
 using VideoDispatcher;
 
+// One receiver, its databases and its language texts are shared by the whole run: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // The one receiver of the test run (its panel server has no stop), started as the program starts
 // it: new Form1(), after its settings in the test host's Config.mdb point the panel port, the MTXML
-// station and SMTP at free ports of the tests' own (only while it starts: it reads them once).
+// station and SMTP at free ports of the tests' own and its events to a folder of its own (only
+// while it starts: it reads them once). At its start it archives its VidDisp.mdb (VidDispMaxSize 1).
 static class Receiver
 {
     static Form1 s_Form;
     public static int PanelPort;
+    public static string DbPath;
+    public static ReceiverMainClass Main;
     public static Station Station;
     public static readonly List<string> Mails = new List<string>();
 
@@ -31,8 +38,14 @@ static class Receiver
             free.Start();
             PanelPort = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            // its own events folder, with a copy of the events database past VidDispMaxSize
+            DbPath = Path.Combine(Path.GetTempPath(), "receiver-tests");
+            if (Directory.Exists(DbPath)) Directory.Delete(DbPath, true);
+            Directory.CreateDirectory(DbPath);
+            File.Copy(Path.Combine(System.Windows.Forms.Application.StartupPath, "VidDisp.mdb"), Path.Combine(DbPath, "VidDisp.mdb"), true);
             var conf = new ConfigDB(false);
-            string[] settings = { "Portno", PanelPort.ToString(), "ProtocolName", "MTXML",
+            string[] settings = { "Portno", PanelPort.ToString(), "ProtocolName", "MTXML", "dbPath", DbPath,
+                "VidDispMaxSize", "1", "SuperBlockForward", "True",
                 "MTXMLip", "127.0.0.1", "MTXMLport", Station.Port.ToString(),
                 "SmtpHost", "127.0.0.1", "SmtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString() };
             var old = new string[settings.Length];
@@ -42,9 +55,22 @@ static class Receiver
                 conf.ConfigUpdateSingleVal(settings[i], settings[i + 1]);
             }
             s_Form = new Form1();
+            Main = (ReceiverMainClass)typeof(Form1).GetField("m_Receiver", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s_Form);
             // the receiver holds its settings: the file goes back to what the other tests read
             for (int i = 0; i < settings.Length; i += 2) conf.ConfigUpdateSingleVal(settings[i], old[i + 1]);
             return s_Form;
+        }
+    }
+
+    // A GET on the receiver's web port as Admin: the whole answer, headers and all.
+    public static string Web(string url)
+    {
+        using (var client = new TcpClient("127.0.0.1", Form1.WebPort))
+        {
+            byte[] request = Encoding.ASCII.GetBytes("GET " + url + " HTTP/1.0\r\nAuthorization: Basic "
+                + Convert.ToBase64String(Encoding.ASCII.GetBytes("Admin:" + new ConfigDB(false).GetLoginPassword("Admin"))) + "\r\n\r\n");
+            client.GetStream().Write(request, 0, request.Length);
+            return new StreamReader(client.GetStream(), Encoding.GetEncoding("iso-8859-1"), false).ReadToEnd();
         }
     }
 
