@@ -32,16 +32,21 @@ public class ReceiverTests
         return response.Substring(response.IndexOf("\r\n\r\n") + 4);
     }
 
+    static void MailAlarmsTo(string id, EmailContactData contact)
+    {
+        var account = new EmailAccountData { AccountId = id, sendEmails = true, sendAlarmReport = true };
+        account.Contacts = new EmailContactData[EmailConfigDb.ContactsCount];
+        for (int i = 0; i < account.Contacts.Length; i++) account.Contacts[i].Email = "";
+        account.Contacts[0] = contact;
+        Assert.True(new EmailConfigDb(Receiver.Main.conf).saveAccountData(account));
+    }
+
     [Fact]
     public void EventIsAckedStoredShownForwardedAndMailed()
     {
         Receiver.Start();
         ConfigDB conf = Receiver.Main.conf;
-        var account = new EmailAccountData { AccountId = "7101", sendEmails = true, sendAlarmReport = true };
-        account.Contacts = new EmailContactData[EmailConfigDb.ContactsCount];
-        for (int i = 0; i < account.Contacts.Length; i++) account.Contacts[i].Email = "";
-        account.Contacts[0] = new EmailContactData { Email = "owner7101@test.local", sendEventReport = true };
-        Assert.True(new EmailConfigDb(conf).saveAccountData(account));
+        MailAlarmsTo("7101", new EmailContactData { Email = "owner7101@test.local", sendEventReport = true });
 
         string quiet = NextEvent(), asked = NextEvent();
         using (var panel = new Panel())
@@ -77,6 +82,7 @@ public class ReceiverTests
         var jpg = new MemoryStream();
         using (var bitmap = new Bitmap(32, 24)) bitmap.Save(jpg, ImageFormat.Jpeg);
         string ev = NextEvent(), key = "00007102" + ev;
+        MailAlarmsTo("7102", new EmailContactData { Email = "owner7102@test.local", sendVisualReport = true });
         using (var panel = new Panel())
         {
             panel.Send("01", "21", "80", "7102", ev + "7102181130010071");
@@ -103,6 +109,8 @@ public class ReceiverTests
         foreach (string index in new[] { "1", "2", "3" })
             Assert.Contains(base64, Receiver.Station.WaitFor("AccountID=\"00007102\"", "EventKey=\"" + ev + "\"", "BinIndex=\"" + index + "\""));
 
+        // the pictures go by mail too; the mail sent, the web pages can open them
+        Assert.True(Receiver.Poll(() => { lock (Receiver.Mails) return Receiver.Mails.Exists(m => m.Contains("owner7102@test.local") && m.Contains("PostAlarm" + key)); }));
         Match row = Regex.Match(Body(Receiver.Web("/GetData?id=")), "<row><cell>" + key + "</cell>(?:<cell>[^<]*</cell>){3}<cell>([^<]*)</cell><cell>([^<]*)</cell>");
         string page = Receiver.Web("/PicsPage?id=" + Uri.EscapeDataString(key + row.Groups[1].Value + row.Groups[2].Value));
         MatchCollection pictures = Regex.Matches(page, "<img src=\"([^\"]+)\"");
