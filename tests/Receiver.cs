@@ -34,7 +34,8 @@ static class Receiver
             var conf = new ConfigDB(false);
             string[] settings = { "Portno", PanelPort.ToString(), "ProtocolName", "MTXML",
                 "MTXMLip", "127.0.0.1", "MTXMLport", Station.Port.ToString(),
-                "SmtpHost", "127.0.0.1", "SmtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString() };
+                "SmtpHost", "127.0.0.1", "SmtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString(),
+                "TwoWayRetryTimeout", "1", "TwoWayTotalRetries", "2" };
             var old = new string[settings.Length];
             for (int i = 0; i < settings.Length; i += 2)
             {
