@@ -47,7 +47,8 @@ static class Receiver
             string[] settings = { "Portno", PanelPort.ToString(), "ProtocolName", "MTXML", "dbPath", DbPath,
                 "VidDispMaxSize", "1", "SuperBlockForward", "True",
                 "MTXMLip", "127.0.0.1", "MTXMLport", Station.Port.ToString(),
-                "SmtpHost", "127.0.0.1", "SmtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString() };
+                "SmtpHost", "127.0.0.1", "SmtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString(),
+                "TwoWayRetryTimeout", "1", "TwoWayTotalRetries", "2" };
             var old = new string[settings.Length];
             for (int i = 0; i < settings.Length; i += 2)
             {
