@@ -79,4 +79,19 @@ public class WebTests
         Assert.Equal(0, next.SelectNodes("data/row").Count);
         Assert.Equal(first.GetAttribute("LastId"), next.GetAttribute("LastId"));
     }
+
+    [Fact]
+    public void IbsVideoInTheConfiguredFolderDownloads()
+    {
+        Receiver.Start();
+        string folder = new ConfigDB(false).Qeury("Config", "VarName", "IBSfolder", "VarValue");
+        Directory.CreateDirectory(folder);
+        byte[] avi = new byte[256];
+        for (int i = 0; i < avi.Length; i++) avi[i] = (byte)i;
+        File.WriteAllBytes(Path.Combine(folder, "000043210051.avi"), avi);
+
+        string answer = Receiver.Web("/IBSVideos/000043210051.avi");
+        Assert.Contains("Content-Type: video/x-msvideo\r\nContent-Length: 256\r\n", answer);
+        Assert.EndsWith("\r\n\r\n" + Encoding.GetEncoding("iso-8859-1").GetString(avi), answer);
+    }
 }
