@@ -70,11 +70,13 @@ public class HttpServerTests
     {
         string parent, root = Docroot(out parent);
         int port = StartServer(root);
-        foreach (string url in new[] { "/../secret.txt", "/%2e%2e/secret.txt", "/missing.txt" })
+        // the answer is the error's message: the docroot's own for a path above it, the system's for a missing file
+        foreach (string[] url in new[] { new[] { "/../secret.txt", "File not found" }, new[] { "/%2e%2e/secret.txt", "File not found" }, new[] { "/missing.txt", "Could not find file" } })
         {
-            string r = Encoding.ASCII.GetString(Send(port, "GET " + url + " HTTP/1.0\r\n\r\n"));
+            string r = Encoding.ASCII.GetString(Send(port, "GET " + url[0] + " HTTP/1.0\r\n\r\n"));
             Assert.DoesNotContain("200 OK", r);
             Assert.DoesNotContain("SECRET", r);
+            Assert.StartsWith(url[1], r);
         }
         Directory.Delete(parent, true);
     }

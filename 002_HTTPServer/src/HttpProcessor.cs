@@ -334,11 +334,13 @@ namespace HTTPServer
             {
                 StreamWriter sw = new StreamWriter(ns);
                 sw.WriteLine(e.Message);
+                sw.Flush();
             }
             catch (Exception e)
             {
                 StreamWriter sw = new StreamWriter(ns);
                 sw.WriteLine(e.Message);
+                sw.Flush();
             }
             finally
             {
