@@ -19,6 +19,7 @@ namespace Supervisior
         private System.Windows.Forms.ColumnHeader chKey;
         private System.Windows.Forms.ColumnHeader chPictures;
         private System.Windows.Forms.Timer tmrRefresh;
+        private System.Windows.Forms.ImageList ilMedia;
 
         private ConfigDB m_conf;
         private TDB m_db;
@@ -63,6 +64,7 @@ namespace Supervisior
             this.chKey = new System.Windows.Forms.ColumnHeader();
             this.chPictures = new System.Windows.Forms.ColumnHeader();
             this.tmrRefresh = new System.Windows.Forms.Timer(this.components);
+            this.ilMedia = new System.Windows.Forms.ImageList(this.components);
             this.SuspendLayout();
             // 
             // lvEvents
@@ -85,6 +87,7 @@ namespace Supervisior
             this.lvEvents.MultiSelect = false;
             this.lvEvents.Name = "lvEvents";
             this.lvEvents.Size = new System.Drawing.Size(784, 461);
+            this.lvEvents.SmallImageList = this.ilMedia;
             this.lvEvents.TabIndex = 0;
             this.lvEvents.UseCompatibleStateImageBehavior = false;
             this.lvEvents.View = System.Windows.Forms.View.Details;
@@ -177,6 +180,9 @@ namespace Supervisior
             chZone.Text = Strings.Get(this.Name, "Zone");
             chKey.Text = Strings.Get(this.Name, "Key");
             chPictures.Text = Strings.Get(this.Name, "Pictures");
+            // the image an event's item is given: the camera for an event with pictures, none otherwise
+            ilMedia.Images.Add(System.Drawing.Image.FromFile(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "camera.bmp")));
+            ilMedia.Images.Add(new System.Drawing.Bitmap(16, 16));
         }
 
         private void Dashboard_Load(object sender, System.EventArgs e)
@@ -219,6 +225,10 @@ namespace Supervisior
                         CidEvent cidEvent = CidEvent.CreateFromDataRow(m_conf, TableRows[RowIndex], ref er);
                         cidEvent.sTime = er.Date + " " + er.Time;
                         cidEvent.addToGuiRec(lvEvents, m_conf);
+                        foreach (string pic in er.Pics)
+                        {
+                            lvEvents.Items[0].SubItems[8].Text += pic + ",";
+                        }
                     }
                     if (lvwColumnSorter.Order != System.Windows.Forms.SortOrder.None)
                     {
