@@ -93,5 +93,9 @@ public class WebTests
         string answer = Receiver.Web("/IBSVideos/000043210051.avi");
         Assert.Contains("Content-Type: video/x-msvideo\r\nContent-Length: 256\r\n", answer);
         Assert.EndsWith("\r\n\r\n" + Encoding.GetEncoding("iso-8859-1").GetString(avi), answer);
+
+        string missing = Receiver.Web("/IBSVideos/nothere.avi");
+        Assert.Contains("Can't open", missing);
+        Assert.DoesNotContain("video/x-msvideo", missing);
     }
 }

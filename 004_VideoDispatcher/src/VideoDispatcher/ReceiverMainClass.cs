@@ -657,7 +657,7 @@ namespace VideoDispatcher
                     fs.Close();
 
                 }
-                catch { bw.Write("Can't open: " + ibsvideopath + "\\" + file); }
+                catch { bw.Write("Can't open: " + ibsvideopath + "\\" + file); bw.Flush(); }
             }
 
             else if (!_user)
