@@ -68,6 +68,7 @@ public class EmailTests
             Assert.Single(mails);
             Assert.Contains("d@test.local", mails[0]);
             Assert.Contains(Strings.GetFromText("DB", conf.GetEventDescription("1130")), mails[0]);
+            Assert.Equal("9999", conf.GetEventDescription("9999"));  // a code with no description
         }
         finally
         {

@@ -51,9 +51,10 @@ public class ReceiverTests
         string quiet = NextEvent(), asked = NextEvent();
         using (var panel = new Panel())
         {
+            panel.Send("01", "10", "80", "7101", "11");  // too short to make an event: not acked
             panel.Send("01", "11", "00", "7101", quiet + "7101181130010050");
             panel.Send("01", "12", "80", "7101", asked + "7101181130010060");
-            // only the second asked for an ack
+            // only the third asked for an ack and was stored
             Assert.Equal("MTGPRSV" + "FE" + "12" + "00" + "00007101" + "000000", panel.Read());
         }
 

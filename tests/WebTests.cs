@@ -91,11 +91,14 @@ public class WebTests
         File.WriteAllBytes(Path.Combine(folder, "000043210051.avi"), avi);
 
         string answer = Receiver.Web("/IBSVideos/000043210051.avi");
-        Assert.Contains("Content-Type: video/x-msvideo\r\nContent-Length: 256\r\n", answer);
+        Assert.StartsWith("HTTP/1.0 200 OK\r\nContent-Type: video/x-msvideo\r\nContent-Length: 256\r\n", answer);
         Assert.EndsWith("\r\n\r\n" + Encoding.GetEncoding("iso-8859-1").GetString(avi), answer);
 
         string missing = Receiver.Web("/IBSVideos/nothere.avi");
         Assert.Contains("Can't open", missing);
         Assert.DoesNotContain("video/x-msvideo", missing);
+
+        // without Admin's credentials the video is refused as every other page is
+        Assert.StartsWith("HTTP/1.1 401", Get(NewReceiver(), "/IBSVideos/000043210051.avi", false));
     }
 }

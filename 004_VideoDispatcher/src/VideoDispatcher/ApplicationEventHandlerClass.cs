@@ -26,7 +26,9 @@ namespace VideoDispatcher
                 for (int i = 0; i < procs.Length; i++)
                 {
                     Process proc = (Process)(procs[i]);
-                    proc.Kill();
+                    try { proc.Kill(); }
+                    catch (InvalidOperationException) { }  // it has ended since it was listed
+                    catch (System.ComponentModel.Win32Exception) { }  // it can't be ended from here
                 }
             }
             catch (NotSupportedException)//not supported on host service

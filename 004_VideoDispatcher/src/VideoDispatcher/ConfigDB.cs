@@ -220,251 +220,257 @@ namespace VideoDispatcher
 		{
 			conn = new OleDbConnection(conString);
 			conn.Open();
+			try
+			{
 
-			OleDbCommand cmd = new OleDbCommand("update Config set [VarValue]=? where [VarName]='PortNo'", conn);
-			SetParameters(cmd, PortNo);
-			cmd.ExecuteNonQuery();
+				OleDbCommand cmd = new OleDbCommand("update Config set [VarValue]=? where [VarName]='PortNo'", conn);
+				SetParameters(cmd, PortNo);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='DbPath'";
-			SetParameters(cmd, dbPath);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='DbPath'";
+				SetParameters(cmd, dbPath);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundFire'";
-			SetParameters(cmd, this.sFire);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundFire'";
+				SetParameters(cmd, this.sFire);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundAlarm'";
-			SetParameters(cmd, this.sAlarm);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundAlarm'";
+				SetParameters(cmd, this.sAlarm);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundMedical'";
-			SetParameters(cmd, this.sMedical);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='XMLserverIP'";
-			SetParameters(cmd, XMLserverIp);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='XMLserverPort'";
-			SetParameters(cmd, XMLServrPort);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='ProtocolName'";
-			SetParameters(cmd, ProtocolName);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSrecnum'";
-			SetParameters(cmd, ibsrec);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSlinenum'";
-			SetParameters(cmd, ibsline);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSserverIP'";
-			SetParameters(cmd, ibsip);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSserverPort'";
-			SetParameters(cmd, ibsport);
-			cmd.ExecuteNonQuery();
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSfolder'";
-			SetParameters(cmd, ibsfolder);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SoundMedical'";
+				SetParameters(cmd, this.sMedical);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='XMLserverIP'";
+				SetParameters(cmd, XMLserverIp);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='XMLserverPort'";
+				SetParameters(cmd, XMLServrPort);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='ProtocolName'";
+				SetParameters(cmd, ProtocolName);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSrecnum'";
+				SetParameters(cmd, ibsrec);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSlinenum'";
+				SetParameters(cmd, ibsline);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSserverIP'";
+				SetParameters(cmd, ibsip);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSserverPort'";
+				SetParameters(cmd, ibsport);
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='IBSfolder'";
+				SetParameters(cmd, ibsfolder);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoRecID'";
-			SetParameters(cmd, AdemcoRec);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoRecID'";
+				SetParameters(cmd, AdemcoRec);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoLineID'";
-			SetParameters(cmd, AdemcoLine);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoLineID'";
+				SetParameters(cmd, AdemcoLine);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoBaud'";
-			SetParameters(cmd, AdemcoBaud);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoBaud'";
+				SetParameters(cmd, AdemcoBaud);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoComPort'";
-			SetParameters(cmd, AdemcoPort);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoComPort'";
+				SetParameters(cmd, AdemcoPort);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLport'";
-			SetParameters(cmd, MTXMLport);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLport'";
+				SetParameters(cmd, MTXMLport);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLip'";
-			SetParameters(cmd, MTXMLip);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLip'";
+				SetParameters(cmd, MTXMLip);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLSeperatePics'";
-			SetParameters(cmd, MTXMLSeperatePics);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLSeperatePics'";
+				SetParameters(cmd, MTXMLSeperatePics);
+				cmd.ExecuteNonQuery();
 
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLRetryCount'";
-			SetParameters(cmd, MtxmlRetryCount);
-			cmd.ExecuteNonQuery();
-			
-			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLRetryDelay'";
-			SetParameters(cmd, MtxmlRetryDelay);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLRetryCount'";
+				SetParameters(cmd, MtxmlRetryCount);
+				cmd.ExecuteNonQuery();
 			
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLLeaveSocketOpen'";
-			SetParameters(cmd, MtxmlKeepSocketOpen);
-			cmd.ExecuteNonQuery();
-
-            cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MtxmlKeepAliveTimeout'";
-            SetParameters(cmd, MtxmlKeepAliveTimeout);
-            cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelPort'";
-			SetParameters(cmd, SentinelPort);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelIP'";
-			SetParameters(cmd, SentinelIP);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelParameters'";
-			SetParameters(cmd, SentinelParameters);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurReceiver'";
-			SetParameters(cmd, SurReceiver);
-			cmd.ExecuteNonQuery();
-			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurLine'";
-			SetParameters(cmd, SurLine);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLRetryDelay'";
+				SetParameters(cmd, MtxmlRetryDelay);
+				cmd.ExecuteNonQuery();
 			
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurBuad'";
-			SetParameters(cmd, SurBuad);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLLeaveSocketOpen'";
+				SetParameters(cmd, MtxmlKeepSocketOpen);
+				cmd.ExecuteNonQuery();
+
+	            cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MtxmlKeepAliveTimeout'";
+	            SetParameters(cmd, MtxmlKeepAliveTimeout);
+	            cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelPort'";
+				SetParameters(cmd, SentinelPort);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelIP'";
+				SetParameters(cmd, SentinelIP);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SentinelParameters'";
+				SetParameters(cmd, SentinelParameters);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurReceiver'";
+				SetParameters(cmd, SurReceiver);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurCom'";
-			SetParameters(cmd, SurCom);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurParity'";
-			SetParameters(cmd, SurParity);
-			cmd.ExecuteNonQuery();
-			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurFlow'";
-			SetParameters(cmd, SurFlow);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurPort'";
-			SetParameters(cmd, SurPort);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurLine'";
+				SetParameters(cmd, SurLine);
+				cmd.ExecuteNonQuery();
 			
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurIP'";
-			SetParameters(cmd, SurIP);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurIpSerial'";
-			SetParameters(cmd, SurIpSerial);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurHeader'";
-			SetParameters(cmd, SurHeader);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurBuad'";
+				SetParameters(cmd, SurBuad);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurHeartbeat'";
-			SetParameters(cmd, SurHeartbeat);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurCom'";
+				SetParameters(cmd, SurCom);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MLR2'";
-			SetParameters(cmd, MLR2);
-			cmd.ExecuteNonQuery();
-
-			string db = " ";
-			if (bDebug)
-				db = "1";
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Debug'";
-			SetParameters(cmd, db);
-			cmd.ExecuteNonQuery();
-
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='LoginConfig'";
-			SetParameters(cmd, SetLoginPassword("Admin", AdminPassword));
-			cmd.ExecuteNonQuery();
-
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoParity'";
-			SetParameters(cmd, AdemcoParity);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoStop'";
-			SetParameters(cmd, AdemcoStop);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoFlow'";
-			SetParameters(cmd, AdemcoFlow);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLvideo'";
-			SetParameters(cmd, MTXMLvideo);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLExtraProtocol'";
-			SetParameters(cmd, this.MTXMLExtraProtocol);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVip'";
-			SetParameters(cmd, SVip);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVport'";
-			SetParameters(cmd, SVport);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVs_num'";
-			SetParameters(cmd, SVs_num);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Language'";
-			SetParameters(cmd, Language);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperLossTimeout'";
-			SetParameters(cmd, SuperLossTimeout);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperBlockForward'";
-			SetParameters(cmd, SuperBlockForward);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperIPtarget'";
-			SetParameters(cmd, SuperipTarget);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurParity'";
+				SetParameters(cmd, SurParity);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update CidCodes set [Code]=? where [Desc]='System Communication Loss'";
-			SetParameters(cmd, SuperCIDcode);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurFlow'";
+				SetParameters(cmd, SurFlow);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurPort'";
+				SetParameters(cmd, SurPort);
+				cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update CidCodes set [SIA]=? where [Desc]='System Communication Loss'";
-			SetParameters(cmd, SuperSIAcode);
-			cmd.ExecuteNonQuery();
-
-			cmd.CommandText = "update CidCodes set [Code]=? where [Desc]='System Communication Restore'";
-			SetParameters(cmd, SuperCIDRestore);
-			cmd.ExecuteNonQuery();
 			
-			cmd.CommandText = "update CidCodes set [SIA]=? where [Desc]='System Communication Restore'";
-			SetParameters(cmd, SuperSIARestore);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurIP'";
+				SetParameters(cmd, SurIP);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='TcpLossAccId'";
-			SetParameters(cmd, TcpLossAccId);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurIpSerial'";
+				SetParameters(cmd, SurIpSerial);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurHeader'";
+				SetParameters(cmd, SurHeader);
+				cmd.ExecuteNonQuery();
+			
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SurHeartbeat'";
+				SetParameters(cmd, SurHeartbeat);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MLR2'";
+				SetParameters(cmd, MLR2);
+				cmd.ExecuteNonQuery();
+
+				string db = " ";
+				if (bDebug)
+					db = "1";
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Debug'";
+				SetParameters(cmd, db);
+				cmd.ExecuteNonQuery();
+
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='LoginConfig'";
+				SetParameters(cmd, SetLoginPassword("Admin", AdminPassword));
+				cmd.ExecuteNonQuery();
+
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoParity'";
+				SetParameters(cmd, AdemcoParity);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoStop'";
+				SetParameters(cmd, AdemcoStop);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='AdemcoFlow'";
+				SetParameters(cmd, AdemcoFlow);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLvideo'";
+				SetParameters(cmd, MTXMLvideo);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLExtraProtocol'";
+				SetParameters(cmd, MTXXMLExtraProtocol);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVip'";
+				SetParameters(cmd, SVip);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVport'";
+				SetParameters(cmd, SVport);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVs_num'";
+				SetParameters(cmd, SVs_num);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Language'";
+				SetParameters(cmd, Language);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperLossTimeout'";
+				SetParameters(cmd, SuperLossTimeout);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperBlockForward'";
+				SetParameters(cmd, SuperBlockForward);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SuperIPtarget'";
+				SetParameters(cmd, SuperipTarget);
+				cmd.ExecuteNonQuery();
+			
+				cmd.CommandText = "update CidCodes set [Code]=? where [Desc]='System Communication Loss'";
+				SetParameters(cmd, SuperCIDcode);
+				cmd.ExecuteNonQuery();
+			
+				cmd.CommandText = "update CidCodes set [SIA]=? where [Desc]='System Communication Loss'";
+				SetParameters(cmd, SuperSIAcode);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update CidCodes set [Code]=? where [Desc]='System Communication Restore'";
+				SetParameters(cmd, SuperCIDRestore);
+				cmd.ExecuteNonQuery();
+			
+				cmd.CommandText = "update CidCodes set [SIA]=? where [Desc]='System Communication Restore'";
+				SetParameters(cmd, SuperSIARestore);
+				cmd.ExecuteNonQuery();
+
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='TcpLossAccId'";
+				SetParameters(cmd, TcpLossAccId);
+				cmd.ExecuteNonQuery();
 			
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='RemConnIpAddress'";
-			SetParameters(cmd, RemConnIpAddress);
-			cmd.ExecuteNonQuery();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='RemConnIpAddress'";
+				SetParameters(cmd, RemConnIpAddress);
+				cmd.ExecuteNonQuery();
 
-			cmd.CommandText = "update Config set [VarValue]=? where [VarName]='RemConnPort'";
-			SetParameters(cmd, RemConnPort);
-			cmd.ExecuteNonQuery();
-			conn.Close();
+				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='RemConnPort'";
+				SetParameters(cmd, RemConnPort);
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				conn.Close();
+			}
 		}
 
 		// Receiver Login Config Commands
@@ -742,9 +748,10 @@ namespace VideoDispatcher
 				conn.Close();
 				return returnCode;
 			}
-			catch 
+			catch (Exception ex)
 			{
-				return returnCode;
+				conn.Close();
+				return ex.Message;
 			}
 		}
 
@@ -764,7 +771,8 @@ namespace VideoDispatcher
 
 		public string GetEventDescription( string eventId )
 		{
-			return ( ds.Tables[ "CidCodes"].Select( "code=" + eventId )[ 0 ][ "Desc" ].ToString() );
+			DataRow[] rows = ds.Tables[ "CidCodes"].Select( "code=" + eventId );
+			return ( rows.Length > 0 ? rows[ 0 ][ "Desc" ].ToString() : eventId );
 		}
 
 		public VideoDispatcher.SmtpHostData getSmtpHostData()
@@ -849,10 +857,16 @@ namespace VideoDispatcher
 		{ 
 			conn = new OleDbConnection(conString);
 			conn.Open();
-			OleDbCommand cmd = new OleDbCommand("update Config set [VarValue]=? where [VarName]=?", conn);
-			SetParameters(cmd, NewValue, ValueName);
-			cmd.ExecuteNonQuery();
-			conn.Close();
+			try
+			{
+				OleDbCommand cmd = new OleDbCommand("update Config set [VarValue]=? where [VarName]=?", conn);
+				SetParameters(cmd, NewValue, ValueName);
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				conn.Close();
+			}
 		}
 	}
 }

@@ -205,6 +205,7 @@ namespace VideoDispatcher
             // Pictures are saved in one directory per day.
             Key = Account + EventID;
             string sPath = conf.DBPath + "\\" + string.Format("{0:yyyyMMdd}", DateTime.Now);
+            FileStream fs = null;
             try
             {
                 bool te = System.IO.Directory.Exists(sPath);
@@ -215,7 +216,7 @@ namespace VideoDispatcher
 
                 FullName = sPath + "\\" + Prefix + "Alarm" + Key + "_" + Convert.ToString(System.DateTime.Now.Ticks) + ".JPG";
 
-                FileStream fs = new FileStream(FullName, FileMode.Create);
+                fs = new FileStream(FullName, FileMode.Create);
 
                 foreach (byte b in JPG)
                 {
@@ -225,6 +226,7 @@ namespace VideoDispatcher
             }
             catch (Exception e)
             {
+                if (fs != null) fs.Close();
                 conf.DebugWriteText("Exception - Save JPG \n" + e.Message);
             }
         }

@@ -67,6 +67,10 @@ namespace VideoDispatcher
             {
                 components.Dispose();
             }
+            if (disposing && m_smtpClient != null)
+            {
+                m_smtpClient.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -813,6 +817,7 @@ namespace VideoDispatcher
                     Strings.Get(this.Name, "Test_Email"), Strings.Get(this.Name, "Test_Email_Text"));
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 m_smtpClient.Send(mail);
+                mail.Dispose();
                 message = Strings.Get(this.Name, "Email_Sent_Successfully");
                 m_conf.EmailLogWrite("Test email to " + a_destinationEmail + ", sent successfully");
             }

@@ -169,9 +169,8 @@ namespace VideoDispatcher
         public override void AddToDBRec(ConfigDB conf)
         {
             TDB db = new TDB(conf);
-            // Records the acknowledgement with the fixed value "01", whether or not isNegative is
-            // set.
-            db.AddTwoWayAck(this.Account, this.SequenceNumber, "01");
+            // Records the panel's acknowledgement as "01", a negative one as Nack.
+            db.AddTwoWayAck(this.Account, this.SequenceNumber, m_IsNegative ? ((int)TTwoWayAck.Nack).ToString("X4") : "01");
         }
     }
 

@@ -259,7 +259,7 @@ namespace VideoDispatcher
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            // ConfigUpdate takes these from the ConfigDB
+            // ConfigUpdate takes the sounds from the ConfigDB; the running receiver reads the extra protocol there
             m_conf.sFire = Flag("soundFire");
             m_conf.sAlarm = Flag("soundAlarm");
             m_conf.sMedical = Flag("soundMedical");

@@ -145,6 +145,7 @@ namespace VideoDispatcher
             catch (Exception e)
             {
                 m_TempCounter = 0;
+                m_MessageBytes.Clear();
                 changeState(MessageState.SearchForSOM);
                 conf.DebugWriteText("Exception in readHeader: " + e.Message);
             }
@@ -164,9 +165,9 @@ namespace VideoDispatcher
                     Data = new byte[DataLength];
                     m_MessageBytes.CopyTo(27, Data, 0, DataLength);
                     changeState(MessageState.MessageHandled);
-                    CraeteEvent();
+                    bool created = CraeteEvent();
                     short control = short.Parse(ControlBitmap, NumberStyles.HexNumber);
-                    if ((control & MtgprsVAckReqMask) > 0x01)
+                    if (created && (control & MtgprsVAckReqMask) > 0x01)
                     {
                         byte[] ack;
                         ack = getAck();
@@ -290,7 +291,7 @@ namespace VideoDispatcher
             return 0;
         }
 
-        private void CraeteEvent()
+        private bool CraeteEvent()
         {
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             System.Text.StringBuilder SuperSB = new System.Text.StringBuilder();
@@ -406,7 +407,9 @@ namespace VideoDispatcher
             catch (Exception e)
             {
                 conf.DebugWriteText("Exception in CreateEvent MTGPRSV: " + e.Message);
+                return false;
             }
+            return true;
         }
 
         private string RemovePreZero(string str)

@@ -63,6 +63,7 @@ namespace VideoDispatcher
             // Blocks until the main form closes; the ApplicationExit handler is registered first
             // so it runs on that exit.
             Application.Run(new Form1());
+            GC.KeepAlive(m_Mutex);
         }
     }
 
@@ -144,28 +145,34 @@ namespace VideoDispatcher
         static public void GenerateXml(String filename)
         {
             XmlTextWriter writer = new XmlTextWriter(filename, new UTF8Encoding());
-            writer.WriteStartElement("Appconfig");
-            writer.WriteAttributeString("version", "018");
-            XmlNode Strings = Xml.SelectSingleNode("/Strings");
-            foreach (XmlNode node in Strings.ChildNodes)
+            try
             {
-                string elementtype = node.Name;
-                string typename = node.Attributes["Name"].Value;
-                foreach (XmlNode control in node.ChildNodes)
+                writer.WriteStartElement("Appconfig");
+                writer.WriteAttributeString("version", "018");
+                XmlNode Strings = Xml.SelectSingleNode("/Strings");
+                foreach (XmlNode node in Strings.ChildNodes)
                 {
-                    writer.WriteStartElement(elementtype);
-                    writer.WriteElementString("TextLabel",control.InnerText);
-                    writer.WriteElementString("Level","1");
-                    writer.WriteElementString("Elementtype","InnerText");
-                    writer.WriteElementString("XmlPath", "Strings/" + elementtype + "/" + control.Name);
-                    // Allows four characters more than the current text, so "Close" gives 9.
-                    writer.WriteElementString("Maxlength", (control.InnerText.Length + 4).ToString());
-                    writer.WriteElementString("Name",typename);
-                    writer.WriteEndElement();
+                    string elementtype = node.Name;
+                    string typename = node.Attributes["Name"].Value;
+                    foreach (XmlNode control in node.ChildNodes)
+                    {
+                        writer.WriteStartElement(elementtype);
+                        writer.WriteElementString("TextLabel",control.InnerText);
+                        writer.WriteElementString("Level","1");
+                        writer.WriteElementString("Elementtype","InnerText");
+                        writer.WriteElementString("XmlPath", "Strings/" + elementtype + "/" + control.Name);
+                        // Allows four characters more than the current text, so "Close" gives 9.
+                        writer.WriteElementString("Maxlength", (control.InnerText.Length + 4).ToString());
+                        writer.WriteElementString("Name",typename);
+                        writer.WriteEndElement();
+                    }
                 }
+                writer.WriteEndElement();
             }
-            writer.WriteEndElement();
-            writer.Close();
+            finally
+            {
+                writer.Close();
+            }
         }
     }
 }

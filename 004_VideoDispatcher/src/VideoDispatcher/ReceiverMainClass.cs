@@ -264,6 +264,7 @@ namespace VideoDispatcher
 
             String targetIp = (String)conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
             bool returnValue = false;
+            Socket host = null;
 
             try
             {
@@ -272,7 +273,7 @@ namespace VideoDispatcher
                 byte[] data = new byte[PacketSize];
                 int nBytes;
 
-                Socket host = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
+                host = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
                 IPEndPoint IPep = new IPEndPoint(IPAddress.Parse(targetIp), 0);
                 EndPoint Endep = (EndPoint)IPep;
 
@@ -315,6 +316,7 @@ namespace VideoDispatcher
             catch (Exception ex)
             {
                 conf.DebugWriteText(ex.Message);
+                if (host != null) host.Close();
             }
 
             return returnValue;
@@ -483,7 +485,7 @@ namespace VideoDispatcher
             {
                 CMS.AddToQ(BE);
             }
-            catch { }
+            catch (Exception ex) { conf.DebugWriteText("AddItemCommQ: " + ex.Message); }
             if (EmailServer != null)
                 EmailServer.AddToQ(BE);
         }
@@ -586,7 +588,7 @@ namespace VideoDispatcher
             String virtualdir = (String)conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
 
             MemoryStream ms = new MemoryStream();
-            StreamWriter bw = new StreamWriter(ms, Encoding.UTF8);
+            StreamWriter bw = new StreamWriter(ms, new UTF8Encoding(false));
 
             bool _user = false;
 
@@ -613,14 +615,14 @@ namespace VideoDispatcher
                 processor.writeError(404, "Page not found!");
             }
 
-            else if (identifier.StartsWith("\\" + virtualdir + "\\"))
+            else if (_user && identifier.StartsWith("\\" + virtualdir + "\\"))
             {
                 string file = identifier.Replace("\\" + virtualdir + "\\", "");
                 string ibsvideopath = (String)conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
-                    FileStream fs = System.IO.File.Open(GetPathInside(ibsvideopath, ibsvideopath + "\\" + file), FileMode.Open);
+                    FileStream fs = System.IO.File.Open(GetPathInside(ibsvideopath, ibsvideopath + "\\" + file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     processor.SupressHeaders = true;
                     bw.Write("HTTP/1.0 200 OK\r\n");
                     string MimeType = "video/x-msvideo";
@@ -710,7 +712,7 @@ namespace VideoDispatcher
 
             else if (identifier.ToLower().EndsWith(".thumb.jpg"))
             {
-                identifier = identifier.Replace(".THUMB.JPG", ".JPG");
+                identifier = identifier.Remove(identifier.Length - ".THUMB.JPG".Length) + ".JPG";
                 processor.SupressHeaders = true;
                 bw.Write("HTTP/1.0 200 OK\r\n");
 
@@ -724,6 +726,8 @@ namespace VideoDispatcher
 
                 MemoryStream sth = new MemoryStream();
                 toSend.Save(sth, System.Drawing.Imaging.ImageFormat.Jpeg);
+                toSend.Dispose();
+                bmp.Dispose();
 
 
                 bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + sth.Length + "\r\n");
@@ -751,7 +755,7 @@ namespace VideoDispatcher
                 bw.Write("HTTP/1.0 200 OK\r\n");
 
                 String assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                FileStream fs = System.IO.File.Open(assemblyPath + identifier, FileMode.Open);
+                FileStream fs = System.IO.File.Open(assemblyPath + identifier, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 String MimeType = "image/gif";
 
                 bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + fs.Length + "\r\n");
@@ -791,8 +795,8 @@ namespace VideoDispatcher
                 bw.Write("HTTP/1.0 200 OK\r\n");
 
                 String assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                FileStream fs = System.IO.File.Open(GetPathInside(assemblyPath, assemblyPath + identifier), FileMode.Open);
-                String MimeType = "image/bmp";
+                FileStream fs = System.IO.File.Open(GetPathInside(assemblyPath, assemblyPath + identifier), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                String MimeType = identifier.EndsWith(".png") ? "image/png" : "image/bmp";
 
                 bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + fs.Length + "\r\n");
 
@@ -831,7 +835,7 @@ namespace VideoDispatcher
                 bw.Write("HTTP/1.0 200 OK\r\n");
 
                 String assemblyPath = Path.GetDirectoryName(this.conf.DBPath);
-                FileStream fs = System.IO.File.Open(GetPathInside(assemblyPath, assemblyPath + identifier), FileMode.Open);
+                FileStream fs = System.IO.File.Open(GetPathInside(assemblyPath, assemblyPath + identifier), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 String MimeType = "image/jpg";
 
                 bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + fs.Length + "\r\n");

@@ -175,8 +175,7 @@ namespace VideoDispatcher
 
         public DataRowCollection FillLVFromDb(string TableName, int a_MaxRowsCount)
         {
-            // The Open call is outside the try block. If the query fails, Ds has no tables and
-            // Tables[0] throws to the caller.
+            // The Open call is outside the try block. If the query fails, no rows are returned.
             conn.Open();
             DataSet Ds = new DataSet();
             OleDbDataAdapter MasterAdapter;
@@ -194,7 +193,7 @@ namespace VideoDispatcher
                 conf.DebugWriteText("Exception in FillLVfromDb: " + ex.Message);
                 conn.Close();
             }
-            DataTable MasterTable = Ds.Tables[0];
+            DataTable MasterTable = Ds.Tables.Count > 0 ? Ds.Tables[0] : new DataTable();
             return MasterTable.Rows;
         }
 

@@ -255,9 +255,12 @@ namespace VideoDispatcher
                             }
                         }
                     }                    
-                    // Items added after the inner loop drained the queue but before this Reset
-                    // lose their signal. They wait until the next AddCommandToQ sets the event.
-                    SyncObject.Reset();
+                    // Reset only while the queue is empty under the lock: an item added after the
+                    // inner loop drained the queue keeps its signal.
+                    lock (thisLock)
+                    {
+                        if (CommQueue.Count == 0) SyncObject.Reset();
+                    }
                 }
                 catch (Exception ex)
                 {
