@@ -17,7 +17,9 @@ public class AviWriterTests
         var w = new AviWriter();
         w.create();
         w.addFrame(new MemoryStream(odd), 2);
-        w.addFrame(new MemoryStream(even), 3);
+        var written = new MemoryStream();
+        written.Write(even, 0, even.Length);         // left at its end, as right after writing the picture
+        w.addFrame(written, 3);
         string f = Path.GetTempFileName();
         w.save(f);
         byte[] b = File.ReadAllBytes(f);
@@ -64,5 +66,7 @@ public class AviWriterTests
         Assert.DoesNotContain("LATE", Encoding.ASCII.GetString(b));
         int idx = 524 + U32(b, 520);
         Assert.Equal(16, U32(b, idx + 4));
+        // A file that can't be written is the caller's to know of.
+        Assert.ThrowsAny<IOException>(() => w.save(Path.Combine(f, "x.avi")));
     }
 }

@@ -31,41 +31,38 @@ namespace AviWriterDotNet
 
         public void addFrame(Stream frame, int numOfCopies)
         {
-            try
+            // Frames added after save are ignored.
+            if (m_Saved)
+                return;
+
+            FrameData frameData = new FrameData();
+            // Offsets are measured from the end of the header, plus 4 for the list name. This
+            // makes them relative to the frame list rather than the file.
+            frameData.offset = m_Avi.Position - Properties.Resources.aviheader.Length + 4; // +list chunk name 4
+            // Chunk data is kept at an even length; for example, 5 bytes becomes 6.
+            frameData.size = (frame.Length + 1) & ~1;
+            frameData.numOfCopies = numOfCopies;
+            m_Frames.Add(frameData);
+
+            m_NumOfFrames += numOfCopies;
+
+            byte[] chunkName = System.Text.Encoding.ASCII.GetBytes("00dc");
+            m_Avi.Write(chunkName, 0, chunkName.Length);
+
+            byte[] chunkSize = BitConverter.GetBytes((uint)frameData.size);
+            m_Avi.Write(chunkSize, 0, chunkSize.Length);
+
+            // Reads from the stream's start, wherever its position was left.
+            frame.Position = 0;
+            for (int i = 0; i < frame.Length; ++i)
             {
-                // Frames added after save are ignored.
-                if (m_Saved)
-                    return;
-
-                FrameData frameData = new FrameData();
-                // Offsets are measured from the end of the header, plus 4 for the list name. This
-                // makes them relative to the frame list rather than the file.
-                frameData.offset = m_Avi.Position - Properties.Resources.aviheader.Length + 4; // +list chunk name 4
-                // Chunk data is kept at an even length; for example, 5 bytes becomes 6.
-                frameData.size = (frame.Length + 1) & ~1;
-                frameData.numOfCopies = numOfCopies;
-                m_Frames.Add(frameData);
-
-                m_NumOfFrames += numOfCopies;
-
-                byte[] chunkName = System.Text.Encoding.ASCII.GetBytes("00dc");
-                m_Avi.Write(chunkName, 0, chunkName.Length);
-
-                byte[] chunkSize = BitConverter.GetBytes((uint)frameData.size);
-                m_Avi.Write(chunkSize, 0, chunkSize.Length);
-
-                // Reads from the stream's current position.
-                for (int i = 0; i < frame.Length; ++i)
-                {
-                    int a = frame.ReadByte();
-                    if (a != -1)
-                        m_Avi.WriteByte((byte)a);
-                }
-                // Writes the pad byte that makes up the difference when the frame length is odd.
-                if (frameData.size != frame.Length)
-                    m_Avi.WriteByte((byte)0);
+                int a = frame.ReadByte();
+                if (a != -1)
+                    m_Avi.WriteByte((byte)a);
             }
-            catch { }
+            // Writes the pad byte that makes up the difference when the frame length is odd.
+            if (frameData.size != frame.Length)
+                m_Avi.WriteByte((byte)0);
         }
 
         private void alignFile()
@@ -87,54 +84,51 @@ namespace AviWriterDotNet
 
         public void save(string fileName)
         {
-            try
+            m_Saved = true;
+            alignFile();
+
+            byte[] working = System.Text.Encoding.ASCII.GetBytes("idx1");
+            m_Avi.Write(working, 0, working.Length);
+            // The chunk size counts one 16-byte entry per copy, not one per added frame.
+            working = BitConverter.GetBytes(m_NumOfFrames * 16);
+            m_Avi.Write(working, 0, working.Length);
+
+            var chunkName = System.Text.Encoding.ASCII.GetBytes("00dc");
+            var flags = BitConverter.GetBytes(16);
+
+            // Each index entry is 16 bytes: name, flags, offset and size. It is written once
+            // per copy, so every copy points at the same stored data. A repeated frame
+            // therefore costs only index space.
+            foreach (var i in m_Frames)
             {
-                m_Saved = true;
-                alignFile();
-
-                byte[] working = System.Text.Encoding.ASCII.GetBytes("idx1");
-                m_Avi.Write(working, 0, working.Length);
-                // The chunk size counts one 16-byte entry per copy, not one per added frame.
-                working = BitConverter.GetBytes(m_NumOfFrames * 16);
-                m_Avi.Write(working, 0, working.Length);
-
-                var chunkName = System.Text.Encoding.ASCII.GetBytes("00dc");
-                var flags = BitConverter.GetBytes(16);
-
-                // Each index entry is 16 bytes: name, flags, offset and size. It is written once
-                // per copy, so every copy points at the same stored data. A repeated frame
-                // therefore costs only index space.
-                foreach (var i in m_Frames)
+                byte[] size = BitConverter.GetBytes((uint)i.size);
+                byte[] offset = BitConverter.GetBytes((uint)i.offset);
+                for (int copyIndex = 0; copyIndex < i.numOfCopies; ++copyIndex)
                 {
-                    byte[] size = BitConverter.GetBytes((uint)i.size);
-                    byte[] offset = BitConverter.GetBytes((uint)i.offset);
-                    for (int copyIndex = 0; copyIndex < i.numOfCopies; ++copyIndex)
-                    {
-                        m_Avi.Write(chunkName, 0, chunkName.Length);
-                        m_Avi.Write(flags, 0, flags.Length);
-                        m_Avi.Write(offset, 0, offset.Length);
-                        m_Avi.Write(size, 0, size.Length);
-                    }
+                    m_Avi.Write(chunkName, 0, chunkName.Length);
+                    m_Avi.Write(flags, 0, flags.Length);
+                    m_Avi.Write(offset, 0, offset.Length);
+                    m_Avi.Write(size, 0, size.Length);
                 }
-
-                int framesSize = (int)m_Avi.Length - Properties.Resources.aviheader.Length - (m_NumOfFrames * 16) - 4;//-4 = chunk name 'idx1', chunk size
-
-                working = BitConverter.GetBytes(framesSize);
-                m_Avi.Seek(520, SeekOrigin.Begin);
-                m_Avi.Write(working, 0, working.Length);
-
-                // This must run after the index is written, so that the length is final. The count
-                // excludes the first 8 bytes.
-                int totalSize = (int)m_Avi.Length - 8;
-                working = BitConverter.GetBytes(totalSize);
-                m_Avi.Seek(4, SeekOrigin.Begin);
-                m_Avi.Write(working, 0, working.Length);
-
-                FileStream f = new FileStream(fileName, FileMode.Create);
-                f.Write(m_Avi.ToArray(), 0, (int)m_Avi.Length);
-                f.Close();
             }
-            catch { }
+
+            int framesSize = (int)m_Avi.Length - Properties.Resources.aviheader.Length - (m_NumOfFrames * 16) - 4;//-4 = chunk name 'idx1', chunk size
+
+            working = BitConverter.GetBytes(framesSize);
+            m_Avi.Seek(520, SeekOrigin.Begin);
+            m_Avi.Write(working, 0, working.Length);
+
+            // This must run after the index is written, so that the length is final. The count
+            // excludes the first 8 bytes.
+            int totalSize = (int)m_Avi.Length - 8;
+            working = BitConverter.GetBytes(totalSize);
+            m_Avi.Seek(4, SeekOrigin.Begin);
+            m_Avi.Write(working, 0, working.Length);
+
+            using (FileStream f = new FileStream(fileName, FileMode.Create))
+            {
+                f.Write(m_Avi.ToArray(), 0, (int)m_Avi.Length);
+            }
         }
     }
 }
