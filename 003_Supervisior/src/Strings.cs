@@ -60,38 +60,37 @@ namespace Supervisior
 
         public static void GenerateXml(string filename)
         {
-            XmlTextWriter textWriter = new XmlTextWriter(filename, new UTF8Encoding());
-
-            textWriter.WriteStartElement("Appconfig");
-            textWriter.WriteAttributeString("version", "011");
-
-            XmlNode node = Xml.SelectSingleNode("/Strings");
-
-            foreach (XmlNode inode in node.ChildNodes)
+            using (XmlTextWriter textWriter = new XmlTextWriter(filename, new UTF8Encoding()))
             {
-                string form, name;
-                form = inode.Name;
-                // Every child of Strings must carry a Name attribute, or the export throws.
-                name = inode.Attributes["Name"].Value;
+                textWriter.WriteStartElement("Appconfig");
+                textWriter.WriteAttributeString("version", "011");
 
-                foreach (XmlNode text in inode.ChildNodes)
+                XmlNode node = Xml.SelectSingleNode("/Strings");
+
+                foreach (XmlNode inode in node.ChildNodes)
                 {
-                    textWriter.WriteStartElement(form);
-                    textWriter.WriteElementString("TextLabel", text.InnerText);
-                    textWriter.WriteElementString("Level", "1");
-                    textWriter.WriteElementString("Elementtype", "InnerText");
-                    textWriter.WriteElementString("XmlPath", "Strings/" + form + "/" + text.Name);
-                    // Translators are allowed four more characters than the current text, so
-                    // "Close" gets 9.
-                    textWriter.WriteElementString("Maxlength", (text.InnerText.Length + 4).ToString());
-                    textWriter.WriteElementString("Name", name);
-                    textWriter.WriteEndElement();
+                    string form, name;
+                    form = inode.Name;
+                    // Every child of Strings must carry a Name attribute, or the export throws.
+                    name = inode.Attributes["Name"].Value;
+
+                    foreach (XmlNode text in inode.ChildNodes)
+                    {
+                        textWriter.WriteStartElement(form);
+                        textWriter.WriteElementString("TextLabel", text.InnerText);
+                        textWriter.WriteElementString("Level", "1");
+                        textWriter.WriteElementString("Elementtype", "InnerText");
+                        textWriter.WriteElementString("XmlPath", "Strings/" + form + "/" + text.Name);
+                        // Translators are allowed four more characters than the current text, so
+                        // "Close" gets 9.
+                        textWriter.WriteElementString("Maxlength", (text.InnerText.Length + 4).ToString());
+                        textWriter.WriteElementString("Name", name);
+                        textWriter.WriteEndElement();
+                    }
                 }
+
+                textWriter.WriteEndElement();
             }
-
-            textWriter.WriteEndElement();
-
-            textWriter.Close();
         }
     }
 }
