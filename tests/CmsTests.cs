@@ -78,7 +78,8 @@ public class CmsTests
             Server("CommServerManitu", conf).AddToQ(Alarm(conf, "1234", "0001"));
             CidEvent alarm = Alarm(conf, "1234", "0002");
             alarm.Zone = "12";
-            Server("CommServerIBS", conf).AddToQ(alarm);
+            BaseCmsServer ibsCms = Server("CommServerIBS", conf);
+            ibsCms.AddToQ(alarm);
 
             string frame;
             using (TcpClient c = Accept(manitu)) frame = Read(c.GetStream(), null);
@@ -92,6 +93,18 @@ public class CmsTests
 
             using (TcpClient c = Accept(ibs))
                 Assert.Equal("S05007[#1234|NBA0012]\x14", Read(c.GetStream(), null));
+
+            // The IBS station is away for a moment when the next alarm goes: it gets it when it is back.
+            int ibsPort = ((IPEndPoint)ibs.LocalEndpoint).Port;
+            ibs.Stop();
+            ibsCms.AddToQ(Alarm(conf, "5678", "0003"));
+            Thread.Sleep(500);
+            ibs = new TcpListener(IPAddress.Loopback, ibsPort);
+            ibs.Start();
+            for (int i = 0; i < 100 && !ibs.Pending(); i++) Thread.Sleep(50);
+            Assert.True(ibs.Pending());
+            using (TcpClient c = Accept(ibs))
+                Assert.Equal("S05007[#5678|NBA0000]\x14", Read(c.GetStream(), null));
         }
         finally
         {

@@ -136,19 +136,26 @@ namespace VideoDispatcher
                         {
                             // A new connection is opened per message; each frame is the ASCII text
                             // followed by one trailing byte.
-                            TcpClient tcp =
-                            new TcpClient(IBSip, IBSport);
-                            NetworkStream NS = tcp.GetStream();
+                            using (TcpClient tcp =
+                            new TcpClient(IBSip, IBSport))
+                            {
+                                NetworkStream NS = tcp.GetStream();
 
-                            NS.Write(buffer, 0, buffer.Length);
-                            NS.Write(trail,0,1);
-                            tcp.Close();
+                                NS.Write(buffer, 0, buffer.Length);
+                                NS.Write(trail,0,1);
+                                tcp.Close();
+                            }
                         }
                     }
                     catch
                     {
-                        // A failed send is logged and the message is dropped, not requeued.
+                        // A failed send is logged and the message goes back to the head of the
+                        // queue for the next pass.
                         conf.DebugWriteText("Exception while send IBS to remote server: " + locStr);
+                        lock (thisLock)
+                        {
+                            CommQueue.Insert(0, locStr);
+                        }
                     }                    
                 }
                 Thread.Sleep(80);
@@ -158,7 +165,10 @@ namespace VideoDispatcher
                 if (NoDataCounter >= 375)
                 {
                     // Line Test
-                    CommQueue.Add("1" + this.Receiver + LineID + "@".PadLeft(12, ' ').PadRight(16, ' '));
+                    lock (thisLock)
+                    {
+                        CommQueue.Add("1" + this.Receiver + LineID + "@".PadLeft(12, ' ').PadRight(16, ' '));
+                    }
                 }
 
                 // 750 passes of 80 ms is about 60 seconds; the sleep excludes send time, so the
@@ -166,36 +176,40 @@ namespace VideoDispatcher
                 if (ClearTempQueueCounter >= 750) // 1 Min
                 {
                     ClearTempQueueCounter = 0;
-                    ArrayList removed = new ArrayList();
-                    foreach (KeyValuePair<string, QItem> p in TempQueue)
+                    // TempQueue is walked and pruned under the lock AddToQ takes to change it.
+                    lock (thisLock)
                     {
-                        Console.WriteLine("key " + p.Key);
-                        Console.WriteLine("Value " + p.Value);
-                        TimeSpan time = DateTime.Now - p.Value.Time;
-                        // Alarms still waiting after 300 seconds are reported with whatever
-                        // pictures exist, using a synthetic "Post" picture event built from the
-                        // stored alarm.
-                        if (time.TotalSeconds >= 300) // more than 5 Min
+                        ArrayList removed = new ArrayList();
+                        foreach (KeyValuePair<string, QItem> p in TempQueue)
                         {
-                            PicEvent Pic = new PicEvent(p.Value.cid.Key); 
-                            Pic.Prefix = "Post";
-                            Pic.Account = p.Value.cid.Account;
-                            lock (thisLock)
+                            Console.WriteLine("key " + p.Key);
+                            Console.WriteLine("Value " + p.Value);
+                            TimeSpan time = DateTime.Now - p.Value.Time;
+                            // Alarms still waiting after 300 seconds are reported with whatever
+                            // pictures exist, using a synthetic "Post" picture event built from the
+                            // stored alarm.
+                            if (time.TotalSeconds >= 300) // more than 5 Min
                             {
-                                CommQueue.Add(GetPicString(Pic,BuildAVIfile(Pic)));
+                                PicEvent Pic = new PicEvent(p.Value.cid.Key); 
+                                Pic.Prefix = "Post";
+                                Pic.Account = p.Value.cid.Account;
+                                lock (thisLock)
+                                {
+                                    CommQueue.Add(GetPicString(Pic,BuildAVIfile(Pic)));
+                                }
+                                removed.Add(Pic.Key);
                             }
-                            removed.Add(Pic.Key);
+
                         }
 
+                        // Keys are collected first and removed after the loop because removing from
+                        // a Dictionary while enumerating it throws.
+                        foreach (string key in removed)
+                        {
+                            TempQueue.Remove(key);
+                        }
+                        removed.Clear();
                     }
-
-                    // Keys are collected first and removed after the loop because removing from a
-                    // Dictionary while enumerating it throws.
-                    foreach (string key in removed)
-                    {
-                        TempQueue.Remove(key);
-                    }
-                    removed.Clear();
                 }
             }
 
@@ -294,8 +308,10 @@ namespace VideoDispatcher
                     {
                         if (pics[i].Trim().Length > 0)
                         {
-                            FileStream fs = new FileStream(pics[i], FileMode.Open);
-                            aviWriter.addFrame(fs, msPerFrame);
+                            using (FileStream fs = new FileStream(pics[i], FileMode.Open))
+                            {
+                                aviWriter.addFrame(fs, msPerFrame);
+                            }
                         }
                     }
                     Directory.CreateDirectory(IBSfolder);
@@ -306,8 +322,9 @@ namespace VideoDispatcher
                 if (!CreatedOK) return "AviException";
                 return Pic.Key + ".Avi";
             }
-            catch
+            catch (Exception e)
             {
+                conf.DebugWriteText("Exception in BuildAVIfile: \n" + e.Message);
                 return "AviException";
             }
         }
