@@ -153,22 +153,31 @@ public class CmsTests
         }
     }
 
-    [Fact]
-    public void SurgardOverIpResendsUntilAck()
+    // The station's connection to a Surgard server made from the settings, on a free SurPort.
+    static TcpClient SurgardStation(out BaseCmsServer cms, out ConfigDB conf, params string[] settings)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        ConfigDB conf = Conf("SurIpSerial", "IP", "SurPort", port.ToString(), "SurReceiver", "3", "SurLine", "002");
-        BaseCmsServer cms = Server("CommServerSurgard", conf);
+        var all = new List<string>(settings) { "SurIpSerial", "IP", "SurPort", port.ToString() };
+        conf = Conf(all.ToArray());
+        cms = Server("CommServerSurgard", conf);
 
         var station = new TcpClient();
         for (int i = 0; i < 100 && !station.Connected; i++)
         {
             try { station.Connect(IPAddress.Loopback, port); } catch (SocketException) { Thread.Sleep(50); }
         }
-        using (station)
+        return station;
+    }
+
+    [Fact]
+    public void SurgardOverIpResendsUntilAck()
+    {
+        BaseCmsServer cms;
+        ConfigDB conf;
+        using (TcpClient station = SurgardStation(out cms, out conf, "SurReceiver", "3", "SurLine", "002"))
         {
             NetworkStream s = station.GetStream();
             s.ReadTimeout = 5000;
@@ -181,6 +190,15 @@ public class CmsTests
             Assert.Equal("Q03002 580000001234E13000000\x14", first);
             Assert.Equal("Q03002 580000005678E13000000\x14", Read(s, t => t.EndsWith("\x14")));
             s.WriteByte(6);
+        }
+
+        // With the IP header, this 29-byte MLR-2E message goes in a frame of 33 bytes.
+        using (TcpClient station = SurgardStation(out cms, out conf, "SurReceiver", "3", "SurLine", "002", "SurHeader", "True"))
+        {
+            NetworkStream s = station.GetStream();
+            s.ReadTimeout = 5000;
+            cms.AddToQ(Alarm(conf, "1234", "0003"));
+            Assert.Equal("\0\0\0\x21" + "Q03002 580000001234E13000000\x14", Read(s, t => t.EndsWith("\x14")));
         }
     }
 

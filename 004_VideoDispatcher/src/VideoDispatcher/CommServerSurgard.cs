@@ -453,15 +453,15 @@ namespace VideoDispatcher
                     client.Close();
                 }
             }
-            catch (SocketException ex)
+            catch (Exception ex)
             {
                 conf.DebugWriteText("Surgard Tcp Socket Exception:" + ex.ToString());
             }
             finally
             {
-                // Reached only if a socket error escapes the accept loop; server is null if the
-                // port parse threw first, and Stop would then throw.
-                server.Stop();
+                // Reached only if an error escapes the accept loop, or the port setting is not a
+                // valid port; server is still null if the port parse threw first.
+                if (server != null) server.Stop();
             }
         }
 
@@ -528,8 +528,8 @@ namespace VideoDispatcher
 
 
         /// <summary>
-        /// With Header on, the ASCII message is copied into a fixed 32-byte frame after a four-byte
-        /// prefix whose last byte is 0x20.
+        /// With Header on, the ASCII message is copied into a 32-byte frame, longer when the
+        /// message needs it, after a four-byte prefix whose last byte is the frame's length (0x20).
         /// </summary>
         private byte[] SurGetBytes(string Text)
         {
@@ -545,16 +545,16 @@ namespace VideoDispatcher
             {
                 //Leaving the first 3 bytes as 0x00 (on i PC too)
 
-                //Surgard IP Header for Receiver IP - Data 32 bytes 
+                //Surgard IP Header for Receiver IP - Data 32 bytes, more for a longer message
 
-                byte[] bytMessage2 = new byte[32];
+                byte[] bytMessage2 = new byte[Math.Max(32, 4 + bytMessage.Length)];
                 bytMessage2[0] = (byte)0x00;
                 bytMessage2[1] = (byte)0x00;
                 bytMessage2[2] = (byte)0x00;
-                bytMessage2[3] = (byte)0x20;
+                bytMessage2[3] = (byte)bytMessage2.Length;
 
-                // Messages over 28 bytes do not fit after the four-byte prefix and CopyTo throws;
-                // shorter ones leave trailing zero bytes.
+                // Messages up to 28 bytes leave trailing zero bytes; longer ones, such as MLR-2E
+                // with a three-digit line, make the frame longer.
                 bytMessage.CopyTo(bytMessage2, 4);
 
                 return bytMessage2;
