@@ -255,6 +255,20 @@ public class CmsTests
 
             write(master, new byte[] { (byte)'S' }, (IntPtr)1);
             Assert.Equal("\n00 OKAY @\r", ReadLine(master));
+
+            // A poll with 299 more bytes (the station's ACKs) behind it, past the 256 read at once.
+            var polled = new byte[300];
+            polled[0] = (byte)'S';
+            for (int i = 1; i < polled.Length; i++) polled[i] = 6;
+            write(master, polled, (IntPtr)polled.Length);
+            Assert.Equal("\n00 OKAY @\r", ReadLine(master));
+
+            // The port is not there when the server starts: the event goes once it is.
+            File.Delete(link);
+            Server("CommServerAdemco685", conf).AddToQ(Alarm(conf, "5678", "0002"));
+            Thread.Sleep(500);
+            symlink(Marshal.PtrToStringAnsi(ptsname(master)), link);
+            Assert.Equal("\n12 5678 18 E130 00 C005 \r", ReadLine(master));
         }
         finally
         {

@@ -87,12 +87,13 @@ namespace VideoDispatcher
                 port.ReadTimeout = 60;
                 port.BaudRate = Convert.ToInt32(Baud);
 
-                // Any failure in setup, including opening the port, is only logged. In that case
-                // the scan thread is never started and queued items are never sent.
-                port.Open();
+                // Any failure in setup, including opening the port, is only logged. The scan thread
+                // is started first, so a port that fails to open here is opened again when a write
+                // fails.
                 Scan = new Thread(new ThreadStart(ScanForItems));
                 Scan.IsBackground = true;
                 Scan.Start();
+                port.Open();
             }
             catch (Exception e)
             {
@@ -134,7 +135,7 @@ namespace VideoDispatcher
 
             while (true)
             {
-                MyQItem myqitem;
+                MyQItem myqitem = new MyQItem();
                 CidEvent cid;
 
                 lock (thisLock)
@@ -157,8 +158,7 @@ namespace VideoDispatcher
                         EventStr = myqitem.EventString;
 
                         SendEvent = true;
-                        // A dequeued item is never requeued, so an event whose write fails is
-                        // lost.
+                        // An event whose write fails is put back at the head of the queue.
                         CommQueue.RemoveRange(0, 1);
                     }
                 }
@@ -174,6 +174,19 @@ namespace VideoDispatcher
                     {
                         conf.DebugWriteText("Exception while send Ademco to remote server: ");
                         conf.DebugWriteText(sb.ToString());
+                        lock (thisLock)
+                        {
+                            CommQueue.Insert(0, myqitem);
+                        }
+                        // The port may not be open (it failed to open at startup): open it for
+                        // the next pass.
+                        try
+                        {
+                            port.Open();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
 
@@ -248,10 +261,9 @@ namespace VideoDispatcher
                 // This is not synchronised with writes; both happen only on the scan thread.
                 if (port.BytesToRead > 0)
                 {
-                    // Only the first byte is tested, and everything else that was pending is
-                    // discarded. If more than 256 bytes are pending, Read throws and the method
-                    // returns false.
-                    port.Read(b, 0, port.BytesToRead);
+                    // Only the first byte is tested, and everything else that was read is
+                    // discarded. At most 256 bytes are read; the rest is read on the next pass.
+                    port.Read(b, 0, Math.Min(b.Length, port.BytesToRead));
                     if (b[0] == (byte)'S')
                         return true;
                 }
