@@ -78,7 +78,8 @@ public class CmsTests
             Server("CommServerManitu", conf).AddToQ(Alarm(conf, "1234", "0001"));
             CidEvent alarm = Alarm(conf, "1234", "0002");
             alarm.Zone = "12";
-            Server("CommServerIBS", conf).AddToQ(alarm);
+            BaseCmsServer ibsCms = Server("CommServerIBS", conf);
+            ibsCms.AddToQ(alarm);
 
             string frame;
             using (TcpClient c = Accept(manitu)) frame = Read(c.GetStream(), null);
@@ -92,6 +93,18 @@ public class CmsTests
 
             using (TcpClient c = Accept(ibs))
                 Assert.Equal("S05007[#1234|NBA0012]\x14", Read(c.GetStream(), null));
+
+            // The IBS station is away for a moment when the next alarm goes: it gets it when it is back.
+            int ibsPort = ((IPEndPoint)ibs.LocalEndpoint).Port;
+            ibs.Stop();
+            ibsCms.AddToQ(Alarm(conf, "5678", "0003"));
+            Thread.Sleep(500);
+            ibs = new TcpListener(IPAddress.Loopback, ibsPort);
+            ibs.Start();
+            for (int i = 0; i < 100 && !ibs.Pending(); i++) Thread.Sleep(50);
+            Assert.True(ibs.Pending());
+            using (TcpClient c = Accept(ibs))
+                Assert.Equal("S05007[#5678|NBA0000]\x14", Read(c.GetStream(), null));
         }
         finally
         {
@@ -140,22 +153,31 @@ public class CmsTests
         }
     }
 
-    [Fact]
-    public void SurgardOverIpResendsUntilAck()
+    // The station's connection to a Surgard server made from the settings, on a free SurPort.
+    static TcpClient SurgardStation(out BaseCmsServer cms, out ConfigDB conf, params string[] settings)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        ConfigDB conf = Conf("SurIpSerial", "IP", "SurPort", port.ToString(), "SurReceiver", "3", "SurLine", "002");
-        BaseCmsServer cms = Server("CommServerSurgard", conf);
+        var all = new List<string>(settings) { "SurIpSerial", "IP", "SurPort", port.ToString() };
+        conf = Conf(all.ToArray());
+        cms = Server("CommServerSurgard", conf);
 
         var station = new TcpClient();
         for (int i = 0; i < 100 && !station.Connected; i++)
         {
             try { station.Connect(IPAddress.Loopback, port); } catch (SocketException) { Thread.Sleep(50); }
         }
-        using (station)
+        return station;
+    }
+
+    [Fact]
+    public void SurgardOverIpResendsUntilAck()
+    {
+        BaseCmsServer cms;
+        ConfigDB conf;
+        using (TcpClient station = SurgardStation(out cms, out conf, "SurReceiver", "3", "SurLine", "002"))
         {
             NetworkStream s = station.GetStream();
             s.ReadTimeout = 5000;
@@ -168,6 +190,15 @@ public class CmsTests
             Assert.Equal("Q03002 580000001234E13000000\x14", first);
             Assert.Equal("Q03002 580000005678E13000000\x14", Read(s, t => t.EndsWith("\x14")));
             s.WriteByte(6);
+        }
+
+        // With the IP header, this 29-byte MLR-2E message goes in a frame of 33 bytes.
+        using (TcpClient station = SurgardStation(out cms, out conf, "SurReceiver", "3", "SurLine", "002", "SurHeader", "True"))
+        {
+            NetworkStream s = station.GetStream();
+            s.ReadTimeout = 5000;
+            cms.AddToQ(Alarm(conf, "1234", "0003"));
+            Assert.Equal("\0\0\0\x21" + "Q03002 580000001234E13000000\x14", Read(s, t => t.EndsWith("\x14")));
         }
     }
 
@@ -224,6 +255,20 @@ public class CmsTests
 
             write(master, new byte[] { (byte)'S' }, (IntPtr)1);
             Assert.Equal("\n00 OKAY @\r", ReadLine(master));
+
+            // A poll with 299 more bytes (the station's ACKs) behind it, past the 256 read at once.
+            var polled = new byte[300];
+            polled[0] = (byte)'S';
+            for (int i = 1; i < polled.Length; i++) polled[i] = 6;
+            write(master, polled, (IntPtr)polled.Length);
+            Assert.Equal("\n00 OKAY @\r", ReadLine(master));
+
+            // The port is not there when the server starts: the event goes once it is.
+            File.Delete(link);
+            Server("CommServerAdemco685", conf).AddToQ(Alarm(conf, "5678", "0002"));
+            Thread.Sleep(500);
+            symlink(Marshal.PtrToStringAnsi(ptsname(master)), link);
+            Assert.Equal("\n12 5678 18 E130 00 C005 \r", ReadLine(master));
         }
         finally
         {
