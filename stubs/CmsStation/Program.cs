@@ -379,8 +379,9 @@ namespace CmsStation
             }
         }
 
-        // Surgard messages end with character 20; with the IP header they come in 32-byte frames
-        // starting 00 00 00 20. Each is answered ACK, after the same header when it is on.
+        // Surgard messages end with character 20; with the IP header they come in frames starting
+        // 00 00 00 and the frame's length (20, more for a longer message). Each is answered ACK,
+        // after the header 00 00 00 20 when it is on.
         private static void ReadSurgard(Stream input, Stream output)
         {
             List<byte> pending = new List<byte>();
@@ -397,8 +398,8 @@ namespace CmsStation
                     int length;
                     if (pending[0] == 0)
                     {
-                        if (pending.Count < 32) break;
-                        length = 32;
+                        if (pending.Count < 4 || pending.Count < pending[3]) break;
+                        length = pending[3];
                     }
                     else
                     {
