@@ -92,9 +92,9 @@ namespace VideoDispatcher
 
             DateTime hearBitDT = DateTime.Now;
 
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     cycCounter++;
 
@@ -114,12 +114,13 @@ namespace VideoDispatcher
                         Console.WriteLine("ItemInQ");
                         item = false;
 
+                        EventProcessorClient c = null;
                         try
                         {
                             int cr = 1;
                             while (cr > 0 && cr <= 3)
                             {
-                                EventProcessorClient c = new EventProcessorClient("BasicHttpBinding_IEventProcessor", SentinelIP +":"+ SentinelPort + SentinelParameters);
+                                c = new EventProcessorClient("BasicHttpBinding_IEventProcessor", SentinelIP +":"+ SentinelPort + SentinelParameters);
                                 SentinelEventResponse result = c.SendEvent(currevent);
                                 c.Close();
                                 Console.WriteLine("Item was sent");
@@ -139,6 +140,7 @@ namespace VideoDispatcher
                         }
                         catch (Exception e)
                         {
+                            if (c != null) c.Abort();
                             conf.DebugWriteText("Exception while send XML to remote Sentinel server  "+e.Message);
                         }
                         currevent = null;
@@ -149,7 +151,12 @@ namespace VideoDispatcher
                     {
                         cycCounter = 0;
 
-                        foreach (KeyValuePair<string, QItem> pair in new List<KeyValuePair<string, QItem>>(TempQueue))
+                        List<KeyValuePair<string, QItem>> parked;
+                        lock (thisLock)
+                        {
+                            parked = new List<KeyValuePair<string, QItem>>(TempQueue);
+                        }
+                        foreach (KeyValuePair<string, QItem> pair in parked)
                         {
                             TimeSpan ts = DateTime.Now - pair.Value.Time;
                             if (ts.TotalSeconds >= 300)
@@ -165,14 +172,14 @@ namespace VideoDispatcher
                         }
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                conf.DebugWriteText("Sentinel "+e.Message);
-            }
-            finally
-            {
-                currevent = null;
+                catch (Exception e)
+                {
+                    conf.DebugWriteText("Sentinel "+e.Message);
+                }
+                finally
+                {
+                    currevent = null;
+                }
             }
         }
 
@@ -208,8 +215,10 @@ namespace VideoDispatcher
                         {
                             if(pics[i].Trim().Length > 0)
                             {
-                                FileStream stream = new FileStream(pics[i], FileMode.Open);
-                                aviWriter.addFrame(stream, milisecPerFrame);
+                                using (FileStream stream = new FileStream(pics[i], FileMode.Open))
+                                {
+                                    aviWriter.addFrame(stream, milisecPerFrame);
+                                }
                             }
                         }
                         aviWriter.save(SentinelFolder + "\\" + Pic.Key + ".avi");
