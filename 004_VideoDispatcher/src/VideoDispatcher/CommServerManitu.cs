@@ -91,7 +91,10 @@ namespace VideoDispatcher
                 cycCounter++;
                 if ((DateTime.Now - hearBitDT).TotalSeconds >= 60)
                 {
-                    CommQueue.Add(encoding.GetBytes(heartbeat));
+                    lock (thisLock)
+                    {
+                        CommQueue.Add(encoding.GetBytes(heartbeat));
+                    }
                     hearBitDT = DateTime.Now;
                 }
 
@@ -112,12 +115,14 @@ namespace VideoDispatcher
                     
                     try
                     {
-                        TcpClient socket = new TcpClient(XMLip, XMLport);
-                        NetworkStream stream = socket.GetStream();
-                        stream.Write(hexStxEtx, 0, 1);
-                        stream.Write(currhex,0,currhex.Length);
-                        stream.Write(hexStxEtx, 1, 1);
-                        socket.Close();
+                        using (TcpClient socket = new TcpClient(XMLip, XMLport))
+                        {
+                            NetworkStream stream = socket.GetStream();
+                            stream.Write(hexStxEtx, 0, 1);
+                            stream.Write(currhex,0,currhex.Length);
+                            stream.Write(hexStxEtx, 1, 1);
+                            socket.Close();
+                        }
                     }
                     catch
                     {
@@ -131,7 +136,12 @@ namespace VideoDispatcher
                     cycCounter = 0;
                     ArrayList rem = new ArrayList();
 
-                    foreach (KeyValuePair<string, QItem> pair in new List<KeyValuePair<string, QItem>>(TempQueue))
+                    List<KeyValuePair<string, QItem>> parked;
+                    lock (thisLock)
+                    {
+                        parked = new List<KeyValuePair<string, QItem>>(TempQueue);
+                    }
+                    foreach (KeyValuePair<string, QItem> pair in parked)
                     {
                         TimeSpan ts = DateTime.Now - pair.Value.Time;
                         if (ts.TotalSeconds >= 300)
@@ -146,9 +156,12 @@ namespace VideoDispatcher
                             rem.Add(p.Key);
                         }
                     }
-                    foreach (string key in rem)
+                    lock (thisLock)
                     {
-                        TempQueue.Remove(key);
+                        foreach (string key in rem)
+                        {
+                            TempQueue.Remove(key);
+                        }
                     }
                     rem.Clear();
                 }
