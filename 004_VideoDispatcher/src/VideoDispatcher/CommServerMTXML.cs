@@ -284,14 +284,17 @@ namespace VideoDispatcher
         }
 
         /// <summary>
-        /// Unlike the other enqueue paths this neither takes thisLock nor checks the queue length.
+        /// Unlike the other enqueue paths this does not check the queue length.
         /// </summary>
         public override void AddToQ(PanelStateStruct panelState)
         {
-            MyItem mItem = getPanelStateReply(panelState, conf);
+            lock (thisLock)
+            {
+                MyItem mItem = getPanelStateReply(panelState, conf);
 
-            CommQueue.Add(mItem);
-            System.Console.Write("CommQueue.Add(AckEvent)\n");
+                CommQueue.Add(mItem);
+                System.Console.Write("CommQueue.Add(AckEvent)\n");
+            }
         }
 
         public void addToQ(TMtxmlCmd a_cmdCode)
@@ -436,7 +439,12 @@ namespace VideoDispatcher
                     // minutes.
                     Thread.Sleep(60000); // every 1 minute
                     ArrayList toRemove = new ArrayList();
-                    foreach (KeyValuePair<string, QItem> kVal in new List<KeyValuePair<string, QItem>>(TempQueue))
+                    List<KeyValuePair<string, QItem>> held;
+                    lock (thisLock)
+                    {
+                        held = new List<KeyValuePair<string, QItem>>(TempQueue);
+                    }
+                    foreach (KeyValuePair<string, QItem> kVal in held)
                     {
                         TimeSpan tDiff = DateTime.Now - kVal.Value.Time;
                         if (tDiff.TotalSeconds >= 300) // if event is more than 5 minutes old
@@ -455,9 +463,12 @@ namespace VideoDispatcher
                             toRemove.Add(pe.Key);
                         }
                     }
-                    foreach (string key in toRemove)
+                    lock (thisLock)
                     {
-                        TempQueue.Remove(key);
+                        foreach (string key in toRemove)
+                        {
+                            TempQueue.Remove(key);
+                        }
                     }
                     toRemove.Clear();
                 }
@@ -512,6 +523,7 @@ namespace VideoDispatcher
             }
             else
             {
+                tcpClient.Close();
                 tcpClient = new TcpClient();
                 IAsyncResult ar = tcpClient.BeginConnect(MTXMLip, MTXMLport, null, null);
                 WaitHandle wh = ar.AsyncWaitHandle;
