@@ -41,7 +41,7 @@ public class EmailTests
     }
 
     // An Arm/Disarm event the account doesn't want is queued before a wanted alarm: only the
-    // alarm's report reaches the listener.
+    // alarm's report reaches the listener, which refuses it once (451), so it comes again.
     [Fact]
     public void OnlyWantedGroupsAreMailed()
     {
@@ -49,7 +49,7 @@ public class EmailTests
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var mails = new List<string>();
-        var server = new Thread(() => Receiver.Smtp(listener, mails)) { IsBackground = true };
+        var server = new Thread(() => Receiver.Smtp(listener, mails, 1)) { IsBackground = true };
         server.Start();
         SmtpHostData old = conf.getSmtpHostData();
         try

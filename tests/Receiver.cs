@@ -83,8 +83,9 @@ static class Receiver
         return true;
     }
 
-    // Just enough SMTP for one client at a time; each message's envelope and data go to mails.
-    public static void Smtp(TcpListener listener, List<string> mails)
+    // Just enough SMTP for one client at a time; each message's envelope and data go to mails,
+    // but the first refuse messages are answered 451 (try again later).
+    public static void Smtp(TcpListener listener, List<string> mails, int refuse = 0)
     {
         try
         {
@@ -103,6 +104,7 @@ static class Receiver
                         {
                             w.WriteLine("354 go");
                             while ((line = r.ReadLine()) != "." && line != null) mail += line + "\n";
+                            if (refuse-- > 0) { w.WriteLine("451 busy"); mail = ""; continue; }
                             lock (mails) mails.Add(mail);
                             mail = "";
                         }

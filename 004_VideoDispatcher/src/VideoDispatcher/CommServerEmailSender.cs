@@ -94,7 +94,10 @@ namespace VideoDispatcher {
                     // not queued.
                     if (((CidEvent)BE).MediaType != "0")
                     {
-                        TempQueue.Add(BE.Key, qi);
+                        lock (TempQueue)
+                        {
+                            TempQueue.Add(BE.Key, qi);
+                        }
                     }
                     else
                     {
@@ -136,7 +139,10 @@ namespace VideoDispatcher {
 
                         // Remove returns false for an absent key, so a second "Post" for the same
                         // key queues the event again without error.
-                        TempQueue.Remove(BE.Key);
+                        lock (TempQueue)
+                        {
+                            TempQueue.Remove(BE.Key);
+                        }
                     }
                 }
             }
@@ -230,13 +236,23 @@ namespace VideoDispatcher {
                                         if (temp != null && temp.Length > 3)
                                         {
                                             attachmentArray = temp.Split(stringSeperator, StringSplitOptions.RemoveEmptyEntries);
-                                            foreach (string attachmentFile in attachmentArray)
+                                            try
                                             {
-                                                // Each file is opened read-only with FileShare.Read,
-                                                // so other readers of the same picture are not
-                                                // blocked.
-                                                FileStream AttachmentStream = new FileStream(attachmentFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                                                mailBuilder.Attachments.Add(new System.Net.Mail.Attachment(AttachmentStream, attachmentFile));
+                                                foreach (string attachmentFile in attachmentArray)
+                                                {
+                                                    // Each file is opened read-only with FileShare.Read,
+                                                    // so other readers of the same picture are not
+                                                    // blocked.
+                                                    FileStream AttachmentStream = new FileStream(attachmentFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                                                    mailBuilder.Attachments.Add(new System.Net.Mail.Attachment(AttachmentStream, attachmentFile));
+                                                }
+                                            }
+                                            catch
+                                            {
+                                                // closes the files opened before the one that failed
+                                                mailBuilder.Attachments.Dispose();
+                                                mailBuilder.Dispose();
+                                                throw;
                                             }
 
                                             // Regenerate SMTP Client
@@ -393,7 +409,8 @@ namespace VideoDispatcher {
                 {
                     try
                     {
-                        ((SmtpClient)sender).SendAsync(mailBuilder, new object[] {
+                        // a new client: Mono's is still busy with this send while it raises SendCompleted
+                        generateSmtpClient().SendAsync(mailBuilder, new object[] {
                             account,
                             email,
                             eventName,
@@ -404,16 +421,23 @@ namespace VideoDispatcher {
                     catch (Exception ex)
                     {
                         conf.DebugWriteText("Exception in Smtp_SendCompleted: "+ex.Message);
+                        mailBuilder.Attachments.Dispose();
+                        mailBuilder.Dispose();
                     }
 
                     conf.EmailLogWrite("Failed to send an Email. Error: " + e.Error.Message + ". Account ID: " + account + ", event ID: " + eventName + ", email: " + email);
+                }
+                else
+                {
+                    mailBuilder.Attachments.Dispose();
+                    mailBuilder.Dispose();
                 }
             }
             else
             {
                 conf.EmailLogWrite("Email sended successfully. Account ID: " + account + ", " + "event ID: " + eventName + " to e-mail: " + email);
-                // The message, and with it its attachment streams, is disposed only after a
-                // successful send.
+                // The message, and with it its attachment streams, is disposed once it is sent or
+                // given up.
                 mailBuilder.Attachments.Dispose(); // Mono's MailMessage.Dispose leaves them open
                 mailBuilder.Dispose();
                 sender = null;
@@ -428,7 +452,11 @@ namespace VideoDispatcher {
                 Thread.Sleep(60 * 1000);
                 // Iterates a copy because AddToQ removes entries from TempQueue, and changing a
                 // Dictionary during its own enumeration throws.
-                foreach (KeyValuePair<string, QItem> p in new List<KeyValuePair<string, QItem>>(TempQueue)) {
+                List<KeyValuePair<string, QItem>> parked;
+                lock (TempQueue) {
+                    parked = new List<KeyValuePair<string, QItem>>(TempQueue);
+                }
+                foreach (KeyValuePair<string, QItem> p in parked) {
                     TimeSpan ts = System.DateTime.Now - p.Value.Time;
                     // Checked once a minute, so a parked event is posted between 300 and 360 s
                     // after it was added.
