@@ -32,6 +32,7 @@ namespace HTTPServer
         public bool SupressHeaders;
         private byte[] bytes = new byte[4096];
         private int positionInStream = 0;
+        private string contentType = "text/html";
 
         public HttpProcessor(IStreamProvider sp, string docRoot, bool blockAboveRoot, Socket s)
         {
@@ -126,7 +127,7 @@ namespace HTTPServer
 
                         try
                         {
-                            if (SourceStream.Position < ContentSize)
+                            if (SourceStream.Position < ContentSize && bytes > 0)
                             {
                                 Success = true;
                             }
@@ -303,17 +304,18 @@ namespace HTTPServer
                 {
                     Stream dataStream = SP.GetStream(this, URLRequest);
                     DataLeftToWrite = dataStream.Length;
+                    if (dataStream is FileStream) contentType = MimeMapping.GetMimeMapping(((FileStream)dataStream).Name);
 
                     writeSuccess(DataLeftToWrite);
 
                     int count;
                     BufferedStream s2 = new BufferedStream(dataStream);
 
-                    while (DataLeftToWrite > 0 && (count = s2.Read(bytes, 0, (int)Math.Min(DataLeftToWrite, bytes.Length))) != 0)
+                    while (DataLeftToWrite > 0 && s.Connected && (count = s2.Read(bytes, 0, (int)Math.Min(DataLeftToWrite, bytes.Length))) != 0)
                     {
                         // write out the response content
                         int trys;
-                        for (trys = 0; trys < 1000 && count != 0; trys++)
+                        for (trys = 0; trys < 1000 && count != 0 && s.Connected; trys++)
                         {
                             try
                             {
@@ -332,15 +334,13 @@ namespace HTTPServer
             }
             catch (FileNotFoundException e)
             {
-                StreamWriter sw = new StreamWriter(ns);
-                sw.WriteLine(e.Message);
-                sw.Flush();
+                SupressHeaders = false;
+                writeFailure(e.Message);
             }
             catch (Exception e)
             {
-                StreamWriter sw = new StreamWriter(ns);
-                sw.WriteLine(e.Message);
-                sw.Flush();
+                SupressHeaders = false;
+                writeFailure(e.Message);
             }
             finally
             {
@@ -381,7 +381,7 @@ namespace HTTPServer
             if (!SupressHeaders)
             {
                 sw.Write("HTTP/1.0 " + status + " " + message + "\r\n");
-                sw.Write("Content-Type: text/html\r\n" +
+                sw.Write("Content-Type: " + contentType + "\r\n" +
                          "Content-Length: " + length + "\r\n");
                 if (keepAlive)
                 {
