@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using HTTPServer;
 using Xunit;
@@ -10,13 +11,14 @@ using Xunit;
 public class HttpServerTests
 {
     // The server has no public stop: each test's server listens on a port of its own, found free first.
-    static int StartServer(string docRoot)
+    static int StartServer(string docRoot, out HttpServer server)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        new HttpServer(docRoot, true, port, new FileStreamProvider()).Listen();
+        server = new HttpServer(docRoot, true, port, new FileStreamProvider());
+        server.Listen();
         return port;
     }
 
@@ -58,7 +60,7 @@ public class HttpServerTests
     public void FileUnderDocrootComesBackWithLengthAndBytes()
     {
         string parent, root = Docroot(out parent);
-        int port = StartServer(root);
+        int port = StartServer(root, out _);
         byte[] r = Send(port, "GET /page.html HTTP/1.0\r\n\r\n");
         string head = Encoding.ASCII.GetString(r);
         Assert.StartsWith("HTTP/1.0 200 OK\r\n", head);
@@ -88,7 +90,7 @@ public class HttpServerTests
     public void PathAboveDocrootAndMissingFileReturnNoFile()
     {
         string parent, root = Docroot(out parent);
-        int port = StartServer(root);
+        int port = StartServer(root, out _);
         // a 404 with the error's message: the docroot's own for a path above it, the system's for a missing file
         foreach (string[] url in new[] { new[] { "/../secret.txt", "File not found" }, new[] { "/%2e%2e/secret.txt", "File not found" }, new[] { "/missing.txt", "Could not find file" } })
         {
@@ -104,8 +106,22 @@ public class HttpServerTests
     public void MalformedRequestLineGets400()
     {
         string parent, root = Docroot(out parent);
-        string r = Encoding.ASCII.GetString(Send(StartServer(root), "GARBAGE\r\n\r\n"));
+        string r = Encoding.ASCII.GetString(Send(StartServer(root, out _), "GARBAGE\r\n\r\n"));
         Assert.StartsWith("HTTP/1.0 400 Bad request\r\n", r);
+        Directory.Delete(parent, true);
+    }
+
+    [Fact]
+    public void StoppedServerClosesNewConnectionsAndServesAgainOnListen()
+    {
+        string parent, root = Docroot(out parent);
+        HttpServer server;
+        int port = StartServer(root, out server);
+        Assert.StartsWith("HTTP/1.0 200 OK\r\n", Encoding.ASCII.GetString(Send(port, "GET /page.html HTTP/1.0\r\n\r\n")));
+        typeof(HttpServer).GetMethod("Stop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, null);
+        Assert.Empty(Send(port, ""));  // closed at once (a request sent first could meet a reset)
+        server.Listen();
+        Assert.StartsWith("HTTP/1.0 200 OK\r\n", Encoding.ASCII.GetString(Send(port, "GET /page.html HTTP/1.0\r\n\r\n")));
         Directory.Delete(parent, true);
     }
 

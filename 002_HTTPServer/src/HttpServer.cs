@@ -141,10 +141,18 @@ namespace HTTPServer
 
                         CleanThreadList();
                     }
+                    else
+                    {
+                        tcs.Close();
+                    }
                 }
                 catch (NullReferenceException)
                 {
                     Console.WriteLine("Accept failed.  Another process might be bound to port " + port);
+                }
+                catch (SocketException e)
+                {
+                    Console.WriteLine("Accept failed: " + e.Message);
                 }
             }
         }
