@@ -40,7 +40,7 @@ namespace HTTPServer
             SP = sp;
             DocRoot = docRoot;
             BlockAboveRoot = blockAboveRoot;
-            headers = new Hashtable();
+            headers = new Hashtable(StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

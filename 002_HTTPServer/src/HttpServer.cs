@@ -75,14 +75,17 @@ namespace HTTPServer
         {
             Listening = false;
 
-            foreach (var thread in ThreadList)
+            lock (this)
             {
-                if (thread.IsAlive)
+                foreach (var thread in ThreadList)
                 {
-                    thread.Abort();
+                    if (thread.IsAlive)
+                    {
+                        thread.Abort();
+                    }
                 }
+                ThreadList.Clear();
             }
-            ThreadList.Clear();
         }
 
         public void Listen()
@@ -112,6 +115,7 @@ namespace HTTPServer
             }
             catch
             {
+                SS.Close();
                 if (PortFailure != null)
                 {
                     EventArgs e = new EventArgs();
@@ -134,7 +138,7 @@ namespace HTTPServer
                     {
                         processor = new HttpProcessor(SP, docRoot, BlockAboveRoot, tcs);
                         Thread NewThread = new Thread(new ThreadStart(processor.process));
-                        ThreadList.Add(NewThread);
+                        lock (this) ThreadList.Add(NewThread);
                         NewThread.IsBackground = true;
                         NewThread.Priority = ThreadPriority.Normal;
                         NewThread.Start();

@@ -15,12 +15,16 @@ namespace HTTPServer
             {
                 Bitmap b = new Bitmap(100, 100);
                 Graphics g = Graphics.FromImage(b);
+                Font f = new Font("Arial",8);
 
-                g.FillRectangle(new SolidBrush(Color.White), 0,0,b.Size.Width, b.Size.Height);
-                g.DrawRectangle(new Pen(Color.Silver), 0, 0, b.Size.Width - 1, b.Size.Height - 1);
-                g.DrawString(identifier, new Font("Arial",8),new SolidBrush(Color.Black), 0, 0);
+                g.FillRectangle(Brushes.White, 0,0,b.Size.Width, b.Size.Height);
+                g.DrawRectangle(Pens.Silver, 0, 0, b.Size.Width - 1, b.Size.Height - 1);
+                g.DrawString(identifier, f,Brushes.Black, 0, 0);
 
                 b.Save(ms, ImageFormat.Jpeg);
+                f.Dispose();
+                g.Dispose();
+                b.Dispose();
             }
             else
             {
