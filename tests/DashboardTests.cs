@@ -7,7 +7,7 @@ using Supervisior;
 using VideoDispatcher;
 using Xunit;
 
-// The dashboard program's list of the receiver's events (003_Supervisior).
+// The dashboard program's list of the receiver's events (Supervisior).
 public class DashboardTests : IDisposable
 {
     string dir;
