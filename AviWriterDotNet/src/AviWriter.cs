@@ -56,13 +56,13 @@ namespace AviWriterDotNet
             frame.Position = 0;
             for (int i = 0; i < frame.Length; ++i)
             {
-                int a = frame.ReadByte();
-                if (a != -1)
-                    m_Avi.WriteByte((byte)a);
+                int value = frame.ReadByte();
+                if (value != -1)
+                    m_Avi.WriteByte((byte)value);
             }
             // Writes the pad byte that makes up the difference when the frame length is odd.
             if (frameData.size != frame.Length)
-                m_Avi.WriteByte((byte)0);
+                m_Avi.WriteByte(0);
         }
 
         private void alignFile()
@@ -99,11 +99,11 @@ namespace AviWriterDotNet
             // Each index entry is 16 bytes: name, flags, offset and size. It is written once
             // per copy, so every copy points at the same stored data. A repeated frame
             // therefore costs only index space.
-            foreach (var i in m_Frames)
+            foreach (var frameData in m_Frames)
             {
-                byte[] size = BitConverter.GetBytes((uint)i.size);
-                byte[] offset = BitConverter.GetBytes((uint)i.offset);
-                for (int copyIndex = 0; copyIndex < i.numOfCopies; ++copyIndex)
+                byte[] size = BitConverter.GetBytes((uint)frameData.size);
+                byte[] offset = BitConverter.GetBytes((uint)frameData.offset);
+                for (int copyIndex = 0; copyIndex < frameData.numOfCopies; ++copyIndex)
                 {
                     m_Avi.Write(chunkName, 0, chunkName.Length);
                     m_Avi.Write(flags, 0, flags.Length);
