@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Diagnostics;
 using VideoDispatcher;
-using Supervisior;
 using System.ServiceProcess;
 
 namespace Supervisior
