@@ -67,14 +67,14 @@ namespace Supervisior
 
                 XmlNode node = Xml.SelectSingleNode("/Strings");
 
-                foreach (XmlNode inode in node.ChildNodes)
+                foreach (XmlNode formNode in node.ChildNodes)
                 {
                     string form, name;
-                    form = inode.Name;
+                    form = formNode.Name;
                     // Every child of Strings must carry a Name attribute, or the export throws.
-                    name = inode.Attributes["Name"].Value;
+                    name = formNode.Attributes["Name"].Value;
 
-                    foreach (XmlNode text in inode.ChildNodes)
+                    foreach (XmlNode text in formNode.ChildNodes)
                     {
                         textWriter.WriteStartElement(form);
                         textWriter.WriteElementString("TextLabel", text.InnerText);
