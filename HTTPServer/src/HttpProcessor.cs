@@ -309,9 +309,9 @@ namespace HTTPServer
                     writeSuccess(DataLeftToWrite);
 
                     int count;
-                    BufferedStream s2 = new BufferedStream(dataStream);
+                    BufferedStream bufferedStream = new BufferedStream(dataStream);
 
-                    while (DataLeftToWrite > 0 && s.Connected && (count = s2.Read(bytes, 0, (int)Math.Min(DataLeftToWrite, bytes.Length))) != 0)
+                    while (DataLeftToWrite > 0 && s.Connected && (count = bufferedStream.Read(bytes, 0, (int)Math.Min(DataLeftToWrite, bytes.Length))) != 0)
                     {
                         // write out the response content
                         int trys;
@@ -329,7 +329,7 @@ namespace HTTPServer
                             }
                         }
                     }
-                    s2.Close();
+                    bufferedStream.Close();
                 }
             }
             catch (FileNotFoundException e)

@@ -17,7 +17,7 @@ namespace HTTPServer
         private bool BlockAboveRoot;
 
         List<Thread> ThreadList = new List<Thread>();
-        Thread MainThread = null;
+        Thread ListenThread = null;
 
         public static void WriteHTML(StreamWriter sw, string text)
         {
@@ -66,7 +66,7 @@ namespace HTTPServer
                 Environment.Exit(1);
             };
             server.Listen();
-            server.MainThread.Join();
+            server.ListenThread.Join();
         }
 
         public event EventHandler PortFailure;
@@ -93,14 +93,14 @@ namespace HTTPServer
             Listening = true;
 
             //If a Listen thread is already going we shouldn't start another one right?
-            if (MainThread != null && MainThread.IsAlive)
+            if (ListenThread != null && ListenThread.IsAlive)
             { 
                 return;
             }
             
-            MainThread = new Thread(new ThreadStart(listen));
-            MainThread.IsBackground = true;
-            MainThread.Start();
+            ListenThread = new Thread(new ThreadStart(listen));
+            ListenThread.IsBackground = true;
+            ListenThread.Start();
         }
 
         private void listen()
@@ -129,14 +129,14 @@ namespace HTTPServer
             while (true)
             {
                 HttpProcessor processor;
-                Socket tcs;
+                Socket client;
                 try
                 {
-                    tcs = SS.Accept();
+                    client = SS.Accept();
 
                     if (Listening)
                     {
-                        processor = new HttpProcessor(SP, docRoot, BlockAboveRoot, tcs);
+                        processor = new HttpProcessor(SP, docRoot, BlockAboveRoot, client);
                         Thread NewThread = new Thread(new ThreadStart(processor.process));
                         lock (this) ThreadList.Add(NewThread);
                         NewThread.IsBackground = true;
@@ -147,7 +147,7 @@ namespace HTTPServer
                     }
                     else
                     {
-                        tcs.Close();
+                        client.Close();
                     }
                 }
                 catch (NullReferenceException)
