@@ -118,8 +118,7 @@ namespace HTTPServer
                 SS.Close();
                 if (PortFailure != null)
                 {
-                    EventArgs e = new EventArgs();
-                    PortFailure(this, e);
+                    PortFailure(this, new EventArgs());
                 }
                 return;
             }
