@@ -262,7 +262,7 @@ namespace VideoDispatcher
                 conf = new ConfigDB(false);
             }
 
-            String targetIp = (String)conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
+            String targetIp = conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
             bool returnValue = false;
             Socket host = null;
 
@@ -275,7 +275,7 @@ namespace VideoDispatcher
 
                 host = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
                 IPEndPoint IPep = new IPEndPoint(IPAddress.Parse(targetIp), 0);
-                EndPoint Endep = (EndPoint)IPep;
+                EndPoint Endep = IPep;
 
                 ICMP packet = new ICMP();
                 packet.Type = 0x08;
@@ -298,7 +298,7 @@ namespace VideoDispatcher
                 {
                     data = new byte[PacketSize];
                     nBytes = host.ReceiveFrom(data, ref Endep);
-                    if (data[20] == (byte)3)
+                    if (data[20] == 3)
                     {
                         returnValue = false;
                     }
@@ -405,7 +405,7 @@ namespace VideoDispatcher
                             currentRow.BackColor = TempEvent.BackColor.ToString().Replace("Color [", "").Replace("]", "");
                             currentRow.FontColor = TempEvent.FontColor.ToString().Replace("Color [", "").Replace("]", "");
 
-                            currentRow.EventId = Strings.GetFromText("DB", (String)conf.Qeury("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
+                            currentRow.EventId = Strings.GetFromText("DB", conf.Qeury("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
                             break;
                         case "source":
                             string source = TableRow[i].ToString();
@@ -420,10 +420,10 @@ namespace VideoDispatcher
                                 string[] pix = TableRow[i].ToString().Split(',');
                                 for (int j = 0; j < pix.Length; j++)
                                 {
-                                    String currentPic = (String)pix[j];
+                                    String currentPic = pix[j];
                                     if (currentPic == "")
                                         continue;
-                                    currentRow.Pics.Add(currentPic.ToString());
+                                    currentRow.Pics.Add(currentPic);
                                 }
                                 currentRow.PicsEvent = true;
                             }
@@ -443,7 +443,7 @@ namespace VideoDispatcher
             ES = new EventServer(this, S, conf);
             EmailServer = new CommServerEmailSender(conf);
 
-            String prot = (String)conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
+            String prot = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
             switch (prot)
             {
                 case "Bold Manitu":
@@ -585,7 +585,7 @@ namespace VideoDispatcher
 
         public Stream GetStream(HttpProcessor processor, string identifier)
         {
-            String virtualdir = (String)conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
+            String virtualdir = conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
 
             MemoryStream ms = new MemoryStream();
             StreamWriter bw = new StreamWriter(ms, new UTF8Encoding(false));
@@ -618,7 +618,7 @@ namespace VideoDispatcher
             else if (_user && identifier.StartsWith("\\" + virtualdir + "\\"))
             {
                 string file = identifier.Replace("\\" + virtualdir + "\\", "");
-                string ibsvideopath = (String)conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -687,7 +687,7 @@ namespace VideoDispatcher
 
             else if (identifier == "\\" + virtualdir)
             {
-                string ibsvideopath = (String)conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -1356,7 +1356,7 @@ namespace VideoDispatcher
                     foreach (System.Data.DataRow cmd in cmdList)
                     {
                         row = new CommandRow();
-                        row.Command = Strings.GetFromText( "DB", (string)conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
+                        row.Command = Strings.GetFromText( "DB", conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
                         DateTime tmp = (DateTime)cmd["TimeSent"];
                         row.DateTime = tmp.ToShortDateString() + " " + tmp.ToLongTimeString();
                         if( ! (cmd["Reply"] is DBNull) &&
@@ -1367,7 +1367,7 @@ namespace VideoDispatcher
                         else if (!(cmd["Ack"] is DBNull) &&
                             !string.IsNullOrEmpty((string)cmd["Ack"]))
                         {
-                            row.Status = Strings.GetFromText("DB", (string)conf.Qeury("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
+                            row.Status = Strings.GetFromText("DB", conf.Qeury("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
                         }
                         tobeReturned.Add(row);
                     }
