@@ -287,8 +287,7 @@ namespace VideoDispatcher
                 Buffer.BlockCopy(data, 0, packet.Message, 4, data.Length);
                 packet.MessageSize = data.Length + 4;
                 int pingPacketSize = packet.MessageSize + 4;
-                UInt16 u = packet.getChecksum();
-                packet.Checksum = u;
+                packet.Checksum = packet.getChecksum();
 
                 host.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
 
@@ -415,8 +414,6 @@ namespace VideoDispatcher
                         case "jpg":
                             if (TableRow[i].ToString() != "")
                             {
-                                String destinationFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
                                 string[] pix = TableRow[i].ToString().Split(',');
                                 for (int j = 0; j < pix.Length; j++)
                                 {
@@ -569,18 +566,14 @@ namespace VideoDispatcher
         {
             byte[] toEncodeAsBytes
                   = System.Text.Encoding.ASCII.GetBytes(toEncode);
-            string returnValue
-                  = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public static string DecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes
                 = System.Convert.FromBase64String(encodedData);
-            string returnValue =
-               System.Text.Encoding.ASCII.GetString(encodedDataAsBytes);
-            return returnValue;
+            return System.Text.Encoding.ASCII.GetString(encodedDataAsBytes);
         }
 
         public Stream GetStream(HttpProcessor processor, string identifier)
@@ -697,9 +690,8 @@ namespace VideoDispatcher
 
                     foreach (string file in files)
                     {
-                        string fi = file;
-                        FileInfo info = new FileInfo(fi);
-                        bw.WriteLine("<tr><td><a href=\"/" + virtualdir + "/" + Path.GetFileName(fi) + "\">" + Path.GetFileName(fi) + "</a></td><td align=\"right\">" + GetFileSize(info.Length) + "</td><td>" + info.CreationTime + "</td></tr>");
+                        FileInfo info = new FileInfo(file);
+                        bw.WriteLine("<tr><td><a href=\"/" + virtualdir + "/" + Path.GetFileName(file) + "\">" + Path.GetFileName(file) + "</a></td><td align=\"right\">" + GetFileSize(info.Length) + "</td><td>" + info.CreationTime + "</td></tr>");
 
                     }
                     bw.WriteLine("</table></body></html>");
@@ -949,8 +941,7 @@ namespace VideoDispatcher
 
                         if (row.Pics.Count < 3)
                         {
-                            string test = "meta http-equiv=\"refresh\" content=\"10\"";
-                            toWrite = toWrite.Replace("meta ", test);
+                            toWrite = toWrite.Replace("meta ", "meta http-equiv=\"refresh\" content=\"10\"");
                         }
 
                         foreach (string s in row.Pics)
@@ -1042,8 +1033,7 @@ namespace VideoDispatcher
                 XmlNode xmlNode = xmlDoc.AppendChild(xmlDoc.CreateElement("root"));
                 XmlNode childNode = xmlNode.AppendChild(xmlDoc.CreateElement("data"));
 
-                List<PanelRow> panel = GetPanelRows();
-                foreach (PanelRow row in panel)
+                foreach (PanelRow row in GetPanelRows())
                 {
                     row.AddToXML(childNode);
                 }
