@@ -20,7 +20,7 @@ namespace VideoDispatcher
         public ConfigDB conf;
         EventServer ES;
         CmsServer CMS;
-        TCPServerTutorial.Server S;
+        TCPServerTutorial.Server PanelServer;
         TwoWayServer server2WayCmd;
         CmsServer EmailServer;
         private StringBuilder DebugLines = new StringBuilder();
@@ -436,8 +436,8 @@ namespace VideoDispatcher
         private void MyInit()
         {
             conf.DebugWriteText("######## App Started ########");
-            S = new TCPServerTutorial.Server(this, conf);
-            ES = new EventServer(this, S, conf);
+            PanelServer = new TCPServerTutorial.Server(this, conf);
+            ES = new EventServer(this, PanelServer, conf);
             EmailServer = new CommServerEmailSender(conf);
 
             String prot = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
@@ -455,7 +455,7 @@ namespace VideoDispatcher
                     break;
                 case "MTXML": // yes, they are the same
                 case "Softguard":
-                    CMS = new CommServerMTXML(conf, S);
+                    CMS = new CommServerMTXML(conf, PanelServer);
                     break;
                 case "Surgard":
                     CMS = new CommServerSurgard(conf);
@@ -465,7 +465,7 @@ namespace VideoDispatcher
                     break;
             }
 
-            server2WayCmd = new TwoWayServer(CMS, S, conf);
+            server2WayCmd = new TwoWayServer(CMS, PanelServer, conf);
             DebugLines.AppendLine(Strings.Get("Web", "Server_IP_address") +": " + GetIp() + "  " + Strings.Get("Web", "Port") + ": " + conf.PortNo);
 
             FillLVList();
@@ -555,7 +555,7 @@ namespace VideoDispatcher
 
         public void Shutdown()
         {
-            S = null;
+            PanelServer = null;
             ES = null;
             CMS = null;
             EmailServer = null;
@@ -1285,7 +1285,7 @@ namespace VideoDispatcher
             {
                 if (panel.SessionOpen == TFeatureStatus.Disconnected)
                 {
-                    tcpPanel = S.getPanel(panel.Account);
+                    tcpPanel = PanelServer.getPanel(panel.Account);
                     if (tcpPanel != null)
                     {
                         panel.SessionOpen = TFeatureStatus.Connected;
