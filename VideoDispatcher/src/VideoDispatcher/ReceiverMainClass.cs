@@ -182,14 +182,14 @@ namespace VideoDispatcher
 
             public string GetPicLink(string picPath)
             {
-                string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return " <a target=picsFrame href=\"" + picPath.Replace(dbPath, "") + "\">Pic</a> ";
+                string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                return " <a target=picsFrame href=\"" + picPath.Replace(assemblyPath, "") + "\">Pic</a> ";
             }
 
             public string GetPic(string picPath)
             {
-                string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return " <img width=320 height=240 src=\"" + picPath.Replace(dbPath, "") + "\"> ";
+                string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                return " <img width=320 height=240 src=\"" + picPath.Replace(assemblyPath, "") + "\"> ";
             }
 
             public string GetRelativePicPath(string fullPicPath, string a_DbPath)
@@ -530,7 +530,7 @@ namespace VideoDispatcher
 
         string GetIp()
         {
-            string strHostName = "127.0.0.1";
+            string strIpAddress = "127.0.0.1";
             try
             {
                 string strHostString = System.Net.Dns.GetHostName();
@@ -541,7 +541,7 @@ namespace VideoDispatcher
                 {
                     Debug.Write(ip.AddressFamily);
                     if (ip.ToString() != "0.0.0.0" && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-                        strHostName = ip.ToString();
+                        strIpAddress = ip.ToString();
                 }
 
             }
@@ -550,7 +550,7 @@ namespace VideoDispatcher
                 conf.DebugWriteText("Exception in GetIp : " + ex.Message);
             }
 
-            return strHostName;
+            return strIpAddress;
         }
 
         public void Shutdown()
