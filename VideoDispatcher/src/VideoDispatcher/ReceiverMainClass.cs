@@ -202,33 +202,33 @@ namespace VideoDispatcher
             {
                 if (string.Empty != Key)
                 {
-                    XmlNode toReturn = parent.AppendChild(parent.OwnerDocument.CreateElement("row"));
-                    XmlNode tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Key;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = BackColor;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = FontColor;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = (PicsEvent != false) ? "<img src=\"/camera.bmp\">" : "&nbsp;";
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Date;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Time;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Account;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = EventId;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    XmlNode eventrow = parent.AppendChild(parent.OwnerDocument.CreateElement("row"));
+                    XmlNode eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Key;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = BackColor;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = FontColor;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = (PicsEvent != false) ? "<img src=\"/camera.bmp\">" : "&nbsp;";
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Date;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Time;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Account;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = EventId;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
                     if (string.Empty != Desc)
-                        tmp.InnerText = Desc;
+                        eventcell.InnerText = Desc;
                     else
-                        tmp.InnerText = "unknown";                    
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                        eventcell.InnerText = "unknown";                    
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
                     if (string.Empty != DescId)
-                        tmp.InnerText = DescId;
+                        eventcell.InnerText = DescId;
                     else
-                        tmp.InnerText = "unknown";
+                        eventcell.InnerText = "unknown";
                     return this.Key + this.Date + this.Time;
                 }
                 else return string.Empty;
@@ -583,7 +583,7 @@ namespace VideoDispatcher
             MemoryStream ms = new MemoryStream();
             StreamWriter bw = new StreamWriter(ms, new UTF8Encoding(false));
 
-            bool _user = false;
+            bool isAdmin = false;
 
             if (processor.headers.ContainsKey("Authorization"))
             {
@@ -594,7 +594,7 @@ namespace VideoDispatcher
 
                     if (up[0].ToLower() == "admin" && up[1] == conf.GetLoginPassword("Admin"))
                     {
-                        _user = true;
+                        isAdmin = true;
                     }
                 }
                 catch (Exception ex)
@@ -608,7 +608,7 @@ namespace VideoDispatcher
                 processor.writeError(404, "Page not found!");
             }
 
-            else if (_user && identifier.StartsWith("\\" + virtualdir + "\\"))
+            else if (isAdmin && identifier.StartsWith("\\" + virtualdir + "\\"))
             {
                 string file = identifier.Replace("\\" + virtualdir + "\\", "");
                 string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
@@ -655,7 +655,7 @@ namespace VideoDispatcher
                 catch { bw.Write("Can't open: " + ibsvideopath + "\\" + file); bw.Flush(); }
             }
 
-            else if (!_user)
+            else if (!isAdmin)
             {
                 processor.SupressHeaders = true;
 
@@ -716,13 +716,13 @@ namespace VideoDispatcher
                 Image bmp = Image.FromFile(GetPathInside(assemblyPath, assemblyPath + identifier));
                 Bitmap toSend = new Bitmap(bmp, new Size(160, 120));
 
-                MemoryStream sth = new MemoryStream();
-                toSend.Save(sth, System.Drawing.Imaging.ImageFormat.Jpeg);
+                MemoryStream thumbStream = new MemoryStream();
+                toSend.Save(thumbStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 toSend.Dispose();
                 bmp.Dispose();
 
 
-                bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + sth.Length + "\r\n");
+                bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + thumbStream.Length + "\r\n");
 
                 if (processor.keepAlive)
                 {
@@ -738,7 +738,7 @@ namespace VideoDispatcher
                 bw.Write("\r\n");
                 bw.Flush();
 
-                ms.Write(sth.ToArray(), 0, (int)sth.Length);
+                ms.Write(thumbStream.ToArray(), 0, (int)thumbStream.Length);
                 ms.Flush();
             }
             else if (identifier == "\\Logo2.gif")
@@ -1347,8 +1347,8 @@ namespace VideoDispatcher
                     {
                         row = new CommandRow();
                         row.Command = Strings.GetFromText( "DB", conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
-                        DateTime tmp = (DateTime)cmd["TimeSent"];
-                        row.DateTime = tmp.ToShortDateString() + " " + tmp.ToLongTimeString();
+                        DateTime timeSent = (DateTime)cmd["TimeSent"];
+                        row.DateTime = timeSent.ToShortDateString() + " " + timeSent.ToLongTimeString();
                         if( ! (cmd["Reply"] is DBNull) &&
                             ! string.IsNullOrEmpty( (string)cmd["Reply"]))
                         {
