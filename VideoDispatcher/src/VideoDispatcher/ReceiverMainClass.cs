@@ -20,7 +20,7 @@ namespace VideoDispatcher
         public ConfigDB conf;
         EventServer ES;
         CmsServer CMS;
-        TCPServerTutorial.Server S;
+        TCPServerTutorial.Server PanelServer;
         TwoWayServer server2WayCmd;
         CmsServer EmailServer;
         private StringBuilder DebugLines = new StringBuilder();
@@ -182,14 +182,14 @@ namespace VideoDispatcher
 
             public string GetPicLink(string picPath)
             {
-                string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return " <a target=picsFrame href=\"" + picPath.Replace(dbPath, "") + "\">Pic</a> ";
+                string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                return " <a target=picsFrame href=\"" + picPath.Replace(assemblyPath, "") + "\">Pic</a> ";
             }
 
             public string GetPic(string picPath)
             {
-                string dbPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return " <img width=320 height=240 src=\"" + picPath.Replace(dbPath, "") + "\"> ";
+                string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                return " <img width=320 height=240 src=\"" + picPath.Replace(assemblyPath, "") + "\"> ";
             }
 
             public string GetRelativePicPath(string fullPicPath, string a_DbPath)
@@ -202,33 +202,33 @@ namespace VideoDispatcher
             {
                 if (string.Empty != Key)
                 {
-                    XmlNode toReturn = parent.AppendChild(parent.OwnerDocument.CreateElement("row"));
-                    XmlNode tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Key;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = BackColor;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = FontColor;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = (PicsEvent != false) ? "<img src=\"/camera.bmp\">" : "&nbsp;";
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Date;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Time;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = Account;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
-                    tmp.InnerText = EventId;
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    XmlNode eventrow = parent.AppendChild(parent.OwnerDocument.CreateElement("row"));
+                    XmlNode eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Key;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = BackColor;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = FontColor;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = (PicsEvent != false) ? "<img src=\"/camera.bmp\">" : "&nbsp;";
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Date;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Time;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = Account;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                    eventcell.InnerText = EventId;
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
                     if (string.Empty != Desc)
-                        tmp.InnerText = Desc;
+                        eventcell.InnerText = Desc;
                     else
-                        tmp.InnerText = "unknown";                    
-                    tmp = toReturn.AppendChild(parent.OwnerDocument.CreateElement("cell"));
+                        eventcell.InnerText = "unknown";                    
+                    eventcell = eventrow.AppendChild(parent.OwnerDocument.CreateElement("cell"));
                     if (string.Empty != DescId)
-                        tmp.InnerText = DescId;
+                        eventcell.InnerText = DescId;
                     else
-                        tmp.InnerText = "unknown";
+                        eventcell.InnerText = "unknown";
                     return this.Key + this.Date + this.Time;
                 }
                 else return string.Empty;
@@ -262,7 +262,7 @@ namespace VideoDispatcher
                 conf = new ConfigDB(false);
             }
 
-            String targetIp = (String)conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
+            String targetIp = conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
             bool returnValue = false;
             Socket host = null;
 
@@ -275,7 +275,7 @@ namespace VideoDispatcher
 
                 host = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
                 IPEndPoint IPep = new IPEndPoint(IPAddress.Parse(targetIp), 0);
-                EndPoint Endep = (EndPoint)IPep;
+                EndPoint Endep = IPep;
 
                 ICMP packet = new ICMP();
                 packet.Type = 0x08;
@@ -287,8 +287,7 @@ namespace VideoDispatcher
                 Buffer.BlockCopy(data, 0, packet.Message, 4, data.Length);
                 packet.MessageSize = data.Length + 4;
                 int pingPacketSize = packet.MessageSize + 4;
-                UInt16 u = packet.getChecksum();
-                packet.Checksum = u;
+                packet.Checksum = packet.getChecksum();
 
                 host.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
 
@@ -298,7 +297,7 @@ namespace VideoDispatcher
                 {
                     data = new byte[PacketSize];
                     nBytes = host.ReceiveFrom(data, ref Endep);
-                    if (data[20] == (byte)3)
+                    if (data[20] == 3)
                     {
                         returnValue = false;
                     }
@@ -405,7 +404,7 @@ namespace VideoDispatcher
                             currentRow.BackColor = TempEvent.BackColor.ToString().Replace("Color [", "").Replace("]", "");
                             currentRow.FontColor = TempEvent.FontColor.ToString().Replace("Color [", "").Replace("]", "");
 
-                            currentRow.EventId = Strings.GetFromText("DB", (String)conf.Qeury("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
+                            currentRow.EventId = Strings.GetFromText("DB", conf.Qeury("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
                             break;
                         case "source":
                             string source = TableRow[i].ToString();
@@ -415,15 +414,13 @@ namespace VideoDispatcher
                         case "jpg":
                             if (TableRow[i].ToString() != "")
                             {
-                                String destinationFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
                                 string[] pix = TableRow[i].ToString().Split(',');
                                 for (int j = 0; j < pix.Length; j++)
                                 {
-                                    String currentPic = (String)pix[j];
+                                    String currentPic = pix[j];
                                     if (currentPic == "")
                                         continue;
-                                    currentRow.Pics.Add(currentPic.ToString());
+                                    currentRow.Pics.Add(currentPic);
                                 }
                                 currentRow.PicsEvent = true;
                             }
@@ -439,11 +436,11 @@ namespace VideoDispatcher
         private void MyInit()
         {
             conf.DebugWriteText("######## App Started ########");
-            S = new TCPServerTutorial.Server(this, conf);
-            ES = new EventServer(this, S, conf);
+            PanelServer = new TCPServerTutorial.Server(this, conf);
+            ES = new EventServer(this, PanelServer, conf);
             EmailServer = new CommServerEmailSender(conf);
 
-            String prot = (String)conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
+            String prot = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
             switch (prot)
             {
                 case "Bold Manitu":
@@ -458,7 +455,7 @@ namespace VideoDispatcher
                     break;
                 case "MTXML": // yes, they are the same
                 case "Softguard":
-                    CMS = new CommServerMTXML(conf, S);
+                    CMS = new CommServerMTXML(conf, PanelServer);
                     break;
                 case "Surgard":
                     CMS = new CommServerSurgard(conf);
@@ -468,7 +465,7 @@ namespace VideoDispatcher
                     break;
             }
 
-            server2WayCmd = new TwoWayServer(CMS, S, conf);
+            server2WayCmd = new TwoWayServer(CMS, PanelServer, conf);
             DebugLines.AppendLine(Strings.Get("Web", "Server_IP_address") +": " + GetIp() + "  " + Strings.Get("Web", "Port") + ": " + conf.PortNo);
 
             FillLVList();
@@ -533,7 +530,7 @@ namespace VideoDispatcher
 
         string GetIp()
         {
-            string strHostName = "127.0.0.1";
+            string strIpAddress = "127.0.0.1";
             try
             {
                 string strHostString = System.Net.Dns.GetHostName();
@@ -544,7 +541,7 @@ namespace VideoDispatcher
                 {
                     Debug.Write(ip.AddressFamily);
                     if (ip.ToString() != "0.0.0.0" && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-                        strHostName = ip.ToString();
+                        strIpAddress = ip.ToString();
                 }
 
             }
@@ -553,12 +550,12 @@ namespace VideoDispatcher
                 conf.DebugWriteText("Exception in GetIp : " + ex.Message);
             }
 
-            return strHostName;
+            return strIpAddress;
         }
 
         public void Shutdown()
         {
-            S = null;
+            PanelServer = null;
             ES = null;
             CMS = null;
             EmailServer = null;
@@ -569,28 +566,24 @@ namespace VideoDispatcher
         {
             byte[] toEncodeAsBytes
                   = System.Text.Encoding.ASCII.GetBytes(toEncode);
-            string returnValue
-                  = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public static string DecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes
                 = System.Convert.FromBase64String(encodedData);
-            string returnValue =
-               System.Text.Encoding.ASCII.GetString(encodedDataAsBytes);
-            return returnValue;
+            return System.Text.Encoding.ASCII.GetString(encodedDataAsBytes);
         }
 
         public Stream GetStream(HttpProcessor processor, string identifier)
         {
-            String virtualdir = (String)conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
+            String virtualdir = conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
 
             MemoryStream ms = new MemoryStream();
             StreamWriter bw = new StreamWriter(ms, new UTF8Encoding(false));
 
-            bool _user = false;
+            bool isAdmin = false;
 
             if (processor.headers.ContainsKey("Authorization"))
             {
@@ -601,7 +594,7 @@ namespace VideoDispatcher
 
                     if (up[0].ToLower() == "admin" && up[1] == conf.GetLoginPassword("Admin"))
                     {
-                        _user = true;
+                        isAdmin = true;
                     }
                 }
                 catch (Exception ex)
@@ -615,10 +608,10 @@ namespace VideoDispatcher
                 processor.writeError(404, "Page not found!");
             }
 
-            else if (_user && identifier.StartsWith("\\" + virtualdir + "\\"))
+            else if (isAdmin && identifier.StartsWith("\\" + virtualdir + "\\"))
             {
                 string file = identifier.Replace("\\" + virtualdir + "\\", "");
-                string ibsvideopath = (String)conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -662,7 +655,7 @@ namespace VideoDispatcher
                 catch { bw.Write("Can't open: " + ibsvideopath + "\\" + file); bw.Flush(); }
             }
 
-            else if (!_user)
+            else if (!isAdmin)
             {
                 processor.SupressHeaders = true;
 
@@ -687,7 +680,7 @@ namespace VideoDispatcher
 
             else if (identifier == "\\" + virtualdir)
             {
-                string ibsvideopath = (String)conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -697,9 +690,8 @@ namespace VideoDispatcher
 
                     foreach (string file in files)
                     {
-                        string fi = file;
-                        FileInfo info = new FileInfo(fi);
-                        bw.WriteLine("<tr><td><a href=\"/" + virtualdir + "/" + Path.GetFileName(fi) + "\">" + Path.GetFileName(fi) + "</a></td><td align=\"right\">" + GetFileSize(info.Length) + "</td><td>" + info.CreationTime + "</td></tr>");
+                        FileInfo info = new FileInfo(file);
+                        bw.WriteLine("<tr><td><a href=\"/" + virtualdir + "/" + Path.GetFileName(file) + "\">" + Path.GetFileName(file) + "</a></td><td align=\"right\">" + GetFileSize(info.Length) + "</td><td>" + info.CreationTime + "</td></tr>");
 
                     }
                     bw.WriteLine("</table></body></html>");
@@ -724,13 +716,13 @@ namespace VideoDispatcher
                 Image bmp = Image.FromFile(GetPathInside(assemblyPath, assemblyPath + identifier));
                 Bitmap toSend = new Bitmap(bmp, new Size(160, 120));
 
-                MemoryStream sth = new MemoryStream();
-                toSend.Save(sth, System.Drawing.Imaging.ImageFormat.Jpeg);
+                MemoryStream thumbStream = new MemoryStream();
+                toSend.Save(thumbStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 toSend.Dispose();
                 bmp.Dispose();
 
 
-                bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + sth.Length + "\r\n");
+                bw.Write("Content-Type: " + MimeType + "\r\nContent-Length: " + thumbStream.Length + "\r\n");
 
                 if (processor.keepAlive)
                 {
@@ -746,7 +738,7 @@ namespace VideoDispatcher
                 bw.Write("\r\n");
                 bw.Flush();
 
-                ms.Write(sth.ToArray(), 0, (int)sth.Length);
+                ms.Write(thumbStream.ToArray(), 0, (int)thumbStream.Length);
                 ms.Flush();
             }
             else if (identifier == "\\Logo2.gif")
@@ -949,8 +941,7 @@ namespace VideoDispatcher
 
                         if (row.Pics.Count < 3)
                         {
-                            string test = "meta http-equiv=\"refresh\" content=\"10\"";
-                            toWrite = toWrite.Replace("meta ", test);
+                            toWrite = toWrite.Replace("meta ", "meta http-equiv=\"refresh\" content=\"10\"");
                         }
 
                         foreach (string s in row.Pics)
@@ -1042,8 +1033,7 @@ namespace VideoDispatcher
                 XmlNode xmlNode = xmlDoc.AppendChild(xmlDoc.CreateElement("root"));
                 XmlNode childNode = xmlNode.AppendChild(xmlDoc.CreateElement("data"));
 
-                List<PanelRow> panel = GetPanelRows();
-                foreach (PanelRow row in panel)
+                foreach (PanelRow row in GetPanelRows())
                 {
                     row.AddToXML(childNode);
                 }
@@ -1295,7 +1285,7 @@ namespace VideoDispatcher
             {
                 if (panel.SessionOpen == TFeatureStatus.Disconnected)
                 {
-                    tcpPanel = S.getPanel(panel.Account);
+                    tcpPanel = PanelServer.getPanel(panel.Account);
                     if (tcpPanel != null)
                     {
                         panel.SessionOpen = TFeatureStatus.Connected;
@@ -1356,9 +1346,9 @@ namespace VideoDispatcher
                     foreach (System.Data.DataRow cmd in cmdList)
                     {
                         row = new CommandRow();
-                        row.Command = Strings.GetFromText( "DB", (string)conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
-                        DateTime tmp = (DateTime)cmd["TimeSent"];
-                        row.DateTime = tmp.ToShortDateString() + " " + tmp.ToLongTimeString();
+                        row.Command = Strings.GetFromText( "DB", conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
+                        DateTime timeSent = (DateTime)cmd["TimeSent"];
+                        row.DateTime = timeSent.ToShortDateString() + " " + timeSent.ToLongTimeString();
                         if( ! (cmd["Reply"] is DBNull) &&
                             ! string.IsNullOrEmpty( (string)cmd["Reply"]))
                         {
@@ -1367,7 +1357,7 @@ namespace VideoDispatcher
                         else if (!(cmd["Ack"] is DBNull) &&
                             !string.IsNullOrEmpty((string)cmd["Ack"]))
                         {
-                            row.Status = Strings.GetFromText("DB", (string)conf.Qeury("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
+                            row.Status = Strings.GetFromText("DB", conf.Qeury("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
                         }
                         tobeReturned.Add(row);
                     }
