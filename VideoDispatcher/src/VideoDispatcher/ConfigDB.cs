@@ -37,7 +37,7 @@ namespace VideoDispatcher
 
 		private OleDbConnection conn;
 		private DataSet ds;
-		private DebugWriter d;
+		private DebugWriter DebugLog;
 		private DebugWriter EmailLog;
 		private SmtpHostData m_SmtpHostData;
 
@@ -120,7 +120,7 @@ namespace VideoDispatcher
 				conn.Close();
 				if (this.sDebug == "1")
 				{
-				    d = new DebugWriter(Application.StartupPath);
+				    DebugLog = new DebugWriter(Application.StartupPath);
 				}
 
 				EmailLog = new DebugWriter(Application.StartupPath, "EmailLog.txt");
@@ -145,7 +145,7 @@ namespace VideoDispatcher
 		public void DebugWriteText(string txt)
 		{
 			if(this.sDebug == "1")
-				d.WriteTxt(txt);
+				DebugLog.WriteTxt(txt);
 		}
 		public void EmailLogWrite(string txt)
 		{
