@@ -9,14 +9,14 @@ internal class DebugWriter
 {
     System.Threading.Thread Scan;
 
-    private string DBPath;
+    private string LogDir;
     private Object thisLock = new Object();
     public ArrayList Queue = new ArrayList();
     private string FileName = "\\DebugLog.txt";
 
     public DebugWriter(string Path)
     {
-        DBPath = Path;
+        LogDir = Path;
 
         try
         {
@@ -31,7 +31,7 @@ internal class DebugWriter
 
     public DebugWriter(string Path, string a_FileName)
     {
-        DBPath = Path;
+        LogDir = Path;
         FileName = "\\" + a_FileName ;
 
         try
@@ -72,7 +72,7 @@ internal class DebugWriter
                 {
                     lock (thisLock)
                     {
-                        Fs = OpenFile(DBPath + FileName);
+                        Fs = OpenFile(LogDir + FileName);
 
                         if (Fs != null)
                         {
