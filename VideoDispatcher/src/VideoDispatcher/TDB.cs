@@ -211,11 +211,11 @@ namespace VideoDispatcher
                 AddParameter(select, Key);
                 MasterAdapter = new OleDbDataAdapter(select);
                 MasterAdapter.Fill(Ds);
-                // The last row of all rows sharing this Key is updated. If there is no match, x is
+                // The last row of all rows sharing this Key is updated. If there is no match, lastRow is
                 // -1, so the indexer throws and the error is only logged.
-                int x = Ds.Tables[0].Rows.Count - 1;
+                int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                ID = Ds.Tables[0].Rows[x].ItemArray[0].ToString();
+                ID = Ds.Tables[0].Rows[lastRow].ItemArray[0].ToString();
 
                 // If it's not prealarm, the jpgs string needs to already have a "," and the the current new jpg
                 if (!PreAlarm)
@@ -223,7 +223,7 @@ namespace VideoDispatcher
                     // Column 6 is JPG in the tblIN layout (ID, Time, Account, EventID, Source,
                     // Key, JPG). A non-prealarm image is appended, for example "a.jpg" becomes
                     // "a.jpg,b.jpg". A prealarm image replaces the list instead.
-                    jpgsAll = Ds.Tables[0].Rows[x].ItemArray[6].ToString() + ",";
+                    jpgsAll = Ds.Tables[0].Rows[lastRow].ItemArray[6].ToString() + ",";
                 }
                 jpgsAll += JPG;
 
@@ -256,9 +256,9 @@ namespace VideoDispatcher
                 AddParameter(select, Key);
                 MasterAdapter = new OleDbDataAdapter(select);
                 MasterAdapter.Fill(Ds);
-                int x = Ds.Tables[0].Rows.Count - 1;
+                int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                ID = Ds.Tables[0].Rows[x].ItemArray[0].ToString();
+                ID = Ds.Tables[0].Rows[lastRow].ItemArray[0].ToString();
 
                 // FieldName is placed inside brackets, so only the value is parameterised. The
                 // update always targets tblIN.
@@ -296,9 +296,9 @@ namespace VideoDispatcher
                 {
                     // The last row of those matching Key is used. The list is empty when nothing
                     // matches or on error.
-                    int x = Ds.Tables[0].Rows.Count - 1;
+                    int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                    DataRow myDataRow = Ds.Tables[0].Rows[x];
+                    DataRow myDataRow = Ds.Tables[0].Rows[lastRow];
                     for (int i = 0; i < myDataRow.ItemArray.Length; i++)
                     {
                         oneEvent.Add(myDataRow[i].ToString());
