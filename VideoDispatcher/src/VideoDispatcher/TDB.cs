@@ -373,24 +373,24 @@ namespace VideoDispatcher
 
                 // MyUpdateCHK and MyUpdate are stored queries in AlarmviewUnits.mdb. They take
                 // their parameters by position, in the order added.
-                OleDbCommand con2 = new OleDbCommand("MyUpdateCHK", Units);
-                con2.CommandType = CommandType.StoredProcedure;
-                con2.Parameters.AddWithValue("pUnitID", UnitID);
-                aReader = con2.ExecuteReader();
+                OleDbCommand checkCommand = new OleDbCommand("MyUpdateCHK", Units);
+                checkCommand.CommandType = CommandType.StoredProcedure;
+                checkCommand.Parameters.AddWithValue("pUnitID", UnitID);
+                aReader = checkCommand.ExecuteReader();
                 if (aReader.Read())
                 {
                     // Returns true only for a known unit whose stored status was "R" (reported
                     // lost) before this update.
                     if (aReader["Status"].ToString() == "R")
                         ret = true;
-                    OleDbCommand con = new OleDbCommand("MyUpdate", Units);
-                    con.CommandType = CommandType.StoredProcedure;
-                    con.Parameters.AddWithValue("pStatus", Status);
-                    con.Parameters.AddWithValue("pLastEvent", LastEvent);
-                    con.Parameters.AddWithValue("pLastIP", LastIP);
-                    con.Parameters.AddWithValue("MyId", aReader["ID"].ToString());
+                    OleDbCommand updateCommand = new OleDbCommand("MyUpdate", Units);
+                    updateCommand.CommandType = CommandType.StoredProcedure;
+                    updateCommand.Parameters.AddWithValue("pStatus", Status);
+                    updateCommand.Parameters.AddWithValue("pLastEvent", LastEvent);
+                    updateCommand.Parameters.AddWithValue("pLastIP", LastIP);
+                    updateCommand.Parameters.AddWithValue("MyId", aReader["ID"].ToString());
 
-                    con.ExecuteNonQuery();
+                    updateCommand.ExecuteNonQuery();
                 }
                 else
                 {
