@@ -156,8 +156,7 @@ namespace VideoDispatcher
 			DataRow[] catRows = ds.Tables[TableName].Select("[" + FieldName + "] = '" + Var + "'");
 			if(catRows.Length < 1)
 				return Var;
-			DataRow row = (DataRow) catRows[0]; 
-			return row[ReturnField].ToString();
+			return catRows[0][ReturnField].ToString();
 		}
 		
 		public void ConfigUpdate(string PortNo, 
@@ -760,11 +759,11 @@ namespace VideoDispatcher
 	        string ret;
             try
 			{
-                ret =  (string) MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
+                ret =  MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
 			}
 			catch 
 			{
-				ret =  (string) MtxmlKeepAliveTimeouts.Values[1];
+				ret =  MtxmlKeepAliveTimeouts.Values[1];
 			}
             return ret;
 		}
