@@ -201,7 +201,7 @@ namespace VideoDispatcher
 			int AdemcoStop,
 			string AdemcoFlow,
 			string MTXMLvideo,
-			string MTXXMLExtraProtocol,
+			string MTXMLExtraProtocol,
 			string SVip,
 			string SVport,
 			string SVs_num,
@@ -406,7 +406,7 @@ namespace VideoDispatcher
 				cmd.ExecuteNonQuery();
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLExtraProtocol'";
-				SetParameters(cmd, MTXXMLExtraProtocol);
+				SetParameters(cmd, MTXMLExtraProtocol);
 				cmd.ExecuteNonQuery();
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVip'";
