@@ -832,8 +832,7 @@ namespace VideoDispatcher
         public DataSet getCommands(string a_Account, int a_MaxCommandCount)
         {
             // Commands store 8-character account IDs, so "123" is looked up as "00000123".
-            string acountNumber = a_Account.PadLeft(8, '0');
-            return getRequestResults("SELECT TOP " + a_MaxCommandCount + " CmdCode, TimeSent, Ack, Reply FROM Commands WHERE AccountID = ? ORDER BY ID DESC", Units, acountNumber);
+            return getRequestResults("SELECT TOP " + a_MaxCommandCount + " CmdCode, TimeSent, Ack, Reply FROM Commands WHERE AccountID = ? ORDER BY ID DESC", Units, a_Account.PadLeft(8, '0'));
         }
 
         /// <summary>
