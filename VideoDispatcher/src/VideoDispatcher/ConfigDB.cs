@@ -375,12 +375,12 @@ namespace VideoDispatcher
 				SetParameters(cmd, MLR2);
 				cmd.ExecuteNonQuery();
 
-				string db = " ";
+				string debugValue = " ";
 				if (bDebug)
-					db = "1";
+					debugValue = "1";
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Debug'";
-				SetParameters(cmd, db);
+				SetParameters(cmd, debugValue);
 				cmd.ExecuteNonQuery();
 
 
