@@ -37,7 +37,7 @@ namespace VideoDispatcher
 
 		private OleDbConnection conn;
 		private DataSet ds;
-		private DebugWriter d;
+		private DebugWriter DebugLog;
 		private DebugWriter EmailLog;
 		private SmtpHostData m_SmtpHostData;
 
@@ -120,7 +120,7 @@ namespace VideoDispatcher
 				conn.Close();
 				if (this.sDebug == "1")
 				{
-				    d = new DebugWriter(Application.StartupPath);
+				    DebugLog = new DebugWriter(Application.StartupPath);
 				}
 
 				EmailLog = new DebugWriter(Application.StartupPath, "EmailLog.txt");
@@ -145,7 +145,7 @@ namespace VideoDispatcher
 		public void DebugWriteText(string txt)
 		{
 			if(this.sDebug == "1")
-				d.WriteTxt(txt);
+				DebugLog.WriteTxt(txt);
 		}
 		public void EmailLogWrite(string txt)
 		{
@@ -156,8 +156,7 @@ namespace VideoDispatcher
 			DataRow[] catRows = ds.Tables[TableName].Select("[" + FieldName + "] = '" + Var + "'");
 			if(catRows.Length < 1)
 				return Var;
-			DataRow row = (DataRow) catRows[0]; 
-			return row[ReturnField].ToString();
+			return catRows[0][ReturnField].ToString();
 		}
 		
 		public void ConfigUpdate(string PortNo, 
@@ -202,7 +201,7 @@ namespace VideoDispatcher
 			int AdemcoStop,
 			string AdemcoFlow,
 			string MTXMLvideo,
-			string MTXXMLExtraProtocol,
+			string MTXMLExtraProtocol,
 			string SVip,
 			string SVport,
 			string SVs_num,
@@ -376,12 +375,12 @@ namespace VideoDispatcher
 				SetParameters(cmd, MLR2);
 				cmd.ExecuteNonQuery();
 
-				string db = " ";
+				string debugValue = " ";
 				if (bDebug)
-					db = "1";
+					debugValue = "1";
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='Debug'";
-				SetParameters(cmd, db);
+				SetParameters(cmd, debugValue);
 				cmd.ExecuteNonQuery();
 
 
@@ -407,7 +406,7 @@ namespace VideoDispatcher
 				cmd.ExecuteNonQuery();
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='MTXMLExtraProtocol'";
-				SetParameters(cmd, MTXXMLExtraProtocol);
+				SetParameters(cmd, MTXMLExtraProtocol);
 				cmd.ExecuteNonQuery();
 
 				cmd.CommandText = "update Config set [VarValue]=? where [VarName]='SVip'";
@@ -760,11 +759,11 @@ namespace VideoDispatcher
 	        string ret;
             try
 			{
-                ret =  (string) MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
+                ret =  MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
 			}
 			catch 
 			{
-				ret =  (string) MtxmlKeepAliveTimeouts.Values[1];
+				ret =  MtxmlKeepAliveTimeouts.Values[1];
 			}
             return ret;
 		}

@@ -211,11 +211,11 @@ namespace VideoDispatcher
                 AddParameter(select, Key);
                 MasterAdapter = new OleDbDataAdapter(select);
                 MasterAdapter.Fill(Ds);
-                // The last row of all rows sharing this Key is updated. If there is no match, x is
+                // The last row of all rows sharing this Key is updated. If there is no match, lastRow is
                 // -1, so the indexer throws and the error is only logged.
-                int x = Ds.Tables[0].Rows.Count - 1;
+                int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                ID = Ds.Tables[0].Rows[x].ItemArray[0].ToString();
+                ID = Ds.Tables[0].Rows[lastRow].ItemArray[0].ToString();
 
                 // If it's not prealarm, the jpgs string needs to already have a "," and the the current new jpg
                 if (!PreAlarm)
@@ -223,7 +223,7 @@ namespace VideoDispatcher
                     // Column 6 is JPG in the tblIN layout (ID, Time, Account, EventID, Source,
                     // Key, JPG). A non-prealarm image is appended, for example "a.jpg" becomes
                     // "a.jpg,b.jpg". A prealarm image replaces the list instead.
-                    jpgsAll = Ds.Tables[0].Rows[x].ItemArray[6].ToString() + ",";
+                    jpgsAll = Ds.Tables[0].Rows[lastRow].ItemArray[6].ToString() + ",";
                 }
                 jpgsAll += JPG;
 
@@ -256,9 +256,9 @@ namespace VideoDispatcher
                 AddParameter(select, Key);
                 MasterAdapter = new OleDbDataAdapter(select);
                 MasterAdapter.Fill(Ds);
-                int x = Ds.Tables[0].Rows.Count - 1;
+                int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                ID = Ds.Tables[0].Rows[x].ItemArray[0].ToString();
+                ID = Ds.Tables[0].Rows[lastRow].ItemArray[0].ToString();
 
                 // FieldName is placed inside brackets, so only the value is parameterised. The
                 // update always targets tblIN.
@@ -296,9 +296,9 @@ namespace VideoDispatcher
                 {
                     // The last row of those matching Key is used. The list is empty when nothing
                     // matches or on error.
-                    int x = Ds.Tables[0].Rows.Count - 1;
+                    int lastRow = Ds.Tables[0].Rows.Count - 1;
 
-                    DataRow myDataRow = Ds.Tables[0].Rows[x];
+                    DataRow myDataRow = Ds.Tables[0].Rows[lastRow];
                     for (int i = 0; i < myDataRow.ItemArray.Length; i++)
                     {
                         oneEvent.Add(myDataRow[i].ToString());
@@ -373,24 +373,24 @@ namespace VideoDispatcher
 
                 // MyUpdateCHK and MyUpdate are stored queries in AlarmviewUnits.mdb. They take
                 // their parameters by position, in the order added.
-                OleDbCommand con2 = new OleDbCommand("MyUpdateCHK", Units);
-                con2.CommandType = CommandType.StoredProcedure;
-                con2.Parameters.AddWithValue("pUnitID", UnitID);
-                aReader = con2.ExecuteReader();
+                OleDbCommand checkCommand = new OleDbCommand("MyUpdateCHK", Units);
+                checkCommand.CommandType = CommandType.StoredProcedure;
+                checkCommand.Parameters.AddWithValue("pUnitID", UnitID);
+                aReader = checkCommand.ExecuteReader();
                 if (aReader.Read())
                 {
                     // Returns true only for a known unit whose stored status was "R" (reported
                     // lost) before this update.
                     if (aReader["Status"].ToString() == "R")
                         ret = true;
-                    OleDbCommand con = new OleDbCommand("MyUpdate", Units);
-                    con.CommandType = CommandType.StoredProcedure;
-                    con.Parameters.AddWithValue("pStatus", Status);
-                    con.Parameters.AddWithValue("pLastEvent", LastEvent);
-                    con.Parameters.AddWithValue("pLastIP", LastIP);
-                    con.Parameters.AddWithValue("MyId", aReader["ID"].ToString());
+                    OleDbCommand updateCommand = new OleDbCommand("MyUpdate", Units);
+                    updateCommand.CommandType = CommandType.StoredProcedure;
+                    updateCommand.Parameters.AddWithValue("pStatus", Status);
+                    updateCommand.Parameters.AddWithValue("pLastEvent", LastEvent);
+                    updateCommand.Parameters.AddWithValue("pLastIP", LastIP);
+                    updateCommand.Parameters.AddWithValue("MyId", aReader["ID"].ToString());
 
-                    con.ExecuteNonQuery();
+                    updateCommand.ExecuteNonQuery();
                 }
                 else
                 {
@@ -832,8 +832,7 @@ namespace VideoDispatcher
         public DataSet getCommands(string a_Account, int a_MaxCommandCount)
         {
             // Commands store 8-character account IDs, so "123" is looked up as "00000123".
-            string acountNumber = a_Account.PadLeft(8, '0');
-            return getRequestResults("SELECT TOP " + a_MaxCommandCount + " CmdCode, TimeSent, Ack, Reply FROM Commands WHERE AccountID = ? ORDER BY ID DESC", Units, acountNumber);
+            return getRequestResults("SELECT TOP " + a_MaxCommandCount + " CmdCode, TimeSent, Ack, Reply FROM Commands WHERE AccountID = ? ORDER BY ID DESC", Units, a_Account.PadLeft(8, '0'));
         }
 
         /// <summary>
