@@ -25,7 +25,7 @@ namespace VideoDispatcher
                 Process[] procs = Process.GetProcessesByName("SUPERVISIOR");
                 for (int i = 0; i < procs.Length; i++)
                 {
-                    Process proc = (Process)(procs[i]);
+                    Process proc = procs[i];
                     try { proc.Kill(); }
                     catch (InvalidOperationException) { }  // it has ended since it was listed
                     catch (System.ComponentModel.Win32Exception) { }  // it can't be ended from here

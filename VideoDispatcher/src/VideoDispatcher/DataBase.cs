@@ -71,11 +71,11 @@ namespace VideoDispatcher
             string eventCode = cidevent.EventID;
             if (eventCode[0] == '1')
             {
-                eventCode = 'E' + ((String)eventCode).Substring(1);
+                eventCode = 'E' + eventCode.Substring(1);
             }
             else if (eventCode[0] == '3')
             {
-                eventCode = 'R' + ((String)eventCode).Substring(1);
+                eventCode = 'R' + eventCode.Substring(1);
             }
             xw.WriteAttributeString("Event", eventCode);
             xw.WriteElementString(owner, cidevent.Source);
@@ -113,11 +113,11 @@ namespace VideoDispatcher
             string eventCode = al[3].ToString();
             if (eventCode[0] == '1')
             {
-                eventCode = 'E' + ((String)eventCode).Substring(1);
+                eventCode = 'E' + eventCode.Substring(1);
             }
             else if (eventCode[0] == '3')
             {
-                eventCode = 'R' + ((String)eventCode).Substring(1);
+                eventCode = 'R' + eventCode.Substring(1);
             }
             xw.WriteAttributeString("Event", eventCode);
             xw.WriteElementString(owner, al[4].ToString());
@@ -264,7 +264,7 @@ namespace VideoDispatcher
                 Console.Write("Calling Save jpg\n");
                 SaveJPG();
                 Console.Write("Edit record \n");
-                ListViewItem.ListViewSubItem FoundSubItem = ((ListViewItem.ListViewSubItem)(LV1.Items[LV1.Items.IndexOf(FoundItem)].SubItems[8]));
+                ListViewItem.ListViewSubItem FoundSubItem = LV1.Items[LV1.Items.IndexOf(FoundItem)].SubItems[8];
                 FoundSubItem.Text = FoundSubItem.Text + FullName + ",";
                 LV1.Items[LV1.Items.IndexOf(FoundItem)].ImageIndex = 0;
                 return LV1.Items[LV1.Items.IndexOf(FoundItem)].Selected;
@@ -310,8 +310,8 @@ namespace VideoDispatcher
         public Byte[] getBytes()
         {
             Byte[] data = new Byte[MessageSize + 9];
-            Buffer.BlockCopy(BitConverter.GetBytes(((short)Type)), 0, data, 0, 1);
-            Buffer.BlockCopy(BitConverter.GetBytes(((short)Code)), 0, data, 1, 1);
+            Buffer.BlockCopy(BitConverter.GetBytes(Type), 0, data, 0, 1);
+            Buffer.BlockCopy(BitConverter.GetBytes(Code), 0, data, 1, 1);
             Buffer.BlockCopy(BitConverter.GetBytes(((short)Checksum)), 0, data, 2, 2);
             Buffer.BlockCopy(Message, 0, data, 4, MessageSize);
             return data;
@@ -577,7 +577,7 @@ namespace VideoDispatcher
                             foreach (String strPic in DR[i].ToString().Split(','))
                             {
                                 if (strPic == "") continue;
-                                er.Pics.Add(strPic.ToString());
+                                er.Pics.Add(strPic);
                             }
                             er.PicsEvent = true;
                             cidEvent.MediaType = "1";
