@@ -19,7 +19,6 @@ namespace VideoDispatcher
             try
             {                
                 //Make sure all supervisor processes are closed
-                Process currentProcess = Process.GetCurrentProcess();
                 // Every process with this name is killed, including ones this application did not
                 // start.
                 Process[] procs = Process.GetProcessesByName("SUPERVISIOR");

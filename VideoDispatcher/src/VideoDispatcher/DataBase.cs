@@ -52,8 +52,7 @@ namespace VideoDispatcher
         public XMLclass(CidEvent cidevent, ConfigDB conf)
         {
             string owner = "Zone";
-            string o = conf.Qeury("DevOrUser", "Code", cidevent.EventID, "Owner");
-            if (o == "User")
+            if (conf.Qeury("DevOrUser", "Code", cidevent.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -94,8 +93,7 @@ namespace VideoDispatcher
 
             string Filenames = al[6].ToString();
             string owner = "Zone";
-            string o = conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner");
-            if (o == "User")
+            if (conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -208,8 +206,7 @@ namespace VideoDispatcher
             FileStream fs = null;
             try
             {
-                bool te = System.IO.Directory.Exists(sPath);
-                if (!te)
+                if (!System.IO.Directory.Exists(sPath))
                 {
                     System.IO.Directory.CreateDirectory(sPath);
                 }
@@ -235,7 +232,7 @@ namespace VideoDispatcher
         {
             try
             {
-                bool bSelected = base.addToGuiRec(eventRows, conf);
+                base.addToGuiRec(eventRows, conf);
                 Console.Write("Calling Save jpg\n");
                 SaveJPG();
                 Console.Write("Edit record \n");
@@ -259,7 +256,7 @@ namespace VideoDispatcher
         {
             try
             {
-                bool bSelected = base.addToGuiRec(LV1, conf);
+                base.addToGuiRec(LV1, conf);
                 ListViewItem FoundItem = LV1.FindItemWithText(Key);
                 Console.Write("Calling Save jpg\n");
                 SaveJPG();
@@ -398,8 +395,7 @@ namespace VideoDispatcher
                 eventRow.Date = sDateTime[0];
                 eventRow.Time = sDateTime[1];
                 eventRow.Account = Account;
-                sDateTime[0] = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
-                eventRow.EventId = sDateTime[0];
+                eventRow.EventId = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
                 eventRow.Desc = GetSourceDesc(Source, "Desc");
                 Zone = GetSourceDesc(Source, "DescID");
                 eventRow.DescId = Zone;
@@ -433,8 +429,7 @@ namespace VideoDispatcher
                 Item.SubItems.Add(sDateTime[0]);
                 Item.SubItems.Add(sDateTime[1]);
                 Item.SubItems.Add(Account);
-                sDateTime[0] = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
-                Item.SubItems.Add(sDateTime[0]);
+                Item.SubItems.Add(Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc")));
                 Item.SubItems.Add(GetSourceDesc(Source, "Desc"));
                 Zone = GetSourceDesc(Source, "DescID");
                 Item.SubItems.Add(Zone);

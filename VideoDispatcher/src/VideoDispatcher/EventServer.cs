@@ -242,8 +242,6 @@ namespace VideoDispatcher {
         {
             StartTimer = DateTime.Now;
 
-            TimeSpan span;
-
             // For CmsArray string concatenation
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
