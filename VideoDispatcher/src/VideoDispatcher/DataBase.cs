@@ -89,9 +89,9 @@ namespace VideoDispatcher
         public XMLclass(PicEvent Pic, ConfigDB conf)
         {
             TDB dbconn = new TDB(conf);
-            ArrayList al = dbconn.GetRecord("tblIN", Pic.Key);
+            ArrayList record = dbconn.GetRecord("tblIN", Pic.Key);
 
-            string Filenames = al[6].ToString();
+            string Filenames = record[6].ToString();
             string owner = "Zone";
             if (conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner") == "User")
             {
@@ -104,11 +104,11 @@ namespace VideoDispatcher
             xw.WriteStartDocument();
             //Write Level 1 "Packet" with Account as attribute.
             xw.WriteStartElement("Packet");
-            xw.WriteAttributeString("ID", al[2].ToString());
+            xw.WriteAttributeString("ID", record[2].ToString());
             //Write Level 2 "Signal" with EventCode as attribute and Zone/User as element.
             xw.WriteStartElement("Signal");
             xw.WriteAttributeString("EvType", "CID");
-            string eventCode = al[3].ToString();
+            string eventCode = record[3].ToString();
             if (eventCode[0] == '1')
             {
                 eventCode = 'E' + eventCode.Substring(1);
@@ -118,7 +118,7 @@ namespace VideoDispatcher
                 eventCode = 'R' + eventCode.Substring(1);
             }
             xw.WriteAttributeString("Event", eventCode);
-            xw.WriteElementString(owner, al[4].ToString());
+            xw.WriteElementString(owner, record[4].ToString());
             xw.WriteEndElement();										 //Closing "Signal"
             string[] Files = Filenames.Split(',');
 

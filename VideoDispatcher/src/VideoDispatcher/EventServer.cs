@@ -226,10 +226,10 @@ namespace VideoDispatcher {
 
         void play(Object BEsound) {
             try {
-                string temp = (string)BEsound;
+                string soundFile = (string)BEsound;
                 // An empty path means no sound, and playback errors are only logged.
-                if (temp != "") {
-                    SoundPlayer sp = new SoundPlayer((string)BEsound);
+                if (soundFile != "") {
+                    SoundPlayer sp = new SoundPlayer(soundFile);
                     sp.Play();
                 }
             }
@@ -282,12 +282,12 @@ namespace VideoDispatcher {
                 //server stopped communicate
                 if (ServerCommunication)
                 {
-                    TimeSpan span1 = DateTime.Now.Subtract(Lastreply);
+                    TimeSpan sinceLastReply = DateTime.Now.Subtract(Lastreply);
 
                     // Loss is declared once 10 minutes have passed since the last good reply. With
                     // checks every 120 s, a link that fails just after a reply is reported about
                     // 10 to 12 minutes later.
-                    if (span1.TotalMinutes >= 10)
+                    if (sinceLastReply.TotalMinutes >= 10)
                     {
                         // 10 minutes without TCP communication -> send CommFail
                         Lastreply = DateTime.Now;
