@@ -283,7 +283,7 @@ namespace VideoDispatcher
 
     }
 
-    //Real implementation for Ping (ICMP protocol)
+    //Ping (ICMP protocol)
     class ICMP
     {
         public byte Type;
