@@ -19,13 +19,12 @@ namespace VideoDispatcher
             try
             {                
                 //Make sure all supervisor processes are closed
-                Process currentProcess = Process.GetCurrentProcess();
                 // Every process with this name is killed, including ones this application did not
                 // start.
                 Process[] procs = Process.GetProcessesByName("SUPERVISIOR");
                 for (int i = 0; i < procs.Length; i++)
                 {
-                    Process proc = (Process)(procs[i]);
+                    Process proc = procs[i];
                     try { proc.Kill(); }
                     catch (InvalidOperationException) { }  // it has ended since it was listed
                     catch (System.ComponentModel.Win32Exception) { }  // it can't be ended from here

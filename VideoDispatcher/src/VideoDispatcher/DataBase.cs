@@ -52,8 +52,7 @@ namespace VideoDispatcher
         public XMLclass(CidEvent cidevent, ConfigDB conf)
         {
             string owner = "Zone";
-            string o = conf.Qeury("DevOrUser", "Code", cidevent.EventID, "Owner");
-            if (o == "User")
+            if (conf.Qeury("DevOrUser", "Code", cidevent.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -71,11 +70,11 @@ namespace VideoDispatcher
             string eventCode = cidevent.EventID;
             if (eventCode[0] == '1')
             {
-                eventCode = 'E' + ((String)eventCode).Substring(1);
+                eventCode = 'E' + eventCode.Substring(1);
             }
             else if (eventCode[0] == '3')
             {
-                eventCode = 'R' + ((String)eventCode).Substring(1);
+                eventCode = 'R' + eventCode.Substring(1);
             }
             xw.WriteAttributeString("Event", eventCode);
             xw.WriteElementString(owner, cidevent.Source);
@@ -90,12 +89,11 @@ namespace VideoDispatcher
         public XMLclass(PicEvent Pic, ConfigDB conf)
         {
             TDB dbconn = new TDB(conf);
-            ArrayList al = dbconn.GetRecord("tblIN", Pic.Key);
+            ArrayList record = dbconn.GetRecord("tblIN", Pic.Key);
 
-            string Filenames = al[6].ToString();
+            string Filenames = record[6].ToString();
             string owner = "Zone";
-            string o = conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner");
-            if (o == "User")
+            if (conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -106,21 +104,21 @@ namespace VideoDispatcher
             xw.WriteStartDocument();
             //Write Level 1 "Packet" with Account as attribute.
             xw.WriteStartElement("Packet");
-            xw.WriteAttributeString("ID", al[2].ToString());
+            xw.WriteAttributeString("ID", record[2].ToString());
             //Write Level 2 "Signal" with EventCode as attribute and Zone/User as element.
             xw.WriteStartElement("Signal");
             xw.WriteAttributeString("EvType", "CID");
-            string eventCode = al[3].ToString();
+            string eventCode = record[3].ToString();
             if (eventCode[0] == '1')
             {
-                eventCode = 'E' + ((String)eventCode).Substring(1);
+                eventCode = 'E' + eventCode.Substring(1);
             }
             else if (eventCode[0] == '3')
             {
-                eventCode = 'R' + ((String)eventCode).Substring(1);
+                eventCode = 'R' + eventCode.Substring(1);
             }
             xw.WriteAttributeString("Event", eventCode);
-            xw.WriteElementString(owner, al[4].ToString());
+            xw.WriteElementString(owner, record[4].ToString());
             xw.WriteEndElement();										 //Closing "Signal"
             string[] Files = Filenames.Split(',');
 
@@ -208,8 +206,7 @@ namespace VideoDispatcher
             FileStream fs = null;
             try
             {
-                bool te = System.IO.Directory.Exists(sPath);
-                if (!te)
+                if (!System.IO.Directory.Exists(sPath))
                 {
                     System.IO.Directory.CreateDirectory(sPath);
                 }
@@ -235,7 +232,7 @@ namespace VideoDispatcher
         {
             try
             {
-                bool bSelected = base.addToGuiRec(eventRows, conf);
+                base.addToGuiRec(eventRows, conf);
                 Console.Write("Calling Save jpg\n");
                 SaveJPG();
                 Console.Write("Edit record \n");
@@ -259,12 +256,12 @@ namespace VideoDispatcher
         {
             try
             {
-                bool bSelected = base.addToGuiRec(LV1, conf);
+                base.addToGuiRec(LV1, conf);
                 ListViewItem FoundItem = LV1.FindItemWithText(Key);
                 Console.Write("Calling Save jpg\n");
                 SaveJPG();
                 Console.Write("Edit record \n");
-                ListViewItem.ListViewSubItem FoundSubItem = ((ListViewItem.ListViewSubItem)(LV1.Items[LV1.Items.IndexOf(FoundItem)].SubItems[8]));
+                ListViewItem.ListViewSubItem FoundSubItem = LV1.Items[LV1.Items.IndexOf(FoundItem)].SubItems[8];
                 FoundSubItem.Text = FoundSubItem.Text + FullName + ",";
                 LV1.Items[LV1.Items.IndexOf(FoundItem)].ImageIndex = 0;
                 return LV1.Items[LV1.Items.IndexOf(FoundItem)].Selected;
@@ -286,7 +283,7 @@ namespace VideoDispatcher
 
     }
 
-    //Real implementation for Ping (ICMP protocol)
+    //Ping (ICMP protocol)
     class ICMP
     {
         public byte Type;
@@ -310,8 +307,8 @@ namespace VideoDispatcher
         public Byte[] getBytes()
         {
             Byte[] data = new Byte[MessageSize + 9];
-            Buffer.BlockCopy(BitConverter.GetBytes(((short)Type)), 0, data, 0, 1);
-            Buffer.BlockCopy(BitConverter.GetBytes(((short)Code)), 0, data, 1, 1);
+            Buffer.BlockCopy(BitConverter.GetBytes(Type), 0, data, 0, 1);
+            Buffer.BlockCopy(BitConverter.GetBytes(Code), 0, data, 1, 1);
             Buffer.BlockCopy(BitConverter.GetBytes(((short)Checksum)), 0, data, 2, 2);
             Buffer.BlockCopy(Message, 0, data, 4, MessageSize);
             return data;
@@ -398,8 +395,7 @@ namespace VideoDispatcher
                 eventRow.Date = sDateTime[0];
                 eventRow.Time = sDateTime[1];
                 eventRow.Account = Account;
-                sDateTime[0] = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
-                eventRow.EventId = sDateTime[0];
+                eventRow.EventId = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
                 eventRow.Desc = GetSourceDesc(Source, "Desc");
                 Zone = GetSourceDesc(Source, "DescID");
                 eventRow.DescId = Zone;
@@ -433,8 +429,7 @@ namespace VideoDispatcher
                 Item.SubItems.Add(sDateTime[0]);
                 Item.SubItems.Add(sDateTime[1]);
                 Item.SubItems.Add(Account);
-                sDateTime[0] = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
-                Item.SubItems.Add(sDateTime[0]);
+                Item.SubItems.Add(Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc")));
                 Item.SubItems.Add(GetSourceDesc(Source, "Desc"));
                 Zone = GetSourceDesc(Source, "DescID");
                 Item.SubItems.Add(Zone);
@@ -577,7 +572,7 @@ namespace VideoDispatcher
                             foreach (String strPic in DR[i].ToString().Split(','))
                             {
                                 if (strPic == "") continue;
-                                er.Pics.Add(strPic.ToString());
+                                er.Pics.Add(strPic);
                             }
                             er.PicsEvent = true;
                             cidEvent.MediaType = "1";
