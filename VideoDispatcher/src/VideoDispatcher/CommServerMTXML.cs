@@ -15,7 +15,7 @@ namespace VideoDispatcher
     /// One queued outgoing message: the raw XML bytes plus the MsgNum read from them, used to match
     /// the station's acknowledgement.
     /// </summary>
-    internal class MyItem
+    internal class QueuedMessage
     {
         public byte[] XML;
         public string MsgID;
@@ -24,12 +24,12 @@ namespace VideoDispatcher
         /// <summary>
         /// Acknowledgement is required unless the caller says otherwise.
         /// </summary>
-        public MyItem(byte[] xml)
+        public QueuedMessage(byte[] xml)
         {
             this.Init(xml);
         }
 
-        public MyItem(byte[] xml, bool a_RequiresAck)
+        public QueuedMessage(byte[] xml, bool a_RequiresAck)
         {
             this.Init(xml);
             RequiresAck = a_RequiresAck;
@@ -196,7 +196,7 @@ namespace VideoDispatcher
                         MTXMLclass msg =
                         new MTXMLclass((CidEvent)BE, conf,
                             getSeqNum(9999, conf).ToString());
-                        MyItem mItem = new MyItem(msg.XML);
+                        QueuedMessage mItem = new QueuedMessage(msg.XML);
                         CommQueue.Add(mItem);
                         System.Console.Write("CommQueue.Add(mItem)\n");
                     }
@@ -218,7 +218,7 @@ namespace VideoDispatcher
                         MTXMLclass msg =
                         new MTXMLclass((PicEvent)BE, conf,
                             getSeqNum(9999, conf).ToString(), SendSeperate);
-                        MyItem mItem = new MyItem(msg.XML);
+                        QueuedMessage mItem = new QueuedMessage(msg.XML);
                         CommQueue.Add(mItem);
                     }
                     else if (((PicEvent)BE).Prefix == "Post")
@@ -233,7 +233,7 @@ namespace VideoDispatcher
                                 new MTXMLclass((PicEvent)BE, conf,
                                     getSeqNum(9999, conf).ToString());
 
-                            MyItem mItem = new MyItem(msg.XML);
+                            QueuedMessage mItem = new QueuedMessage(msg.XML);
                             
                             CommQueue.Add(mItem);
                             TempQueue.Remove(BE.Key);
@@ -249,7 +249,7 @@ namespace VideoDispatcher
 
                     // Acknowledgements to the station are not themselves acknowledged, so the
                     // sender does not wait for a reply.
-                    MyItem mItem = new MyItem(msg.XML, false);
+                    QueuedMessage mItem = new QueuedMessage(msg.XML, false);
 
                     CommQueue.Add(mItem);
                     System.Console.Write("CommQueue.Add(AckEvent)\n");
@@ -261,7 +261,7 @@ namespace VideoDispatcher
                         new MTXMLclass((RemoteCommandReply)BE, conf, 
                             getSeqNum(9999, conf).ToString());
 
-                    MyItem mItem = new MyItem(msg.XML);
+                    QueuedMessage mItem = new QueuedMessage(msg.XML);
 
                     CommQueue.Add(mItem);
                     System.Console.Write("CommQueue.Add(MtxmlRemoteCommandReply)\n");
@@ -274,7 +274,7 @@ namespace VideoDispatcher
                         new MTXMLclass((PicRemoteLookIn)BE, conf, 
                             getSeqNum(9999, conf).ToString());
 
-                    MyItem mItem = new MyItem(msg.XML);
+                    QueuedMessage mItem = new QueuedMessage(msg.XML);
 
                     CommQueue.Add(mItem);
                     System.Console.Write("CommQueue.Add(MtxmlRemoteCommandReply)\n");
@@ -290,7 +290,7 @@ namespace VideoDispatcher
         {
             lock (thisLock)
             {
-                MyItem mItem = getPanelStateReply(panelState, conf);
+                QueuedMessage mItem = getPanelStateReply(panelState, conf);
 
                 CommQueue.Add(mItem);
                 System.Console.Write("CommQueue.Add(AckEvent)\n");
@@ -308,7 +308,7 @@ namespace VideoDispatcher
                 MTXMLclass msg =
                     new MTXMLclass(a_cmdCode, conf,
                         getSeqNum(9999, conf).ToString());
-                MyItem mItem = new MyItem(msg.XML, true);
+                QueuedMessage mItem = new QueuedMessage(msg.XML, true);
                 
                 CommQueue.Add(mItem);
                 System.Console.Write("CommQueue.Add(SayHello)\n");
@@ -336,10 +336,10 @@ namespace VideoDispatcher
      
                             // The head is read and removed under the lock, and MsgIdWaiting4Ack is
                             // set before sending so an early acknowledgement is not missed.
-                            Msg = ((MyItem)CommQueue[0]).XML;
-                            if (((MyItem)CommQueue[0]).RequiresAck)
+                            Msg = ((QueuedMessage)CommQueue[0]).XML;
+                            if (((QueuedMessage)CommQueue[0]).RequiresAck)
                             {
-                                MsgIdWaiting4Ack = ((MyItem)CommQueue[0]).MsgID;
+                                MsgIdWaiting4Ack = ((QueuedMessage)CommQueue[0]).MsgID;
                             }
                             else
                             {
@@ -712,7 +712,7 @@ namespace VideoDispatcher
             }
         }
 
-        private MyItem getPanelStateReply(PanelStateStruct panelState, ConfigDB conf)
+        private QueuedMessage getPanelStateReply(PanelStateStruct panelState, ConfigDB conf)
         {
             // "0000" is the no-error code passed with a panel state reply.
             string err = "0000";  // no error
@@ -728,7 +728,7 @@ namespace VideoDispatcher
                 // state.
                 msg = new MTXMLclass(RemoteCommandReply.generateOperationFailed(panelState.AccountId, panelState.CommandNumber, conf), conf, getSeqNum(9999, conf).ToString());
             }
-            return new MyItem(msg.XML, false);
+            return new QueuedMessage(msg.XML, false);
         }
     }
 }
