@@ -112,7 +112,7 @@ namespace VideoDispatcher
 
             // Declared outside the loop, so a file whose name matches no prefix inherits the
             // previous file's index, or "0" if it is the first.
-            string binType = "0";
+            string binIndex = "0";
             string fileName = "";
 
             foreach (string value in pics)
@@ -126,15 +126,15 @@ namespace VideoDispatcher
                     // name starts with both.
                     if (fileName.StartsWith("PreAlarm"))
                     {
-                        binType = "1";
+                        binIndex = "1";
                     }
                     else if (fileName.StartsWith("PostAlarm"))
                     {
-                        binType = "3";
+                        binIndex = "3";
                     }
                     else if (fileName.StartsWith("Alarm"))
                     {
-                        binType = "2";
+                        binIndex = "2";
                     }
 
 
@@ -147,7 +147,7 @@ namespace VideoDispatcher
 
                     // Base64 encoding 
                     writer.WriteStartElement("Binary");
-                    writer.WriteAttributeString("BinIndex", binType);
+                    writer.WriteAttributeString("BinIndex", binIndex);
                     writer.WriteAttributeString("BinType", "2051");
                     writer.WriteAttributeString("BinSize", bytes.Length.ToString());
 
@@ -213,7 +213,7 @@ namespace VideoDispatcher
 
             string PicFile = Pic.FullName;
 
-            string binType = "0";
+            string binIndex = "0";
             string fileName = "";
 
             if (PicFile.Length > 2)
@@ -223,15 +223,15 @@ namespace VideoDispatcher
 
                 if (fileName.StartsWith("PreAlarm"))
                 {
-                    binType = "1";
+                    binIndex = "1";
                 }
                 else if (fileName.StartsWith("PostAlarm"))
                 {
-                    binType = "3";
+                    binIndex = "3";
                 }
                 else if (fileName.StartsWith("Alarm"))
                 {
-                    binType = "2";
+                    binIndex = "2";
                 }
 
 
@@ -242,7 +242,7 @@ namespace VideoDispatcher
 
                 // Base64 encoding 
                 writer.WriteStartElement("Binary");
-                writer.WriteAttributeString("BinIndex", binType);
+                writer.WriteAttributeString("BinIndex", binIndex);
                 writer.WriteAttributeString("BinType", "2051");
                 writer.WriteAttributeString("BinSize", bytes.Length.ToString());
 
