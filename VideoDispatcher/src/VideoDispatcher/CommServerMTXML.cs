@@ -224,10 +224,10 @@ namespace VideoDispatcher
                     else if (((PicEvent)BE).Prefix == "Post")
                     {
                         TDB DB = new TDB(conf);
-                        string Pro = DB.Qeury("tblIN", "Key", BE.Key, "Proccesed");
+                        string processed = DB.Qeury("tblIN", "Key", BE.Key, "Proccesed");
                         // The tblIN "Proccesed" flag makes sure only the first Post picture for a
                         // key produces a message; later ones are skipped.
-                        if (Pro != "Yes") // only the 1st picEvent proccesed
+                        if (processed != "Yes") // only the 1st picEvent proccesed
                         {
                             MTXMLclass msg =
                                 new MTXMLclass((PicEvent)BE, conf,
@@ -595,7 +595,7 @@ namespace VideoDispatcher
             int readBytes;
             bool Dataend;
             bool ItemHandled;
-            string tempMsgNum = string.Empty;
+            string lastRemoteMsgNum = string.Empty;
             NetworkStream serverStream;
             XmlDocument xmld = new XmlDocument();
             xmld.XmlResolver = null;
@@ -674,13 +674,13 @@ namespace VideoDispatcher
                                     MtxmlRemoteCommand remoteCommand = new MtxmlRemoteCommand(xmld);
                                     // A remote command with the same message number as the
                                     // previous one is treated as a repeat and ignored.
-                                    if (tempMsgNum.Equals(remoteCommand.MessageNumber))
+                                    if (lastRemoteMsgNum.Equals(remoteCommand.MessageNumber))
                                     {
                                         // duplicate
                                     }
                                     else
                                     {
-                                        tempMsgNum = remoteCommand.MessageNumber;
+                                        lastRemoteMsgNum = remoteCommand.MessageNumber;
                                         if (remoteCommand.MtxmlCommandCode == TMtxmlRemoteCmd.Panel_State_Request)
                                         {
                                             Cms2WayServiceArgs serviceArgs = new Cms2WayServiceArgs();
