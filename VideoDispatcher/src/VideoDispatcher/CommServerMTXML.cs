@@ -321,7 +321,6 @@ namespace VideoDispatcher
             // retries is lost rather than requeued.
             bool MsgToSend = false;
             byte[] Msg = new byte[1];
-            Msg = (byte[])Msg;
             ASCIIEncoding ascii = new ASCIIEncoding();
 
             while (true)

@@ -506,8 +506,7 @@ namespace VideoDispatcher
 
         private TMtxmlMisc getMtxmlMiscCode(TTwoWayAck a_TwoWayAck)
         {
-            int miscCode = (int)a_TwoWayAck;
-            return (TMtxmlMisc)(miscCode);
+            return (TMtxmlMisc)a_TwoWayAck;
         }
 
         private string getBinType(string a_MtGprsV_BinType)

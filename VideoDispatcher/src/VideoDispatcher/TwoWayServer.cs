@@ -338,8 +338,7 @@ namespace VideoDispatcher
             TGprsv2WayCmdReply eventId = TGprsv2WayCmdReply.OperationTimeout; eventMsg += ((int)eventId).ToString("X").PadLeft(2, '0');                       
             eventMsg += a_CmdSeqNum;
             data = Encoding.ASCII.GetBytes(eventMsg);
-            RemoteCommandReply comReply = new RemoteCommandReply(a_AccountId, data, a_conf);
-            return comReply;
+            return new RemoteCommandReply(a_AccountId, data, a_conf);
         }
 
         PanelStateStruct getPanelStateReply(Gprs2WayCommand remCmd, ConfigDB conf)
