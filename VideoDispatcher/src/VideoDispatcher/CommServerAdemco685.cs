@@ -242,10 +242,10 @@ namespace VideoDispatcher
             tmp += (char)Blank;
             tmp += "00";
             tmp += (char)Blank;
-            string Zone = conf.Qeury("DevOrUser", "Code", cid.EventID, "Owner");
+            string Owner = conf.Qeury("DevOrUser", "Code", cid.EventID, "Owner");
             // Only an owner of exactly "User" gives U. Any other value, including no match, gives
             // C.
-            if (Zone == "User") tmp += "U"; else tmp += "C";
+            if (Owner == "User") tmp += "U"; else tmp += "C";
             tmp += cid.Source;
             tmp += (char)Blank;
             tmp += (char)CR;
