@@ -198,14 +198,14 @@ namespace VideoDispatcher
                     //LF
                     EventStr = "";
                     // Reply frame: LF, "00 OKAY @", CR.
-                    EventStr += (char)LF;
+                    EventStr += LF;
                     EventStr += "00";
-                    EventStr += (char)Blank;
+                    EventStr += Blank;
                     EventStr += "OKAY";
-                    EventStr += (char)Blank;
+                    EventStr += Blank;
                     EventStr += "@";
                     //CR
-                    EventStr += (char)CR;
+                    EventStr += CR;
 
                     try
                     {
@@ -227,28 +227,28 @@ namespace VideoDispatcher
         private string GetString(CidEvent cid)
         {
             string tmp = "";
-            tmp += (char)LF;
-            tmp += (string)ReceiverID;
-            tmp += (string)LineID;
-            tmp += (char)Blank;
-            tmp += (string)cid.Account;
-            tmp += (char)Blank;
+            tmp += LF;
+            tmp += ReceiverID;
+            tmp += LineID;
+            tmp += Blank;
+            tmp += cid.Account;
+            tmp += Blank;
             tmp += "18";
-            tmp += (char)Blank;
+            tmp += Blank;
             // The first digit of EventID is the qualifier: '1' is sent as E and anything else as
             // R. An empty EventID throws here.
             if (cid.EventID[0] == '1') tmp += "E"; else tmp += "R";
             tmp += cid.EventID.Substring(1);
-            tmp += (char)Blank;
+            tmp += Blank;
             tmp += "00";
-            tmp += (char)Blank;
+            tmp += Blank;
             string Owner = conf.Qeury("DevOrUser", "Code", cid.EventID, "Owner");
             // Only an owner of exactly "User" gives U. Any other value, including no match, gives
             // C.
             if (Owner == "User") tmp += "U"; else tmp += "C";
             tmp += cid.Source;
-            tmp += (char)Blank;
-            tmp += (char)CR;
+            tmp += Blank;
+            tmp += CR;
 
             return tmp;
         }
@@ -264,7 +264,7 @@ namespace VideoDispatcher
                     // Only the first byte is tested, and everything else that was read is
                     // discarded. At most 256 bytes are read; the rest is read on the next pass.
                     port.Read(b, 0, Math.Min(b.Length, port.BytesToRead));
-                    if (b[0] == (byte)'S')
+                    if (b[0] == 'S')
                         return true;
                 }
                 return false;
