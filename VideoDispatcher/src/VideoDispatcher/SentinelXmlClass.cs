@@ -19,7 +19,7 @@ namespace VideoDispatcher
             {"CG", "PARTIAL"}
         };
 
-        private string BA = "SIA";
+        private string EventSource = "SIA";
 
         public SentinelXmlClass(CidEvent cidevent, ConfigDB conf)
         {
@@ -34,7 +34,7 @@ namespace VideoDispatcher
 
             newEvent.ActivationTime = DateTime.ParseExact(cidevent.sTime, "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
-            newEvent.EventSource = BA;
+            newEvent.EventSource = EventSource;
             newEvent.EventType = conf.Qeury("CidCodes", "Code", cidevent.EventID, "SIA");
 
             if(!"".Equals(newEvent.EventType))
@@ -53,39 +53,39 @@ namespace VideoDispatcher
 
         public SentinelXmlClass(PicEvent Pic, ConfigDB conf, string AviFile)
         {
-            TDB sr = new TDB(conf);
-            ArrayList str = sr.GetRecord("tblIN", Pic.Key);
-            string sPRefix = str[6].ToString();
+            TDB db = new TDB(conf);
+            ArrayList rec = db.GetRecord("tblIN", Pic.Key);
+            string sPictures = rec[6].ToString();
 
             sentinelEvent = new www.alrelin.com._2010.schemas.SentinelEvent();
 
             sentinelEvent.EntityDetails = new www.alrelin.com._2010.schemas.EntityDetails();
-            sentinelEvent.EntityDetails.EntityID = str[2].ToString();
+            sentinelEvent.EntityDetails.EntityID = rec[2].ToString();
             sentinelEvent.Events = new www.alrelin.com._2010.schemas.Event[1];
 
             www.alrelin.com._2010.schemas.Event newEvent = new www.alrelin.com._2010.schemas.Event();
 
-            newEvent.ActivationTime = DateTime.ParseExact(str[1].ToString(), "dd/MM/yyyy HH:mm:ss", null);
+            newEvent.ActivationTime = DateTime.ParseExact(rec[1].ToString(), "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
-            newEvent.EventSource = BA;
-            newEvent.EventType = conf.Qeury("CidCodes", "Code", str[3].ToString(), "SIA");
+            newEvent.EventSource = EventSource;
+            newEvent.EventType = conf.Qeury("CidCodes", "Code", rec[3].ToString(), "SIA");
             
             if (!"".Equals(newEvent.EventType)) 
                 newEvent.EventType = newEvent.EventType.Substring(1);
             
             newEvent.AlarmSystem = new AlarmSystem();
             newEvent.AlarmSystem.Zone = new Zone();
-            newEvent.AlarmSystem.Zone.ZoneID = Convert.ToInt32(str[4].ToString());
+            newEvent.AlarmSystem.Zone.ZoneID = Convert.ToInt32(rec[4].ToString());
 
             //Get Zon or User label for SentinelData
-            string ret = conf.Qeury("DevOrUser", "Code", str[3].ToString(), "Owner");
-            switch (ret)
+            string owner = conf.Qeury("DevOrUser", "Code", rec[3].ToString(), "Owner");
+            switch (owner)
             {
                 case "Device":
-                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("DevNumber", "No", str[4].ToString(), "Desc");
+                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("DevNumber", "No", rec[4].ToString(), "Desc");
                     break;
                 case "User":
-                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("UserNumber", "No", str[4].ToString(), "Desc");
+                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("UserNumber", "No", rec[4].ToString(), "Desc");
                     break;
                 default:
                     newEvent.AlarmSystem.Zone.Label = "Error";
