@@ -40,7 +40,7 @@ namespace VideoDispatcher
         string HeartbeatMessage;
         bool Header = false;
         bool Heartbeat = false;
-        char T = (char)20;
+        char EndChar = (char)20;
 
         public ArrayList CommQueue = new ArrayList();       // Events to Export
         private object thisLock = new Object();
@@ -75,7 +75,7 @@ namespace VideoDispatcher
 
                 // Heartbeat uses the same receiver number and end character as event messages,
                 // e.g. RR "03" gives "103" followed by the fixed padding and char 20.
-                HeartbeatMessage = "1" + RR + "1           @    " + T;
+                HeartbeatMessage = "1" + RR + "1           @    " + EndChar;
 
                 // Any transport value other than the serial name selects the TCP listener.
                 if (sIpSerial.Equals(SurgardType.Serial.ToString()))
@@ -493,7 +493,7 @@ namespace VideoDispatcher
             rVal = rVal + (cid.EventID.Substring(1));					// Event
             rVal = rVal + ("00");										// Always 00
             rVal = rVal + (cid.Zone.PadLeft(3, '0'));					// Zone code (3 Digits)
-            rVal = rVal + (T);											// <END> Character
+            rVal = rVal + (EndChar);											// <END> Character
 
             return rVal;
         }
@@ -521,7 +521,7 @@ namespace VideoDispatcher
             rVal = rVal + (cid.EventID.Substring(1));					// Event
             rVal = rVal + ("00");										// Always 00
             rVal = rVal + (cid.Zone.PadLeft(3, '0'));					// Zone code (3 Digits)
-            rVal = rVal + (T);											// <END> Character
+            rVal = rVal + (EndChar);											// <END> Character
 
             return rVal;
         }
