@@ -229,11 +229,11 @@ namespace VideoDispatcher
 
                                 if (port.BytesToRead > 0)
                                 {
-                                    int temp = port.ReadByte();
+                                    int received = port.ReadByte();
 
                                     // Any byte other than ACK is consumed and discarded while
                                     // waiting.
-                                    if (temp == 6)  // ack came back
+                                    if (received == 6)  // ack came back
                                     {
                                         bAck = true;
                                         break;
@@ -284,9 +284,9 @@ namespace VideoDispatcher
 
                                 if (port.BytesToRead > 0)
                                 {
-                                    int temp = port.ReadByte();
+                                    int received = port.ReadByte();
 
-                                    if (temp == 6)  // ack came back
+                                    if (received == 6)  // ack came back
                                     {
                                         bAck = true;
                                         break;
@@ -547,17 +547,17 @@ namespace VideoDispatcher
 
                 //Surgard IP Header for Receiver IP - Data 32 bytes, more for a longer message
 
-                byte[] bytMessage2 = new byte[Math.Max(32, 4 + bytMessage.Length)];
-                bytMessage2[0] = (byte)0x00;
-                bytMessage2[1] = (byte)0x00;
-                bytMessage2[2] = (byte)0x00;
-                bytMessage2[3] = (byte)bytMessage2.Length;
+                byte[] bytFrame = new byte[Math.Max(32, 4 + bytMessage.Length)];
+                bytFrame[0] = (byte)0x00;
+                bytFrame[1] = (byte)0x00;
+                bytFrame[2] = (byte)0x00;
+                bytFrame[3] = (byte)bytFrame.Length;
 
                 // Messages up to 28 bytes leave trailing zero bytes; longer ones, such as MLR-2E
                 // with a three-digit line, make the frame longer.
-                bytMessage.CopyTo(bytMessage2, 4);
+                bytMessage.CopyTo(bytFrame, 4);
 
-                return bytMessage2;
+                return bytFrame;
             }
  
         }
