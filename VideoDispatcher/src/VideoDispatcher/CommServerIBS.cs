@@ -105,7 +105,7 @@ namespace VideoDispatcher
             int NoDataCounter = 0;
             int ClearTempQueueCounter = 0;
             byte[] buffer = new byte[] { };
-            byte[] trail = new byte[] { (byte)20 };
+            byte[] trail = new byte[] { 20 };
             string locStr = "";
             
             while (true)

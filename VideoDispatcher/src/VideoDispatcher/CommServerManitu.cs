@@ -77,7 +77,7 @@ namespace VideoDispatcher
         private void ScanForItems()
         {
             bool item = false;
-            byte[] currhex = {(byte)0};
+            byte[] currhex = {0};
             byte[] hexStxEtx = {2, 3};
             int cycCounter = 0;
 

@@ -548,9 +548,9 @@ namespace VideoDispatcher
                 //Surgard IP Header for Receiver IP - Data 32 bytes, more for a longer message
 
                 byte[] bytFrame = new byte[Math.Max(32, 4 + bytMessage.Length)];
-                bytFrame[0] = (byte)0x00;
-                bytFrame[1] = (byte)0x00;
-                bytFrame[2] = (byte)0x00;
+                bytFrame[0] = 0x00;
+                bytFrame[1] = 0x00;
+                bytFrame[2] = 0x00;
                 bytFrame[3] = (byte)bytFrame.Length;
 
                 // Messages up to 28 bytes leave trailing zero bytes; longer ones, such as MLR-2E
