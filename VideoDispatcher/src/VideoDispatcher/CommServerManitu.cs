@@ -77,32 +77,32 @@ namespace VideoDispatcher
         private void ScanForItems()
         {
             bool item = false;
-            byte[] currhex = {0};
+            byte[] currMessage = {0};
             byte[] hexStxEtx = {2, 3};
             int cycCounter = 0;
 
             string heartbeat = "<?xml version=\"1.0\"?><Heartbeat/>";
-            DateTime hearBitDT = DateTime.Now;
+            DateTime heartbeatDT = DateTime.Now;
             ASCIIEncoding encoding = new ASCIIEncoding();
 
             while (true)
             {
                 
                 cycCounter++;
-                if ((DateTime.Now - hearBitDT).TotalSeconds >= 60)
+                if ((DateTime.Now - heartbeatDT).TotalSeconds >= 60)
                 {
                     lock (thisLock)
                     {
                         CommQueue.Add(encoding.GetBytes(heartbeat));
                     }
-                    hearBitDT = DateTime.Now;
+                    heartbeatDT = DateTime.Now;
                 }
 
                 lock (thisLock)
                 {
                     if (CommQueue.Count > 0)
                     {
-                        currhex = (byte[])CommQueue[0];
+                        currMessage = (byte[])CommQueue[0];
                         item = true;
                         CommQueue.RemoveRange(0, 1);
                     }
@@ -119,7 +119,7 @@ namespace VideoDispatcher
                         {
                             NetworkStream stream = socket.GetStream();
                             stream.Write(hexStxEtx, 0, 1);
-                            stream.Write(currhex,0,currhex.Length);
+                            stream.Write(currMessage,0,currMessage.Length);
                             stream.Write(hexStxEtx, 1, 1);
                             socket.Close();
                         }

@@ -90,7 +90,7 @@ namespace VideoDispatcher
             SentinelEvent currevent = new SentinelEvent();
             int cycCounter = 0;
 
-            DateTime hearBitDT = DateTime.Now;
+            DateTime heartbeatDT = DateTime.Now;
 
             while (true)
             {
