@@ -114,33 +114,33 @@ namespace VideoDispatcher
                         Console.WriteLine("ItemInQ");
                         item = false;
 
-                        EventProcessorClient c = null;
+                        EventProcessorClient client = null;
                         try
                         {
-                            int cr = 1;
-                            while (cr > 0 && cr <= 3)
+                            int attempt = 1;
+                            while (attempt > 0 && attempt <= 3)
                             {
-                                c = new EventProcessorClient("BasicHttpBinding_IEventProcessor", SentinelIP +":"+ SentinelPort + SentinelParameters);
-                                SentinelEventResponse result = c.SendEvent(currevent);
-                                c.Close();
+                                client = new EventProcessorClient("BasicHttpBinding_IEventProcessor", SentinelIP +":"+ SentinelPort + SentinelParameters);
+                                SentinelEventResponse result = client.SendEvent(currevent);
+                                client.Close();
                                 Console.WriteLine("Item was sent");
                                 if (result.Success)
                                 {
-                                    cr = -1;
+                                    attempt = -1;
                                     Console.WriteLine("Acknowledge received");
                                 }
                                 else
                                 {
                                     conf.DebugWriteText("Received an error reply from Sentinel server: " + result.Message);
                                 }
-                                cr++;
+                                attempt++;
                             }
-                            if (cr > 0)
+                            if (attempt > 0)
                                 conf.DebugWriteText("An acknowledge from Sentinel server wasn't received");
                         }
                         catch (Exception e)
                         {
-                            if (c != null) c.Abort();
+                            if (client != null) client.Abort();
                             conf.DebugWriteText("Exception while send XML to remote Sentinel server  "+e.Message);
                         }
                         currevent = null;
