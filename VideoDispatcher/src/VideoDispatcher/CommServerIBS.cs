@@ -106,7 +106,7 @@ namespace VideoDispatcher
             int ClearTempQueueCounter = 0;
             byte[] buffer = new byte[] { };
             byte[] trail = new byte[] { 20 };
-            string locStr = "";
+            string message = "";
             
             while (true)
             {
@@ -120,7 +120,7 @@ namespace VideoDispatcher
                     if (CommQueue.Count > 0)
                     {
                         buffer = Encoding.ASCII.GetBytes((string)CommQueue[0]);
-                        locStr = (string)CommQueue[0];
+                        message = (string)CommQueue[0];
                         send = true;                        
                         CommQueue.RemoveRange(0, 1);
                     }
@@ -151,10 +151,10 @@ namespace VideoDispatcher
                     {
                         // A failed send is logged and the message goes back to the head of the
                         // queue for the next pass.
-                        conf.DebugWriteText("Exception while send IBS to remote server: " + locStr);
+                        conf.DebugWriteText("Exception while send IBS to remote server: " + message);
                         lock (thisLock)
                         {
-                            CommQueue.Insert(0, locStr);
+                            CommQueue.Insert(0, message);
                         }
                     }                    
                 }
