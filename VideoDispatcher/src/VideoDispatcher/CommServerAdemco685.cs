@@ -43,9 +43,9 @@ namespace VideoDispatcher
                 pName = "COM" + pName;
                 port = new SerialPort(pName);
 
-                string str = conf.Qeury("Config", "VarName", "AdemcoParity", "VarValue");
+                string setting = conf.Qeury("Config", "VarName", "AdemcoParity", "VarValue");
 
-                switch (str)
+                switch (setting)
                 {
                     case "3":
                         port.Parity = Parity.Mark;
@@ -64,9 +64,9 @@ namespace VideoDispatcher
                         break;
                 }
 
-                str = conf.Qeury("Config", "VarName", "AdemcoStop", "VarValue");
+                setting = conf.Qeury("Config", "VarName", "AdemcoStop", "VarValue");
 
-                switch (str)
+                switch (setting)
                 {
                     case "0": port.StopBits = StopBits.One; break;
                     case "1": port.StopBits = StopBits.OnePointFive; break;
@@ -74,9 +74,9 @@ namespace VideoDispatcher
                     default: port.StopBits = StopBits.One; break;
                 }
 
-                str = conf.Qeury("Config", "VarName", "AdemcoFlow", "VarValue");
+                setting = conf.Qeury("Config", "VarName", "AdemcoFlow", "VarValue");
 
-                switch (str)
+                switch (setting)
                 {
                     case "0": port.Handshake = Handshake.None; break;
                     case "1": port.Handshake = Handshake.XOnXOff; break;
