@@ -40,7 +40,7 @@ namespace VideoDispatcher
         string HeartbeatMessage;
         bool Header = false;
         bool Heartbeat = false;
-        char T = (char)20;
+        char EndChar = (char)20;
 
         public ArrayList CommQueue = new ArrayList();       // Events to Export
         private object thisLock = new Object();
@@ -75,7 +75,7 @@ namespace VideoDispatcher
 
                 // Heartbeat uses the same receiver number and end character as event messages,
                 // e.g. RR "03" gives "103" followed by the fixed padding and char 20.
-                HeartbeatMessage = "1" + RR + "1           @    " + T;
+                HeartbeatMessage = "1" + RR + "1           @    " + EndChar;
 
                 // Any transport value other than the serial name selects the TCP listener.
                 if (sIpSerial.Equals(SurgardType.Serial.ToString()))
@@ -229,11 +229,11 @@ namespace VideoDispatcher
 
                                 if (port.BytesToRead > 0)
                                 {
-                                    int temp = port.ReadByte();
+                                    int received = port.ReadByte();
 
                                     // Any byte other than ACK is consumed and discarded while
                                     // waiting.
-                                    if (temp == 6)  // ack came back
+                                    if (received == 6)  // ack came back
                                     {
                                         bAck = true;
                                         break;
@@ -284,9 +284,9 @@ namespace VideoDispatcher
 
                                 if (port.BytesToRead > 0)
                                 {
-                                    int temp = port.ReadByte();
+                                    int received = port.ReadByte();
 
-                                    if (temp == 6)  // ack came back
+                                    if (received == 6)  // ack came back
                                     {
                                         bAck = true;
                                         break;
@@ -493,7 +493,7 @@ namespace VideoDispatcher
             rVal = rVal + (cid.EventID.Substring(1));					// Event
             rVal = rVal + ("00");										// Always 00
             rVal = rVal + (cid.Zone.PadLeft(3, '0'));					// Zone code (3 Digits)
-            rVal = rVal + (T);											// <END> Character
+            rVal = rVal + (EndChar);											// <END> Character
 
             return rVal;
         }
@@ -521,7 +521,7 @@ namespace VideoDispatcher
             rVal = rVal + (cid.EventID.Substring(1));					// Event
             rVal = rVal + ("00");										// Always 00
             rVal = rVal + (cid.Zone.PadLeft(3, '0'));					// Zone code (3 Digits)
-            rVal = rVal + (T);											// <END> Character
+            rVal = rVal + (EndChar);											// <END> Character
 
             return rVal;
         }
@@ -547,17 +547,17 @@ namespace VideoDispatcher
 
                 //Surgard IP Header for Receiver IP - Data 32 bytes, more for a longer message
 
-                byte[] bytMessage2 = new byte[Math.Max(32, 4 + bytMessage.Length)];
-                bytMessage2[0] = (byte)0x00;
-                bytMessage2[1] = (byte)0x00;
-                bytMessage2[2] = (byte)0x00;
-                bytMessage2[3] = (byte)bytMessage2.Length;
+                byte[] bytFrame = new byte[Math.Max(32, 4 + bytMessage.Length)];
+                bytFrame[0] = 0x00;
+                bytFrame[1] = 0x00;
+                bytFrame[2] = 0x00;
+                bytFrame[3] = (byte)bytFrame.Length;
 
                 // Messages up to 28 bytes leave trailing zero bytes; longer ones, such as MLR-2E
                 // with a three-digit line, make the frame longer.
-                bytMessage.CopyTo(bytMessage2, 4);
+                bytMessage.CopyTo(bytFrame, 4);
 
-                return bytMessage2;
+                return bytFrame;
             }
  
         }
