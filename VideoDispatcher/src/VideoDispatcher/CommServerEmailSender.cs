@@ -228,14 +228,14 @@ namespace VideoDispatcher {
                                         mailBuilder = generateMailMessage(SourceEmail, destinationList.Split(stringSeperator,StringSplitOptions.RemoveEmptyEntries), cidevent.Account, sb.ToString());
 
                                         // Add Attachment
-                                        string temp = rec.Qeury("tblIN", "Key", cidevent.Key, "Jpg");
+                                        string attachmentList = rec.Qeury("tblIN", "Key", cidevent.Key, "Jpg");
 
                                         // The Jpg column holds comma-separated file paths. A value
                                         // of three characters or fewer means no attachments, and
                                         // then no visual mail is sent at all.
-                                        if (temp != null && temp.Length > 3)
+                                        if (attachmentList != null && attachmentList.Length > 3)
                                         {
-                                            attachmentArray = temp.Split(stringSeperator, StringSplitOptions.RemoveEmptyEntries);
+                                            attachmentArray = attachmentList.Split(stringSeperator, StringSplitOptions.RemoveEmptyEntries);
                                             try
                                             {
                                                 foreach (string attachmentFile in attachmentArray)
@@ -326,8 +326,8 @@ namespace VideoDispatcher {
             mail.Subject = a_subject;
             mail.Body = a_body.ToString();
 
-            foreach (string Rec in a_destinationList) {
-                mail.To.Add(Rec);
+            foreach (string recipient in a_destinationList) {
+                mail.To.Add(recipient);
             }
             return mail;
         }
@@ -397,7 +397,7 @@ namespace VideoDispatcher {
         {
             string account = (e.UserState as object[])[0] as String;
             string email = (e.UserState as object[])[1] as String;
-            string eventName = (e.UserState as object[])[2] as String;
+            string eventId = (e.UserState as object[])[2] as String;
             int errorCounter = Convert.ToInt32((e.UserState as object[])[3]);
             MailMessage mailBuilder = (e.UserState as object[])[4] as MailMessage;
 
@@ -413,7 +413,7 @@ namespace VideoDispatcher {
                         generateSmtpClient().SendAsync(mailBuilder, new object[] {
                             account,
                             email,
-                            eventName,
+                            eventId,
                             (errorCounter + 1),
                             mailBuilder
                         });
@@ -425,7 +425,7 @@ namespace VideoDispatcher {
                         mailBuilder.Dispose();
                     }
 
-                    conf.EmailLogWrite("Failed to send an Email. Error: " + e.Error.Message + ". Account ID: " + account + ", event ID: " + eventName + ", email: " + email);
+                    conf.EmailLogWrite("Failed to send an Email. Error: " + e.Error.Message + ". Account ID: " + account + ", event ID: " + eventId + ", email: " + email);
                 }
                 else
                 {
@@ -435,7 +435,7 @@ namespace VideoDispatcher {
             }
             else
             {
-                conf.EmailLogWrite("Email sended successfully. Account ID: " + account + ", " + "event ID: " + eventName + " to e-mail: " + email);
+                conf.EmailLogWrite("Email sended successfully. Account ID: " + account + ", " + "event ID: " + eventId + " to e-mail: " + email);
                 // The message, and with it its attachment streams, is disposed once it is sent or
                 // given up.
                 mailBuilder.Attachments.Dispose(); // Mono's MailMessage.Dispose leaves them open
