@@ -324,7 +324,7 @@ namespace VideoDispatcher {
             MailMessage mail = new MailMessage();
             mail.From = new MailAddress(a_sourceEmail);
             mail.Subject = a_subject;
-            mail.Body = a_body.ToString();
+            mail.Body = a_body;
 
             foreach (string recipient in a_destinationList) {
                 mail.To.Add(recipient);

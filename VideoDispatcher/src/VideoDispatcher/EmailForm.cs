@@ -848,8 +848,7 @@ namespace VideoDispatcher
         
         private System.Net.Mail.MailMessage generateMailMessage(string a_sourceEmail, string a_destinationEmail, string a_subject, string a_body)
         {
-            System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(a_sourceEmail, a_destinationEmail, a_subject, a_body);
-            return mail;
+            return new System.Net.Mail.MailMessage(a_sourceEmail, a_destinationEmail, a_subject, a_body);
         }
     }
 }
