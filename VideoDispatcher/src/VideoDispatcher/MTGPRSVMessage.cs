@@ -51,7 +51,7 @@ namespace VideoDispatcher
         private List<byte> m_MessageBytes;
         private Receiver m_Receiver;
         public MessageState m_State;
-        private int m_TempCounter;
+        private int m_StateByteCount;
         private int ByteConterOnTheFly;
 
 
@@ -71,7 +71,7 @@ namespace VideoDispatcher
         private void changeState(MessageState nextState)
         {
             m_State = nextState;
-            m_TempCounter = 0;
+            m_StateByteCount = 0;
             if (null != StateChanged)
             {
                 StateChanged(this, nextState, tcpClient);
@@ -86,14 +86,14 @@ namespace VideoDispatcher
             try
             {
                 byte b = m_MessageBytes[m_MessageBytes.Count - 1]; ;
-                if (SOM[m_TempCounter] == b)
+                if (SOM[m_StateByteCount] == b)
                 {
-                    m_TempCounter++;
-                    if (m_TempCounter == 1)
+                    m_StateByteCount++;
+                    if (m_StateByteCount == 1)
                     {
                         m_MessageStartTime = DateTime.Now;
                     }
-                    if (m_TempCounter == SOM.Length)
+                    if (m_StateByteCount == SOM.Length)
                     {
                         changeState(MessageState.ReadHeader);
                         ByteConterOnTheFly = 0;
@@ -101,13 +101,13 @@ namespace VideoDispatcher
                 }
                 else
                 {
-                    m_TempCounter = 0;
+                    m_StateByteCount = 0;
                     m_MessageBytes.Clear();
                 }
             }
             catch (Exception e)
             {
-                m_TempCounter = 0;
+                m_StateByteCount = 0;
                 conf.DebugWriteText("Exeption in searchForSom: " + e.Message);
             }
             return true;
@@ -117,14 +117,14 @@ namespace VideoDispatcher
         {
             try
             {
-                m_TempCounter++;
+                m_StateByteCount++;
                 const int HeaderTotalSize = 27;
-                if (m_TempCounter >= (HeaderTotalSize - 7))
+                if (m_StateByteCount >= (HeaderTotalSize - 7))
                 {
                     System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-                    byte[] bSOM = new byte[HeaderTotalSize];
-                    m_MessageBytes.CopyTo(0, bSOM, 0, HeaderTotalSize);
-                    headerString = encoding.GetString(bSOM, 0, HeaderTotalSize);
+                    byte[] bHeader = new byte[HeaderTotalSize];
+                    m_MessageBytes.CopyTo(0, bHeader, 0, HeaderTotalSize);
+                    headerString = encoding.GetString(bHeader, 0, HeaderTotalSize);
 
                     MSGtype = headerString.Substring(7, 2);
                     SequenceNumber = headerString.Substring(9, 2);
@@ -144,7 +144,7 @@ namespace VideoDispatcher
             }
             catch (Exception e)
             {
-                m_TempCounter = 0;
+                m_StateByteCount = 0;
                 m_MessageBytes.Clear();
                 changeState(MessageState.SearchForSOM);
                 conf.DebugWriteText("Exception in readHeader: " + e.Message);
@@ -156,8 +156,8 @@ namespace VideoDispatcher
         {
             try
             {
-                m_TempCounter++;
-                if (DataLength > m_TempCounter)
+                m_StateByteCount++;
+                if (DataLength > m_StateByteCount)
                 {
                 }
                 else
@@ -165,7 +165,7 @@ namespace VideoDispatcher
                     Data = new byte[DataLength];
                     m_MessageBytes.CopyTo(27, Data, 0, DataLength);
                     changeState(MessageState.MessageHandled);
-                    bool created = CraeteEvent();
+                    bool created = CreateEvent();
                     short control = short.Parse(ControlBitmap, NumberStyles.HexNumber);
                     if (created && (control & MtgprsVAckReqMask) > 0x01)
                     {
@@ -177,7 +177,7 @@ namespace VideoDispatcher
             }
             catch (Exception e)
             {
-                m_TempCounter = 0;
+                m_StateByteCount = 0;
                 changeState(MessageState.SearchForSOM);
                 conf.DebugWriteText("Exception in readData: " + e.Message);
             }
@@ -247,7 +247,7 @@ namespace VideoDispatcher
         {
             if (DateTime.Now > m_MessageStartTime.AddMinutes(2.0))
             {
-                m_TempCounter = 0;
+                m_StateByteCount = 0;
                 changeState(MessageState.SearchForSOM);
                 m_MessageBytes.Clear();
             }
@@ -291,7 +291,7 @@ namespace VideoDispatcher
             return 0;
         }
 
-        private bool CraeteEvent()
+        private bool CreateEvent()
         {
             System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
             System.Text.StringBuilder SuperSB = new System.Text.StringBuilder();
