@@ -28,8 +28,8 @@ namespace VideoDispatcher
 		public override bool isParameterValid()
 		{
 			bool retVal = true;
-			string pgmId = System.Text.Encoding.ASCII.GetString(m_data);
-			if (!pgmId.Equals("10") && !pgmId.Equals("11"))
+			string pgmIdAndState = System.Text.Encoding.ASCII.GetString(m_data);
+			if (!pgmIdAndState.Equals("10") && !pgmIdAndState.Equals("11"))
 			{
 				retVal = false;
 			}

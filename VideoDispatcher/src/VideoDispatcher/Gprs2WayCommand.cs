@@ -184,24 +184,24 @@ namespace VideoDispatcher
 
             strAll += Account.PadLeft(8, '0');
 
-            string strPassword = m_UserType.PadLeft(2, '0');
-            strPassword += m_Password.Length + m_Password;
+            string strPayload = m_UserType.PadLeft(2, '0');
+            strPayload += m_Password.Length + m_Password;
 
-            strPassword += CmdSeqNum;
+            strPayload += CmdSeqNum;
 
             string strCommadCode = string.Format("{0:X}", (byte)m_cmdCode);
-            strPassword += strCommadCode.PadLeft(2, '0');
+            strPayload += strCommadCode.PadLeft(2, '0');
 
             if (m_data != null)
             {
-                strPassword += System.Text.Encoding.ASCII.GetString(m_data);
+                strPayload += System.Text.Encoding.ASCII.GetString(m_data);
             }
 
-            int i = strPassword.Length;
+            int i = strPayload.Length;
             string strLength = i.ToString("X");
 
             strAll += strLength.PadLeft(6, '0');
-            strAll += strPassword;
+            strAll += strPayload;
 
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(strAll);
 
