@@ -143,7 +143,6 @@ namespace TCPServerTutorial
             finally
             { 
                 // remove this panel from m_PanelStreams whithout regards to the stream
-                string panelIDStr = clientParams.AccountID;
                 m_PanelStreams.Remove(clientParams.AccountID, tcpClient);
 
                 if (null != tcpClient) {
@@ -231,11 +230,11 @@ namespace TCPServerTutorial
             //.Net doesn't implement KeepAlive - so we need a work around
             byte[] inOptionValues = new byte[System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 3];
             BitConverter.GetBytes((uint)(a_SendKeepAlive ? 1 : 0)).CopyTo(inOptionValues, 0);
-            BitConverter.GetBytes((uint)a_Time).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy));
-            BitConverter.GetBytes((uint)a_Interval).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 2);
+            BitConverter.GetBytes(a_Time).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy));
+            BitConverter.GetBytes(a_Interval).CopyTo(inOptionValues, System.Runtime.InteropServices.Marshal.SizeOf(dummy) * 2);
             a_PanelClient.ReceiveTimeout = 0;
             a_PanelClient.Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
-            int ret = a_PanelClient.Client.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, inOptionValues, null);
+            a_PanelClient.Client.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, inOptionValues, null);
         }
 
         /// <summary>

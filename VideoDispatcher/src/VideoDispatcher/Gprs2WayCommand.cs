@@ -197,15 +197,12 @@ namespace VideoDispatcher
                 strPayload += System.Text.Encoding.ASCII.GetString(m_data);
             }
 
-            int i = strPayload.Length;
-            string strLength = i.ToString("X");
+            string strLength = strPayload.Length.ToString("X");
 
             strAll += strLength.PadLeft(6, '0');
             strAll += strPayload;
 
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(strAll);
-
-            return bytes;
+            return System.Text.Encoding.ASCII.GetBytes(strAll);
         }
 
         public override void AddToDBRec(ConfigDB conf)

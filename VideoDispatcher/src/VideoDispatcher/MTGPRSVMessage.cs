@@ -169,9 +169,7 @@ namespace VideoDispatcher
                     short control = short.Parse(ControlBitmap, NumberStyles.HexNumber);
                     if (created && (control & MtgprsVAckReqMask) > 0x01)
                     {
-                        byte[] ack;
-                        ack = getAck();
-                        Server.sendData(tcpClient, ack);
+                        Server.sendData(tcpClient, getAck());
                     }
                 }
             }
