@@ -67,16 +67,16 @@ public class Form1Tests
     public void SettingsOkWritesAndCancelWritesNothing()
     {
         ConfigDB conf = new ConfigDB(false);
-        string number = conf.Qeury("Config", "VarName", "SVs_num", "VarValue");
-        string keepAlive = conf.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue");
+        string number = conf.Query("Config", "VarName", "SVs_num", "VarValue");
+        string keepAlive = conf.Query("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue");
         try
         {
             Assert.Equal(DialogResult.Cancel, ShowSettings(conf, "btnCancel", number + "7", 3));
-            Assert.Equal(number, new ConfigDB(false).Qeury("Config", "VarName", "SVs_num", "VarValue"));
+            Assert.Equal(number, new ConfigDB(false).Query("Config", "VarName", "SVs_num", "VarValue"));
 
             Assert.Equal(DialogResult.OK, ShowSettings(new ConfigDB(false), "btnOK", number + "7", 3));
             ConfigDB saved = new ConfigDB(false);
-            Assert.Equal(number + "7", saved.Qeury("Config", "VarName", "SVs_num", "VarValue"));
+            Assert.Equal(number + "7", saved.Query("Config", "VarName", "SVs_num", "VarValue"));
             Assert.Equal("600", saved.getMtxmlKeepAliveTimeout());
         }
         finally

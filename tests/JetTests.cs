@@ -35,14 +35,14 @@ public class JetTests : IDisposable
         ConfigDB conf = new ConfigDB(false);
         Assert.Equal("7001", conf.PortNo);
         Assert.Equal(Application.StartupPath, conf.DBPath);
-        Assert.Equal("MTXML", conf.Qeury("Config", "VarName", "ProtocolName", "VarValue"));
+        Assert.Equal("MTXML", conf.Query("Config", "VarName", "ProtocolName", "VarValue"));
         Assert.Equal("1350", conf.UnitSupervisionLossCidCode);
         Assert.Equal("admin", conf.GetLoginPassword("Admin"));
 
         // Jet compares text ignoring case: an update by another spelling of the name finds the row.
         string value = Unique();
         conf.ConfigUpdateSingleVal("SVS_NUM", value);
-        Assert.Equal(value, new ConfigDB(false).Qeury("Config", "VarName", "SVs_num", "VarValue"));
+        Assert.Equal(value, new ConfigDB(false).Query("Config", "VarName", "SVs_num", "VarValue"));
     }
 
     [Fact]

@@ -52,7 +52,7 @@ static class Receiver
             var old = new string[settings.Length];
             for (int i = 0; i < settings.Length; i += 2)
             {
-                old[i + 1] = conf.Qeury("Config", "VarName", settings[i], "VarValue");
+                old[i + 1] = conf.Query("Config", "VarName", settings[i], "VarValue");
                 conf.ConfigUpdateSingleVal(settings[i], settings[i + 1]);
             }
             s_Form = new Form1();

@@ -61,8 +61,8 @@ public class ReceiverTests
         Assert.NotNull(Receiver.Station.WaitFor("AccountID=\"7101\"", "EventKey=\"7101181130010050\"", "EventCode=\"1130\""));
         Assert.NotNull(Receiver.Station.WaitFor("AccountID=\"7101\"", "EventKey=\"7101181130010060\""));
         var db = new TDB(conf);
-        Assert.True(Receiver.Poll(() => db.Qeury("tblIN", "Key", "00007101" + asked, "Source") == "006"));
-        Assert.Equal("1130", db.Qeury("tblIN", "Key", "00007101" + quiet, "EventID"));
+        Assert.True(Receiver.Poll(() => db.Query("tblIN", "Key", "00007101" + asked, "Source") == "006"));
+        Assert.Equal("1130", db.Query("tblIN", "Key", "00007101" + quiet, "EventID"));
         DataRow unit = db.getUnitInfo("7101").Tables[0].Rows[0];
         Assert.Contains("MTGPRSV011280", (string)unit["LastEvent"]);
         Assert.Equal("127.0.0.1", unit["LastIp"]);
@@ -97,7 +97,7 @@ public class ReceiverTests
 
         var db = new TDB(conf);
         string[] files = null;
-        Assert.True(Receiver.Poll(() => (files = (db.Qeury("tblIN", "Key", key, "Jpg") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)).Length == 3));
+        Assert.True(Receiver.Poll(() => (files = (db.Query("tblIN", "Key", key, "Jpg") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)).Length == 3));
         string folder = conf.DBPath + "\\" + DateTime.Now.ToString("yyyyMMdd") + "\\";
         string[] prefixes = { "PreAlarm", "Alarm", "PostAlarm" };
         for (int i = 0; i < 3; i++)
@@ -184,6 +184,6 @@ public class ReceiverTests
             panel.Send("01", "51", "80", "7105", ev + "7105181130010010");
             panel.Read();
         }
-        Assert.True(Receiver.Poll(() => new TDB(Receiver.Main.conf).Qeury("tblIN", "Key", "00007105" + ev, "EventID") == "1130"));
+        Assert.True(Receiver.Poll(() => new TDB(Receiver.Main.conf).Query("tblIN", "Key", "00007105" + ev, "EventID") == "1130"));
     }
 }

@@ -84,7 +84,7 @@ public class WebTests
     public void IbsVideoInTheConfiguredFolderDownloads()
     {
         Receiver.Start();
-        string folder = new ConfigDB(false).Qeury("Config", "VarName", "IBSfolder", "VarValue");
+        string folder = new ConfigDB(false).Query("Config", "VarName", "IBSfolder", "VarValue");
         Directory.CreateDirectory(folder);
         byte[] avi = new byte[256];
         for (int i = 0; i < avi.Length; i++) avi[i] = (byte)i;

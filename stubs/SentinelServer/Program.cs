@@ -41,13 +41,13 @@ namespace SentinelServer
             {
                 // The same address CommServerSentinel forms.
                 ConfigDB conf = new ConfigDB(false);
-                string ip = conf.Qeury("Config", "VarName", "SentinelIP", "VarValue");
+                string ip = conf.Query("Config", "VarName", "SentinelIP", "VarValue");
                 if (!ip.Contains("http:"))
                     ip = "http://" + ip;
-                string parameters = conf.Qeury("Config", "VarName", "SentinelParameters", "VarValue");
+                string parameters = conf.Query("Config", "VarName", "SentinelParameters", "VarValue");
                 if (!parameters.StartsWith("/"))
                     parameters = "/" + parameters;
-                address = ip + ":" + conf.Qeury("Config", "VarName", "SentinelPort", "VarValue") + parameters;
+                address = ip + ":" + conf.Query("Config", "VarName", "SentinelPort", "VarValue") + parameters;
             }
 
             BasicHttpBinding binding = new BasicHttpBinding();

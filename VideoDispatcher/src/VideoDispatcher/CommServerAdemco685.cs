@@ -33,17 +33,17 @@ namespace VideoDispatcher
             {
 
                 conf = _conf;
-                ReceiverID = conf.Qeury("Config", "VarName", "AdemcoRecID", "VarValue");
-                LineID = conf.Qeury("Config", "VarName", "AdemcoLineID", "VarValue");
+                ReceiverID = conf.Query("Config", "VarName", "AdemcoRecID", "VarValue");
+                LineID = conf.Query("Config", "VarName", "AdemcoLineID", "VarValue");
 
-                Baud = conf.Qeury("Config", "VarName", "AdemcoBaud", "VarValue");
+                Baud = conf.Query("Config", "VarName", "AdemcoBaud", "VarValue");
 
-                string pName = conf.Qeury("Config", "VarName", "AdemcoComPort", "VarValue");
+                string pName = conf.Query("Config", "VarName", "AdemcoComPort", "VarValue");
 
                 pName = "COM" + pName;
                 port = new SerialPort(pName);
 
-                string setting = conf.Qeury("Config", "VarName", "AdemcoParity", "VarValue");
+                string setting = conf.Query("Config", "VarName", "AdemcoParity", "VarValue");
 
                 switch (setting)
                 {
@@ -64,7 +64,7 @@ namespace VideoDispatcher
                         break;
                 }
 
-                setting = conf.Qeury("Config", "VarName", "AdemcoStop", "VarValue");
+                setting = conf.Query("Config", "VarName", "AdemcoStop", "VarValue");
 
                 switch (setting)
                 {
@@ -74,7 +74,7 @@ namespace VideoDispatcher
                     default: port.StopBits = StopBits.One; break;
                 }
 
-                setting = conf.Qeury("Config", "VarName", "AdemcoFlow", "VarValue");
+                setting = conf.Query("Config", "VarName", "AdemcoFlow", "VarValue");
 
                 switch (setting)
                 {
@@ -242,7 +242,7 @@ namespace VideoDispatcher
             tmp += Blank;
             tmp += "00";
             tmp += Blank;
-            string Owner = conf.Qeury("DevOrUser", "Code", cid.EventID, "Owner");
+            string Owner = conf.Query("DevOrUser", "Code", cid.EventID, "Owner");
             // Only an owner of exactly "User" gives U. Any other value, including no match, gives
             // C.
             if (Owner == "User") tmp += "U"; else tmp += "C";

@@ -228,7 +228,7 @@ namespace VideoDispatcher {
                                         mailBuilder = generateMailMessage(SourceEmail, destinationList.Split(stringSeperator,StringSplitOptions.RemoveEmptyEntries), cidevent.Account, sb.ToString());
 
                                         // Add Attachment
-                                        string attachmentList = rec.Qeury("tblIN", "Key", cidevent.Key, "Jpg");
+                                        string attachmentList = rec.Query("tblIN", "Key", cidevent.Key, "Jpg");
 
                                         // The Jpg column holds comma-separated file paths. A value
                                         // of three characters or fewer means no attachments, and

@@ -37,16 +37,16 @@ namespace VideoDispatcher
             
             conf = _conf;
 
-            IBSip = conf.Qeury("Config", "VarName", "IBSserverIP", "VarValue");
-            IBSport = int.Parse(conf.Qeury("Config", "VarName", "IBSserverPort", "VarValue"));
-            IBSfolder = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+            IBSip = conf.Query("Config", "VarName", "IBSserverIP", "VarValue");
+            IBSport = int.Parse(conf.Query("Config", "VarName", "IBSserverPort", "VarValue"));
+            IBSfolder = conf.Query("Config", "VarName", "IBSfolder", "VarValue");
             if (IBSfolder == "") IBSfolder = System.Windows.Forms.Application.StartupPath;
 
 
             // Receiver number is padded to two digits and line number to three, so "5" and "7"
             // become "05" and "007".
-            this.Receiver = conf.Qeury("Config", "VARName", "IBSrecnum", "VARValue").PadLeft(2, '0');
-            LineID = conf.Qeury("Config", "VARName", "IBSlinenum", "VARValue").PadLeft(3, '0');
+            this.Receiver = conf.Query("Config", "VARName", "IBSrecnum", "VARValue").PadLeft(2, '0');
+            LineID = conf.Query("Config", "VARName", "IBSlinenum", "VARValue").PadLeft(3, '0');
             Scan = new Thread(this.ScanForItems);
             Scan.IsBackground = true;
             Scan.Start();
@@ -86,7 +86,7 @@ namespace VideoDispatcher
                         TDB DB = new TDB(conf);
                         // The "Proccesed" flag in tblIN makes a second "Post" event for the same
                         // key send nothing, so each alarm gets at most one picture report.
-                        if ("Yes" != DB.Qeury("tblIN", "Key", BE.Key, "Proccesed"))
+                        if ("Yes" != DB.Query("tblIN", "Key", BE.Key, "Proccesed"))
                         {
                             CommQueue.Add(GetPicString(BE, BuildAVIfile((PicEvent)BE)));
                             TempQueue.Remove(BE.Key);
@@ -227,7 +227,7 @@ namespace VideoDispatcher
                 S += "[#";
                 S += ((CidEvent)BE).Account;
                 S += "|";
-                S += conf.Qeury("CidCodes", "Code", ((CidEvent)BE).EventID, "SIA");
+                S += conf.Query("CidCodes", "Code", ((CidEvent)BE).EventID, "SIA");
                 // Zone is left-padded to four digits, e.g. "7" becomes "0007".
                 S += ((CidEvent)BE).Zone.PadLeft(4, '0');
                 S += "]";

@@ -109,22 +109,22 @@ namespace VideoDispatcher
             m_PanelsHolder = a_PanelsHolder;
             TempQueue = new Dictionary<string, QItem>();
             tcpClient = new TcpClient();
-            MTXMLip = conf.Qeury("Config", "VarName", "MTXMLip", "VarValue");
-            MTXMLport = int.Parse(conf.Qeury("Config", "VarName", "MTXMLport", "VarValue"));
-            ProtName = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
+            MTXMLip = conf.Query("Config", "VarName", "MTXMLip", "VarValue");
+            MTXMLport = int.Parse(conf.Query("Config", "VarName", "MTXMLport", "VarValue"));
+            ProtName = conf.Query("Config", "VarName", "ProtocolName", "VarValue");
             // A missing or unparsable buffer length falls back to 1000, and anything below 1 is
             // raised to 1 so the queue can always hold a message.
-            if (!int.TryParse(conf.Qeury("Config", "VarName", "MTXMLBufferLength", "VarValue"), out this.CommQueueLength))
+            if (!int.TryParse(conf.Query("Config", "VarName", "MTXMLBufferLength", "VarValue"), out this.CommQueueLength))
             {
                 this.CommQueueLength = 1000;
             }
             this.CommQueueLength = this.CommQueueLength < 1 ? 1 : this.CommQueueLength;
 
-            if (!ushort.TryParse(conf.Qeury("Config", "VarName", "MTXMLRetryCount", "VarValue"), out RetryCount))
+            if (!ushort.TryParse(conf.Query("Config", "VarName", "MTXMLRetryCount", "VarValue"), out RetryCount))
             {
                 RetryCount = ushort.MaxValue;
             }
-            if (!int.TryParse(conf.Qeury("Config", "VarName", "MTXMLRetryDelay", "VarValue"), out RetryDelay))
+            if (!int.TryParse(conf.Query("Config", "VarName", "MTXMLRetryDelay", "VarValue"), out RetryDelay))
             {
                 RetryDelay = 0;
             }
@@ -133,12 +133,12 @@ namespace VideoDispatcher
             RetryDelay = RetryDelay < 0 ? 0 : RetryDelay > 60 ? 60 : RetryDelay;  //0-60 sec
             RetryDelay = RetryDelay * 1000;
 
-            if (!bool.TryParse(conf.Qeury("Config", "VarName", "MTXMLLeaveSocketOpen", "VarValue"), out LeaveSocketOpen))
+            if (!bool.TryParse(conf.Query("Config", "VarName", "MTXMLLeaveSocketOpen", "VarValue"), out LeaveSocketOpen))
             {
                 LeaveSocketOpen = false;
             }
             // Only the exact string "True" enables separate pictures; "true" or "1" leave it off.
-            if (conf.Qeury("Config", "VarName", "MTXMLSeperatePics", "VarValue").Equals("True"))
+            if (conf.Query("Config", "VarName", "MTXMLSeperatePics", "VarValue").Equals("True"))
                 SendSeperate = true;
 
             Scan = new Thread(new ThreadStart(this.ScanForItems));
@@ -224,7 +224,7 @@ namespace VideoDispatcher
                     else if (((PicEvent)BE).Prefix == "Post")
                     {
                         TDB DB = new TDB(conf);
-                        string processed = DB.Qeury("tblIN", "Key", BE.Key, "Proccesed");
+                        string processed = DB.Query("tblIN", "Key", BE.Key, "Proccesed");
                         // The tblIN "Proccesed" flag makes sure only the first Post picture for a
                         // key produces a message; later ones are skipped.
                         if (processed != "Yes") // only the 1st picEvent proccesed

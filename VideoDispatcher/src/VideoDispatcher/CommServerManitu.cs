@@ -27,9 +27,9 @@ namespace VideoDispatcher
         public CommServerManitu(ConfigDB _conf)
         {
             conf = _conf;
-            XMLip = conf.Qeury("Config", "VarName", "XMLserverIP", "VarValue");
-            XMLport = int.Parse(conf.Qeury("Config", "VarName", "XMLserverPort", "VarValue"));
-            ProtName = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
+            XMLip = conf.Query("Config", "VarName", "XMLserverIP", "VarValue");
+            XMLport = int.Parse(conf.Query("Config", "VarName", "XMLserverPort", "VarValue"));
+            ProtName = conf.Query("Config", "VarName", "ProtocolName", "VarValue");
             Scan = new Thread(ScanForItems);
             Scan.IsBackground = true;
             Scan.Start();
@@ -61,7 +61,7 @@ namespace VideoDispatcher
                         if (((PicEvent)BE).Prefix == "Post")
                         {
                             TDB db = new TDB(conf);
-                            if ("Yes" != db.Qeury("tblIN", "Key", BE.Key, "Proccesed"))
+                            if ("Yes" != db.Query("tblIN", "Key", BE.Key, "Proccesed"))
                             {
                                 XMLclass xcl = new XMLclass((PicEvent)BE, conf);
                                 CommQueue.Add(xcl.XML);

@@ -32,11 +32,11 @@ namespace VideoDispatcher
         public CommServerSentinel(ConfigDB _conf)
         {
             conf = _conf;
-            SentinelIP = conf.Qeury("Config", "VarName", "SentinelIP", "VarValue");
+            SentinelIP = conf.Query("Config", "VarName", "SentinelIP", "VarValue");
             if(!SentinelIP.Contains("http:"))
                 SentinelIP = "http://" + SentinelIP;
-            SentinelPort = conf.Qeury("Config", "VarName", "SentinelPort", "VarValue");
-            SentinelParameters = conf.Qeury("Config", "VarName", "SentinelParameters", "VarValue");
+            SentinelPort = conf.Query("Config", "VarName", "SentinelPort", "VarValue");
+            SentinelParameters = conf.Query("Config", "VarName", "SentinelParameters", "VarValue");
             if (!SentinelParameters.StartsWith("/"))
                 SentinelParameters = "/" + SentinelParameters;
             
@@ -71,7 +71,7 @@ namespace VideoDispatcher
                         if (((PicEvent)BE).Prefix == "Post")
                         {
                             TDB db = new TDB(conf);
-                            if ("Yes" != db.Qeury("tblIN", "Key", BE.Key, "Proccesed"))
+                            if ("Yes" != db.Query("tblIN", "Key", BE.Key, "Proccesed"))
                             {
                                 SentinelXmlClass ss = new SentinelXmlClass((PicEvent)BE, conf, BuildAVIfile((PicEvent)BE));
                                 CommQueue.Add(ss.sentinelEvent);

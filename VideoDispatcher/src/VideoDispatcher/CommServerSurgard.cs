@@ -55,23 +55,23 @@ namespace VideoDispatcher
 
                 // Receiver number is padded to two digits, e.g. "3" becomes "03", since both
                 // message formats and the heartbeat place it at a fixed position.
-                RR      = conf.Qeury("Config", "VarName", "SurReceiver", "VarValue").PadLeft(2 ,'0');
-                LLL     = conf.Qeury("Config", "VarName", "SurLine", "VarValue");
-                sBaud   = conf.Qeury("Config", "VarName", "SurBuad", "VarValue");
-                sCom    = conf.Qeury("Config", "VarName", "SurCom", "VarValue");
+                RR      = conf.Query("Config", "VarName", "SurReceiver", "VarValue").PadLeft(2 ,'0');
+                LLL     = conf.Query("Config", "VarName", "SurLine", "VarValue");
+                sBaud   = conf.Query("Config", "VarName", "SurBuad", "VarValue");
+                sCom    = conf.Query("Config", "VarName", "SurCom", "VarValue");
                 sCom = "COM" + sCom; //append "COM" to specify comm number
-                sParity = conf.Qeury("Config", "VarName", "SurParity", "VarValue");
-                sFlow   = conf.Qeury("Config", "VarName", "SurFlow", "VarValue");
-                sPort   = conf.Qeury("Config", "VarName", "SurPort", "VarValue");
-                sIP     = conf.Qeury("Config", "VarName", "SurIp", "VarValue");
-                sIpSerial = conf.Qeury("Config", "VarName", "SurIpSerial", "VarValue");
+                sParity = conf.Query("Config", "VarName", "SurParity", "VarValue");
+                sFlow   = conf.Query("Config", "VarName", "SurFlow", "VarValue");
+                sPort   = conf.Query("Config", "VarName", "SurPort", "VarValue");
+                sIP     = conf.Query("Config", "VarName", "SurIp", "VarValue");
+                sIpSerial = conf.Query("Config", "VarName", "SurIpSerial", "VarValue");
 
                 // Only the exact string "True" enables an option; any other value, including
                 // "true", leaves it off.
-                if (conf.Qeury("Config", "VarName", "SurHeader", "VarValue") == "True") Header = true;
-                if (conf.Qeury("Config", "VarName", "SurHeartbeat", "VarValue") == "True") Heartbeat = true;
+                if (conf.Query("Config", "VarName", "SurHeader", "VarValue") == "True") Header = true;
+                if (conf.Query("Config", "VarName", "SurHeartbeat", "VarValue") == "True") Heartbeat = true;
 
-                if (conf.Qeury("Config", "VarName", "MLR2", "VarValue") == "True") MLR2Checked = true;
+                if (conf.Query("Config", "VarName", "MLR2", "VarValue") == "True") MLR2Checked = true;
 
                 // Heartbeat uses the same receiver number and end character as event messages,
                 // e.g. RR "03" gives "103" followed by the fixed padding and char 20.

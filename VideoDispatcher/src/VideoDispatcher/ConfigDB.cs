@@ -80,21 +80,21 @@ namespace VideoDispatcher
 				adapter.SelectCommand.CommandText = "Select * From TwoWayAck";
 				adapter.Fill(ds, "TwoWayAck");
 				// fill out all the config variables
-				this.PortNo = this.Qeury("Config", "VarName", "Portno", "VarValue");
-				this.DBPath = this.Qeury("Config", "VarName", "dbPath", "VarValue");
-				this.sFire = this.Qeury("Config", "VarName", "soundFire", "VarValue");
-				this.sAlarm = this.Qeury("Config", "VarName", "soundAlarm", "VarValue");
-				this.sMedical = this.Qeury("Config", "VarName", "soundMedical", "VarValue");
-				this.MTXMLvideo = this.Qeury("Config", "VarName", "MTXMLvideo", "VarValue");
-				this.MTXMLExtraProtocol = this.Qeury("Config", "VarName", "MTXMLExtraProtocol", "VarValue");
-				this.Language = this.Qeury("Config", "VarName", "Language", "VarValue");
+				this.PortNo = this.Query("Config", "VarName", "Portno", "VarValue");
+				this.DBPath = this.Query("Config", "VarName", "dbPath", "VarValue");
+				this.sFire = this.Query("Config", "VarName", "soundFire", "VarValue");
+				this.sAlarm = this.Query("Config", "VarName", "soundAlarm", "VarValue");
+				this.sMedical = this.Query("Config", "VarName", "soundMedical", "VarValue");
+				this.MTXMLvideo = this.Query("Config", "VarName", "MTXMLvideo", "VarValue");
+				this.MTXMLExtraProtocol = this.Query("Config", "VarName", "MTXMLExtraProtocol", "VarValue");
+				this.Language = this.Query("Config", "VarName", "Language", "VarValue");
 				if (Language.Equals("Language")) Language = "English";
-				this.sProtocol = this.Qeury("Config", "VarName", "Workstation", "VarValue");
-				this.sMasterSound = this.Qeury("Config", "VarName", "MasterSound", "VarValue");
-				this.sDebug = this.Qeury("Config", "VarName", "Debug", "VarValue");
-				this.MaxLVLength = Int32.Parse(this.Qeury("Config", "VarName", "MaxLVLength", "VarValue"));
-				this.MaxCmdCount = Int32.Parse(this.Qeury("Config", "VarName", "MaxCmdCount", "VarValue"));
-				if (!long.TryParse(Qeury("Config", "VarName", "VidDispMaxSize", "VarValue"), out iVidDispMaxSize))//2gb default value
+				this.sProtocol = this.Query("Config", "VarName", "Workstation", "VarValue");
+				this.sMasterSound = this.Query("Config", "VarName", "MasterSound", "VarValue");
+				this.sDebug = this.Query("Config", "VarName", "Debug", "VarValue");
+				this.MaxLVLength = Int32.Parse(this.Query("Config", "VarName", "MaxLVLength", "VarValue"));
+				this.MaxCmdCount = Int32.Parse(this.Query("Config", "VarName", "MaxCmdCount", "VarValue"));
+				if (!long.TryParse(Query("Config", "VarName", "VidDispMaxSize", "VarValue"), out iVidDispMaxSize))//2gb default value
 				{
 					iVidDispMaxSize = 2000000000;
 				}
@@ -107,14 +107,14 @@ namespace VideoDispatcher
 				}
 
 
-				this.BlockPeriodicTest = this.Qeury("Config", "VarName", "SuperBlockForward", "VarValue") == "True";
-				this.sAccountIdForTcpLoss = this.Qeury("Config", "VarName", "TcpLossAccId", "VarValue");
-				this.TwoWayRetryTimeout = Int32.Parse(this.Qeury("Config", "VarName", "TwoWayRetryTimeout", "VarValue"));
-				this.TwoWayTotalRetries = Int32.Parse(this.Qeury("Config", "VarName", "TwoWayTotalRetries", "VarValue"));
-				this.RemoteConnection_IpAddress = this.Qeury("Config", "VarName", "RemConnIpAddress", "VarValue");
-				this.RemoteConnection_Port = this.Qeury("Config", "VarName", "RemConnPort", "VarValue");
-				this.UnitSupervisionLossCidCode = this.Qeury("CidCodes", "Desc", "System Communication Loss", "Code");
-				this.UnitSupervisionRestoreCidCode = this.Qeury("CidCodes", "Desc", "System Communication Restore", "Code");
+				this.BlockPeriodicTest = this.Query("Config", "VarName", "SuperBlockForward", "VarValue") == "True";
+				this.sAccountIdForTcpLoss = this.Query("Config", "VarName", "TcpLossAccId", "VarValue");
+				this.TwoWayRetryTimeout = Int32.Parse(this.Query("Config", "VarName", "TwoWayRetryTimeout", "VarValue"));
+				this.TwoWayTotalRetries = Int32.Parse(this.Query("Config", "VarName", "TwoWayTotalRetries", "VarValue"));
+				this.RemoteConnection_IpAddress = this.Query("Config", "VarName", "RemConnIpAddress", "VarValue");
+				this.RemoteConnection_Port = this.Query("Config", "VarName", "RemConnPort", "VarValue");
+				this.UnitSupervisionLossCidCode = this.Query("CidCodes", "Desc", "System Communication Loss", "Code");
+				this.UnitSupervisionRestoreCidCode = this.Query("CidCodes", "Desc", "System Communication Restore", "Code");
 				readSmtpHostData();
 
 				conn.Close();
@@ -151,7 +151,7 @@ namespace VideoDispatcher
 		{
 			EmailLog.WriteTxt(txt);
 		}
-		public string Qeury(string TableName, string FieldName, string Var, string ReturnField)
+		public string Query(string TableName, string FieldName, string Var, string ReturnField)
 		{
 			DataRow[] catRows = ds.Tables[TableName].Select("[" + FieldName + "] = '" + Var + "'");
 			if(catRows.Length < 1)
@@ -475,7 +475,7 @@ namespace VideoDispatcher
 		// Receiver Login Config Commands
 		public string GetLoginPassword(string username)
 		{
-			string xml = this.Qeury("Config", "VarName", "LoginConfig", "VarValue");
+			string xml = this.Query("Config", "VarName", "LoginConfig", "VarValue");
 			
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(xml);
@@ -494,7 +494,7 @@ namespace VideoDispatcher
 
 		private string SetLoginPassword(string username, string password)
 		{
-			string xml = this.Qeury("Config", "VarName", "LoginConfig", "VarValue");
+			string xml = this.Query("Config", "VarName", "LoginConfig", "VarValue");
 			
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(xml);
@@ -759,7 +759,7 @@ namespace VideoDispatcher
 	        string ret;
             try
 			{
-                ret =  MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Qeury("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
+                ret =  MtxmlKeepAliveTimeouts.Values[Int32.Parse(this.Query("Config", "VarName", "MtxmlKeepAliveTimeout", "VarValue"))];
 			}
 			catch 
 			{
@@ -789,18 +789,18 @@ namespace VideoDispatcher
 			adapter.Fill( ds, "Config" );
 
 			this.m_SmtpHostData = new SmtpHostData();
-			this.m_SmtpHostData.HostAddress	= Qeury("Config", "VarName", "SmtpHost", "VarValue");
-			this.m_SmtpHostData.Login = Qeury("Config", "VarName", "Login", "VarValue");
-			this.m_SmtpHostData.Password = Qeury("Config", "VarName", "Password", "VarValue");
-			this.m_SmtpHostData.EmailAddress = Qeury("Config", "VarName", "Email", "VarValue");
+			this.m_SmtpHostData.HostAddress	= Query("Config", "VarName", "SmtpHost", "VarValue");
+			this.m_SmtpHostData.Login = Query("Config", "VarName", "Login", "VarValue");
+			this.m_SmtpHostData.Password = Query("Config", "VarName", "Password", "VarValue");
+			this.m_SmtpHostData.EmailAddress = Query("Config", "VarName", "Email", "VarValue");
 			Boolean value = false;
-			if( ! Boolean.TryParse( this.Qeury("Config", "VarName", "EnableSsl", "VarValue"),out value ) )
+			if( ! Boolean.TryParse( this.Query("Config", "VarName", "EnableSsl", "VarValue"),out value ) )
 			{
 				value = false;
 			}
 			this.m_SmtpHostData.EnableSSL = value;
 			int	port = 0;
-			if( ! Int32.TryParse( this.Qeury("Config", "VarName", "SmtpPort", "VarValue"),out port ) )
+			if( ! Int32.TryParse( this.Query("Config", "VarName", "SmtpPort", "VarValue"),out port ) )
 			{
 				port = 25;
 			}

@@ -52,7 +52,7 @@ namespace VideoDispatcher
         public XMLclass(CidEvent cidevent, ConfigDB conf)
         {
             string owner = "Zone";
-            if (conf.Qeury("DevOrUser", "Code", cidevent.EventID, "Owner") == "User")
+            if (conf.Query("DevOrUser", "Code", cidevent.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -93,7 +93,7 @@ namespace VideoDispatcher
 
             string Filenames = record[6].ToString();
             string owner = "Zone";
-            if (conf.Qeury("DevOrUser", "Code", Pic.EventID, "Owner") == "User")
+            if (conf.Query("DevOrUser", "Code", Pic.EventID, "Owner") == "User")
             {
                 owner = "User";
             }
@@ -395,7 +395,7 @@ namespace VideoDispatcher
                 eventRow.Date = sDateTime[0];
                 eventRow.Time = sDateTime[1];
                 eventRow.Account = Account;
-                eventRow.EventId = Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc"));
+                eventRow.EventId = Strings.GetFromText("DB", Conf.Query("CidCodes", "Code", EventID, "Desc"));
                 eventRow.Desc = GetSourceDesc(Source, "Desc");
                 Zone = GetSourceDesc(Source, "DescID");
                 eventRow.DescId = Zone;
@@ -429,7 +429,7 @@ namespace VideoDispatcher
                 Item.SubItems.Add(sDateTime[0]);
                 Item.SubItems.Add(sDateTime[1]);
                 Item.SubItems.Add(Account);
-                Item.SubItems.Add(Strings.GetFromText("DB", Conf.Qeury("CidCodes", "Code", EventID, "Desc")));
+                Item.SubItems.Add(Strings.GetFromText("DB", Conf.Query("CidCodes", "Code", EventID, "Desc")));
                 Item.SubItems.Add(GetSourceDesc(Source, "Desc"));
                 Zone = GetSourceDesc(Source, "DescID");
                 Item.SubItems.Add(Zone);
@@ -465,22 +465,22 @@ namespace VideoDispatcher
         public string GetSourceDesc(string Source, string ReturnField)
         {
             string returnedStr;
-            switch (conf.Qeury("DevOrUser", "Code", EventID, "Owner"))
+            switch (conf.Query("DevOrUser", "Code", EventID, "Owner"))
             {
                 case "Device":
-                    returnedStr = Strings.GetFromText("DB", conf.Qeury("DevNumber", "No", Source, ReturnField));
+                    returnedStr = Strings.GetFromText("DB", conf.Query("DevNumber", "No", Source, ReturnField));
                     break;
                 case "User":
-                    returnedStr = Strings.GetFromText("DB", conf.Qeury("UserNumber", "No", Source, ReturnField));
+                    returnedStr = Strings.GetFromText("DB", conf.Query("UserNumber", "No", Source, ReturnField));
                     break;
                 case "Swap":
                     if (ReturnField.Equals("Desc"))
                     {
                         SwapReason parsedReason = parseSwapReasonNumber(Source);
-                        returnedStr = Strings.GetFromText("DB", conf.Qeury("SwapNumber", "No", parsedReason.Range_Remark, ReturnField));
+                        returnedStr = Strings.GetFromText("DB", conf.Query("SwapNumber", "No", parsedReason.Range_Remark, ReturnField));
                         if (!(this.EventID[0].Equals('3') || parsedReason.Range_Remark.Equals("010")))
                         {
-                            returnedStr += " (" + Strings.GetFromText("DB", conf.Qeury("SwapNumber", "No", parsedReason.ChannelId, ReturnField)) + ")";
+                            returnedStr += " (" + Strings.GetFromText("DB", conf.Query("SwapNumber", "No", parsedReason.ChannelId, ReturnField)) + ")";
                         }
                     }
                     else if (ReturnField.Equals("DescID"))
@@ -489,7 +489,7 @@ namespace VideoDispatcher
                     }
                     else
                     {
-                        returnedStr = Strings.GetFromText("DB", conf.Qeury("SwapNumber", "No", Source, ReturnField));
+                        returnedStr = Strings.GetFromText("DB", conf.Query("SwapNumber", "No", Source, ReturnField));
                     }
                     break;
                 default:
@@ -556,7 +556,7 @@ namespace VideoDispatcher
                         cidEvent.CidCode = cidEvent.EventID;
                         er.BackColor = cidEvent.BackColor.ToString().Replace("Color [", "").Replace("]", "");
                         er.FontColor = cidEvent.FontColor.ToString().Replace("Color [", "").Replace("]", "");
-                        er.EventId = conf.Qeury("CidCodes", "Code", DR[i].ToString(), "Desc");
+                        er.EventId = conf.Query("CidCodes", "Code", DR[i].ToString(), "Desc");
                         cidEvent.EventIDDesc = er.EventId;
                         break;
                     case "Source":

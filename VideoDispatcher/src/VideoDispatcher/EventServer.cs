@@ -46,12 +46,12 @@ namespace VideoDispatcher {
             Scan.Start();
 
             //Timers
-            SuperForward = conf.Qeury("Config", "VarName", "SuperForward", "VarValue");   //is AutoDispatch
-            SuperCidCode = conf.Qeury("CidCodes", "Desc", "System Communication Loss", "CODE");
-            SuperCidRestore = conf.Qeury("CidCodes", "Desc", "System Communication Restore", "CODE");
+            SuperForward = conf.Query("Config", "VarName", "SuperForward", "VarValue");   //is AutoDispatch
+            SuperCidCode = conf.Query("CidCodes", "Desc", "System Communication Loss", "CODE");
+            SuperCidRestore = conf.Query("CidCodes", "Desc", "System Communication Restore", "CODE");
 
-            TCPCommLoss = conf.Qeury("CidCodes", "Desc", "TCP Communication Loss", "CODE");
-            TCPCommRestore = conf.Qeury("CidCodes", "Desc", "TCP Communication Restore", "CODE");
+            TCPCommLoss = conf.Query("CidCodes", "Desc", "TCP Communication Loss", "CODE");
+            TCPCommRestore = conf.Query("CidCodes", "Desc", "TCP Communication Restore", "CODE");
 
         }
         /// <summary>

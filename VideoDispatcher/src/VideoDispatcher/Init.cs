@@ -192,12 +192,12 @@ namespace VideoDispatcher
 
         private string Config(string a_VarName)
         {
-            return m_conf.Qeury("Config", "VarName", a_VarName, "VarValue");
+            return m_conf.Query("Config", "VarName", a_VarName, "VarValue");
         }
 
         private string CidCode(string a_Desc, string a_Field)
         {
-            return m_conf.Qeury("CidCodes", "Desc", a_Desc, a_Field);
+            return m_conf.Query("CidCodes", "Desc", a_Desc, a_Field);
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace VideoDispatcher
             m_MessageBytes = new List<byte>();
             m_State = MessageState.SearchForSOM;
             tcpClient = Client;
-            SuperCIDRestore = conf.Qeury("CidCodes", "Desc", "System Communication Restore", "Code");
+            SuperCIDRestore = conf.Query("CidCodes", "Desc", "System Communication Restore", "Code");
         }
         public event StateChangedHandler StateChanged;
         public delegate void StateChangedHandler(MTGPRSVMessage a_Sender, MessageState a_CurrentState, TcpClient a_PanelStream);

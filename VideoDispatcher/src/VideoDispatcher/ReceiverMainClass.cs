@@ -262,7 +262,7 @@ namespace VideoDispatcher
                 conf = new ConfigDB(false);
             }
 
-            String targetIp = conf.Qeury("Config", "VarName", "SuperIPtarget", "VarValue");
+            String targetIp = conf.Query("Config", "VarName", "SuperIPtarget", "VarValue");
             bool returnValue = false;
             Socket host = null;
 
@@ -404,7 +404,7 @@ namespace VideoDispatcher
                             currentRow.BackColor = TempEvent.BackColor.ToString().Replace("Color [", "").Replace("]", "");
                             currentRow.FontColor = TempEvent.FontColor.ToString().Replace("Color [", "").Replace("]", "");
 
-                            currentRow.EventId = Strings.GetFromText("DB", conf.Qeury("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
+                            currentRow.EventId = Strings.GetFromText("DB", conf.Query("CidCodes", "Code", TableRow[i].ToString(), "Desc"));
                             break;
                         case "source":
                             string source = TableRow[i].ToString();
@@ -440,7 +440,7 @@ namespace VideoDispatcher
             ES = new EventServer(this, PanelServer, conf);
             EmailServer = new CommServerEmailSender(conf);
 
-            String prot = conf.Qeury("Config", "VarName", "ProtocolName", "VarValue");
+            String prot = conf.Query("Config", "VarName", "ProtocolName", "VarValue");
             switch (prot)
             {
                 case "Bold Manitu":
@@ -578,7 +578,7 @@ namespace VideoDispatcher
 
         public Stream GetStream(HttpProcessor processor, string identifier)
         {
-            String virtualdir = conf.Qeury("Config", "VarName", "IBSVirtualDir", "VarValue");
+            String virtualdir = conf.Query("Config", "VarName", "IBSVirtualDir", "VarValue");
 
             MemoryStream ms = new MemoryStream();
             StreamWriter bw = new StreamWriter(ms, new UTF8Encoding(false));
@@ -611,7 +611,7 @@ namespace VideoDispatcher
             else if (isAdmin && identifier.StartsWith("\\" + virtualdir + "\\"))
             {
                 string file = identifier.Replace("\\" + virtualdir + "\\", "");
-                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Query("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -680,7 +680,7 @@ namespace VideoDispatcher
 
             else if (identifier == "\\" + virtualdir)
             {
-                string ibsvideopath = conf.Qeury("Config", "VarName", "IBSfolder", "VarValue");
+                string ibsvideopath = conf.Query("Config", "VarName", "IBSfolder", "VarValue");
 
                 try
                 {
@@ -1346,7 +1346,7 @@ namespace VideoDispatcher
                     foreach (System.Data.DataRow cmd in cmdList)
                     {
                         row = new CommandRow();
-                        row.Command = Strings.GetFromText( "DB", conf.Qeury("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
+                        row.Command = Strings.GetFromText( "DB", conf.Query("TwoWayCommands", "Code", (string)cmd["CmdCode"], "Desc"));
                         DateTime timeSent = (DateTime)cmd["TimeSent"];
                         row.DateTime = timeSent.ToShortDateString() + " " + timeSent.ToLongTimeString();
                         if( ! (cmd["Reply"] is DBNull) &&
@@ -1357,7 +1357,7 @@ namespace VideoDispatcher
                         else if (!(cmd["Ack"] is DBNull) &&
                             !string.IsNullOrEmpty((string)cmd["Ack"]))
                         {
-                            row.Status = Strings.GetFromText("DB", conf.Qeury("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
+                            row.Status = Strings.GetFromText("DB", conf.Query("TwoWayAck", "Code", (string)cmd["Ack"], "Desc"));
                         }
                         tobeReturned.Add(row);
                     }

@@ -35,7 +35,7 @@ namespace VideoDispatcher
             newEvent.ActivationTime = DateTime.ParseExact(cidevent.sTime, "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
             newEvent.EventSource = EventSource;
-            newEvent.EventType = conf.Qeury("CidCodes", "Code", cidevent.EventID, "SIA");
+            newEvent.EventType = conf.Query("CidCodes", "Code", cidevent.EventID, "SIA");
 
             if(!"".Equals(newEvent.EventType))
                 newEvent.EventType = newEvent.EventType.Substring(1);
@@ -68,7 +68,7 @@ namespace VideoDispatcher
             newEvent.ActivationTime = DateTime.ParseExact(rec[1].ToString(), "dd/MM/yyyy HH:mm:ss", null);
             newEvent.CommsChannel = null;
             newEvent.EventSource = EventSource;
-            newEvent.EventType = conf.Qeury("CidCodes", "Code", rec[3].ToString(), "SIA");
+            newEvent.EventType = conf.Query("CidCodes", "Code", rec[3].ToString(), "SIA");
             
             if (!"".Equals(newEvent.EventType)) 
                 newEvent.EventType = newEvent.EventType.Substring(1);
@@ -78,14 +78,14 @@ namespace VideoDispatcher
             newEvent.AlarmSystem.Zone.ZoneID = Convert.ToInt32(rec[4].ToString());
 
             //Get Zon or User label for SentinelData
-            string owner = conf.Qeury("DevOrUser", "Code", rec[3].ToString(), "Owner");
+            string owner = conf.Query("DevOrUser", "Code", rec[3].ToString(), "Owner");
             switch (owner)
             {
                 case "Device":
-                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("DevNumber", "No", rec[4].ToString(), "Desc");
+                    newEvent.AlarmSystem.Zone.Label  = conf.Query("DevNumber", "No", rec[4].ToString(), "Desc");
                     break;
                 case "User":
-                    newEvent.AlarmSystem.Zone.Label  = conf.Qeury("UserNumber", "No", rec[4].ToString(), "Desc");
+                    newEvent.AlarmSystem.Zone.Label  = conf.Query("UserNumber", "No", rec[4].ToString(), "Desc");
                     break;
                 default:
                     newEvent.AlarmSystem.Zone.Label = "Error";

@@ -314,7 +314,7 @@ namespace VideoDispatcher
             return oneEvent;
         }
 
-        public string Qeury(string TableName, string FieldName, string Var, string ReturnField)
+        public string Query(string TableName, string FieldName, string Var, string ReturnField)
         {
             try
             {
