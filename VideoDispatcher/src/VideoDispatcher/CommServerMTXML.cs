@@ -686,7 +686,7 @@ namespace VideoDispatcher
                                             serviceArgs.AccountId = remoteCommand.AccountId;
                                             serviceArgs.CmsSeqNum = remoteCommand.MessageNumber;
                                             serviceArgs.CmdSeqNum = remoteCommand.CommandNumber;
-                                            OnServiceMgsReceived(serviceArgs);
+                                            OnServiceMsgReceived(serviceArgs);
                                         }
                                         else
                                         {

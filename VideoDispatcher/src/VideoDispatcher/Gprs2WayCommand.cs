@@ -189,8 +189,8 @@ namespace VideoDispatcher
 
             strPayload += CmdSeqNum;
 
-            string strCommadCode = string.Format("{0:X}", (byte)m_cmdCode);
-            strPayload += strCommadCode.PadLeft(2, '0');
+            string strCommandCode = string.Format("{0:X}", (byte)m_cmdCode);
+            strPayload += strCommandCode.PadLeft(2, '0');
 
             if (m_data != null)
             {

@@ -52,7 +52,7 @@ namespace VideoDispatcher
         private Receiver m_Receiver;
         public MessageState m_State;
         private int m_StateByteCount;
-        private int ByteConterOnTheFly;
+        private int ByteCounterOnTheFly;
 
 
         public MTGPRSVMessage(Receiver receiver, ConfigDB _conf, TcpClient Client, IPAddress TheIP)
@@ -96,7 +96,7 @@ namespace VideoDispatcher
                     if (m_StateByteCount == SOM.Length)
                     {
                         changeState(MessageState.ReadHeader);
-                        ByteConterOnTheFly = 0;
+                        ByteCounterOnTheFly = 0;
                     }
                 }
                 else
@@ -389,7 +389,7 @@ namespace VideoDispatcher
                         {
                             SupervisiorEvent SuperE = new SupervisiorEvent(conf, SequenceNumber);
                             m_Receiver.addEvent(SuperE);
-                            SequenceNumber = SupervisiorEvent.LastSuccedSupervisionID;
+                            SequenceNumber = SupervisiorEvent.LastSucceededSupervisionID;
                             break;
                         }
                     //Connect
@@ -436,24 +436,24 @@ namespace VideoDispatcher
             bool retValue = false;
             try
             {
-                if (SOM[ByteConterOnTheFly] == b)
+                if (SOM[ByteCounterOnTheFly] == b)
                 {
-                    ByteConterOnTheFly++;
-                    if (ByteConterOnTheFly == SOM.Length)
+                    ByteCounterOnTheFly++;
+                    if (ByteCounterOnTheFly == SOM.Length)
                     {
                         changeState(MessageState.ReadHeader);
-                        ByteConterOnTheFly = 0;
+                        ByteCounterOnTheFly = 0;
                         retValue = true;
                     }
                 }
                 else
                 {
-                    ByteConterOnTheFly = 0;
+                    ByteCounterOnTheFly = 0;
                 }
             }
             catch (Exception e)
             {
-                ByteConterOnTheFly = 0;
+                ByteCounterOnTheFly = 0;
                 conf.DebugWriteText("Exeption in searchForSomOnTheFly: " + e.Message);
             }
 

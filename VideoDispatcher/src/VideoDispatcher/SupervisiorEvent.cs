@@ -14,7 +14,7 @@ namespace VideoDispatcher
         /// Shared by all instances: the ID of the most recent supervision event to reach full
         /// success.
         /// </summary>
-        public static string LastSuccedSupervisionID = "00";
+        public static string LastSucceededSupervisionID = "00";
         public string SupervisionID;
         public string CidCode;
         public string EventIDDesc;
@@ -71,7 +71,7 @@ namespace VideoDispatcher
                     // When display is the step that completes success, the shared ID is updated
                     // only after a 1.5 s pause, blocking the calling thread.
                     System.Threading.Thread.Sleep(1500);
-                    LastSuccedSupervisionID = SupervisionID;
+                    LastSucceededSupervisionID = SupervisionID;
                 }
             }
         }
@@ -88,7 +88,7 @@ namespace VideoDispatcher
 
                 if (Status == MessageStatus.Success)
                 {
-                    LastSuccedSupervisionID = SupervisionID;
+                    LastSucceededSupervisionID = SupervisionID;
                 }
             }
         }

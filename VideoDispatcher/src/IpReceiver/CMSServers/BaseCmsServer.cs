@@ -54,7 +54,7 @@ namespace IpReceiver.CMSServers
 			add { TwoWayServiceReceived += value; }
 			remove { TwoWayServiceReceived -= value; }
 		}
-		protected void OnServiceMgsReceived(Cms2WayServiceArgs e)
+		protected void OnServiceMsgReceived(Cms2WayServiceArgs e)
 		{
 			if (TwoWayServiceReceived != null)
 			{
